@@ -56,7 +56,7 @@ namespace ArtemisAway
             {
                 try
                 {
-                    serverThread.Abort();
+                    serverSocket?.Close(); serverSocket = null; serverThread.Join(1000);   // Thread.Abort throws on .NET: closing the socket ends the listening loop
                     serverThread = null;
                     for (int i = 0; i < clientSockets.Count; i++)
                     {

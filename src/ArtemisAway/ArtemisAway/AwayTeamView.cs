@@ -1550,7 +1550,7 @@ namespace ArtemisAway
                     y_val += gridx * 0.65f;
                     if (game is AwayTeamServer server)
                     {
-                        if (server.IsConnected())
+                        if (server.IsListening())
                         {
                             canvas.DrawText("Listening for connections", gridx * 0.6f + 2, y_val, paint);
                         }

@@ -18,6 +18,15 @@ namespace ArtemisAway
         public const int ERROR = 1;
         public const int POWER_DOWN = 2;
         public const int POWER_UP = 3;
+        public const int ACTIVATE_WARN = ERROR;
+        public const int ACTIVATE_CONSOLE = 4;
+
+        public const int TACTICAL_ROLE = AwayTeamGame.SCOUT;
+        public const int MEDICAL_ROLE = AwayTeamGame.MARINE;
+        public const int SCIENCE_ROLE = AwayTeamGame.DOCTOR;
+        public const int ENGINEERING_ROLE = AwayTeamGame.TECHNICIAN;
+        public const float SCANNER_DISTANCE = AwayTeamGame.INTERACT_RANGE;
+        public const int STATUS_STATE = 192;
 
         protected const int MINED_FLAG = 32;
         protected static AwayTeamScore score;

@@ -14,6 +14,11 @@ namespace ArtemisAway
         public const int GAME_OVER_COMPLETE=5;
 
         public const int NATIVE_RACE=6;
+
+        public const int RES_BLOOD_SAMPLE=0;
+        public const int RES_ALKALOIDS=1;
+        public const int RES_GLYCOSIDES=2;
+        public const int RES_PHENOLS=3;
         private readonly string[] race_array;
 
         private int reason;

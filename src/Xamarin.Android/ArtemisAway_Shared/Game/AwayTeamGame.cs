@@ -758,7 +758,7 @@ namespace ArtemisAway
                 }
                 else
                 {
-                    ip = "No Connecction";
+                    ip = "No Connection";
                     wifi_available = false;
                 }
             }

@@ -1,0 +1,265 @@
+// Stand-in of the device's sensors (Android.Hardware). The device lies flat and points at a heading that the
+// host sets (SetHeading); its accelerometer, magnetic field and gyroscope report readings that follow it,
+// on a background thread (Android calls listeners on the main thread). All SensorManagers share the one device.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Android.Hardware {
+    public class SensorManager {
+        /** How fast the device turns towards the heading the host sets, in degrees a second. */
+        public const float TurnRate = 360f;
+
+        private const float Gravity = 9.81f;
+        private const float FieldNorth = 22f;   // horizontal part of the earth's field, microtesla
+        private const float FieldDown = 40f;    // vertical part, pointing down
+
+        private static readonly object device = new object();
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+        private static readonly Sensor accelerometer = new Sensor(SensorType.Accelerometer);
+        private static readonly Sensor magnetic_field = new Sensor(SensorType.MagneticField);
+        private static readonly Sensor gyroscope = new Sensor(SensorType.Gyroscope);
+        private static readonly List<Registration> registrations = new List<Registration>();
+        private static Thread thread;
+
+        // the device turns from turn_from (at turn_time, ns) towards turn_to, in degrees
+        private static float turn_from;
+        private static float turn_to;
+        private static long turn_time;
+
+        /** Whether the device has a gyroscope (set by the host before the app asks for its sensors). */
+        public static bool HasGyroscope { get; set; } = true;
+
+        public SensorManager() {
+        }
+
+        /** Turns the device to the heading given (degrees clockwise from north); it turns at TurnRate. */
+        public static void SetHeading(float degrees) {
+            lock (device) {
+                long now = Now();
+                turn_from = HeadingAt(now);
+                turn_time = now;
+                turn_to = Wrap(degrees);
+            }
+        }
+
+        public Sensor GetDefaultSensor(SensorType type) {
+            switch (type) {
+                case SensorType.Accelerometer:
+                    return accelerometer;
+                case SensorType.MagneticField:
+                    return magnetic_field;
+                case SensorType.Gyroscope:
+                    return HasGyroscope ? gyroscope : null;
+            }
+            return null;
+        }
+
+        public bool RegisterListener(ISensorEventListener listener, Sensor sensor, SensorDelay delay) {
+            if (listener == null || sensor == null) {
+                return false;
+            }
+            lock (device) {
+                foreach (Registration r in registrations) {
+                    if (r.listener == listener && r.sensor == sensor) {
+                        return false;
+                    }
+                }
+                long now = Now();
+                long period = GetPeriod(delay);
+                registrations.Add(new Registration {
+                    listener = listener, sensor = sensor, period = period, last_time = now, last_heading = HeadingAt(now),
+                    next_time = now + period
+                });
+                if (thread == null) {
+                    thread = new Thread(Run) { IsBackground = true, Name = "Sensors" };
+                    thread.Start();
+                }
+            }
+            return true;
+        }
+
+        /** Stops all readings to the listener; none come after this returns. */
+        public void UnregisterListener(ISensorEventListener listener) {
+            lock (device) {
+                registrations.RemoveAll(r => r.listener == listener);
+            }
+        }
+
+        /** Android's SensorManager.getRotationMatrix. */
+        public static bool GetRotationMatrix(float[] R, float[] I, float[] gravity, float[] geomagnetic) {
+            float Ax = gravity[0];
+            float Ay = gravity[1];
+            float Az = gravity[2];
+            float normsqA = Ax * Ax + Ay * Ay + Az * Az;
+            float g = 9.81f;
+            float freeFallGravitySquared = 0.01f * g * g;
+            if (normsqA < freeFallGravitySquared) {
+                // gravity less than 10% of normal value
+                return false;
+            }
+            float Ex = geomagnetic[0];
+            float Ey = geomagnetic[1];
+            float Ez = geomagnetic[2];
+            float Hx = Ey * Az - Ez * Ay;
+            float Hy = Ez * Ax - Ex * Az;
+            float Hz = Ex * Ay - Ey * Ax;
+            float normH = (float)Math.Sqrt(Hx * Hx + Hy * Hy + Hz * Hz);
+            if (normH < 0.1f) {
+                // device is close to free fall (or in space?), or close to magnetic north pole
+                return false;
+            }
+            float invH = 1.0f / normH;
+            Hx *= invH;
+            Hy *= invH;
+            Hz *= invH;
+            float invA = 1.0f / (float)Math.Sqrt(Ax * Ax + Ay * Ay + Az * Az);
+            Ax *= invA;
+            Ay *= invA;
+            Az *= invA;
+            float Mx = Ay * Hz - Az * Hy;
+            float My = Az * Hx - Ax * Hz;
+            float Mz = Ax * Hy - Ay * Hx;
+            if (R != null) {
+                if (R.Length == 9) {
+                    R[0] = Hx; R[1] = Hy; R[2] = Hz;
+                    R[3] = Mx; R[4] = My; R[5] = Mz;
+                    R[6] = Ax; R[7] = Ay; R[8] = Az;
+                } else if (R.Length == 16) {
+                    R[0] = Hx; R[1] = Hy; R[2] = Hz; R[3] = 0;
+                    R[4] = Mx; R[5] = My; R[6] = Mz; R[7] = 0;
+                    R[8] = Ax; R[9] = Ay; R[10] = Az; R[11] = 0;
+                    R[12] = 0; R[13] = 0; R[14] = 0; R[15] = 1;
+                }
+            }
+            if (I != null) {
+                // compute the inclination matrix by projecting the geomagnetic vector onto the Z (gravity) and X
+                // (horizontal component of geomagnetic vector) axes.
+                float invE = 1.0f / (float)Math.Sqrt(Ex * Ex + Ey * Ey + Ez * Ez);
+                float c = (Ex * Mx + Ey * My + Ez * Mz) * invE;
+                float s = (Ex * Ax + Ey * Ay + Ez * Az) * invE;
+                if (I.Length == 9) {
+                    I[0] = 1; I[1] = 0; I[2] = 0;
+                    I[3] = 0; I[4] = c; I[5] = s;
+                    I[6] = 0; I[7] = -s; I[8] = c;
+                } else if (I.Length == 16) {
+                    I[0] = 1; I[1] = 0; I[2] = 0;
+                    I[4] = 0; I[5] = c; I[6] = s;
+                    I[8] = 0; I[9] = -s; I[10] = c;
+                    I[3] = I[7] = I[11] = I[12] = I[13] = I[14] = 0;
+                    I[15] = 1;
+                }
+            }
+            return true;
+        }
+
+        /** Android's SensorManager.getOrientation: azimuth, pitch and roll in radians. */
+        public static float[] GetOrientation(float[] R, float[] values) {
+            if (R.Length == 9) {
+                values[0] = (float)Math.Atan2(R[1], R[4]);
+                values[1] = (float)Math.Asin(-R[7]);
+                values[2] = (float)Math.Atan2(-R[6], R[8]);
+            } else {
+                values[0] = (float)Math.Atan2(R[1], R[5]);
+                values[1] = (float)Math.Asin(-R[9]);
+                values[2] = (float)Math.Atan2(-R[8], R[10]);
+            }
+            return values;
+        }
+
+        /** The device's clock, in nanoseconds. */
+        private static long Now() {
+            return clock.Elapsed.Ticks * 100;
+        }
+
+        /** Android's nominal rates for each delay, in nanoseconds. */
+        private static long GetPeriod(SensorDelay delay) {
+            switch (delay) {
+                case SensorDelay.Fastest:
+                    return 5000000;
+                case SensorDelay.Game:
+                    return 20000000;
+                case SensorDelay.Ui:
+                    return 66667000;
+            }
+            return 200000000;
+        }
+
+        private static float Wrap(float degrees) {
+            degrees %= 360f;
+            if (degrees > 180f) {
+                degrees -= 360f;
+            } else if (degrees <= -180f) {
+                degrees += 360f;
+            }
+            return degrees;
+        }
+
+        /** Where the device points at time t (ns), turning the short way at TurnRate. */
+        private static float HeadingAt(long t) {
+            float delta = Wrap(turn_to - turn_from);
+            float turned = TurnRate * (t - turn_time) / 1e9f;
+            if (turned >= Math.Abs(delta)) {
+                return turn_to;
+            }
+            return Wrap(turn_from + Math.Sign(delta) * turned);
+        }
+
+        private static float[] Read(Registration r, long now) {
+            float heading = HeadingAt(now) * (float)Math.PI / 180f;
+            switch (r.sensor.Type) {
+                case SensorType.Accelerometer:
+                    return new float[] { 0f, 0f, Gravity };
+                case SensorType.MagneticField:
+                    return new float[] {
+                        -FieldNorth * (float)Math.Sin(heading), FieldNorth * (float)Math.Cos(heading), -FieldDown
+                    };
+                default:
+                    // turning clockwise (heading up) is a negative rate about the Z axis, which points up
+                    float turned = Wrap(HeadingAt(now) - r.last_heading) * (float)Math.PI / 180f;
+                    return new float[] { 0f, 0f, -turned / ((now - r.last_time) / 1e9f) };
+            }
+        }
+
+        private static void Run() {
+            while (true) {
+                lock (device) {
+                    if (registrations.Count == 0) {
+                        thread = null;
+                        return;
+                    }
+                    long now = Now();
+                    // a copy: a listener may unregister from its callback
+                    foreach (Registration r in registrations.ToArray()) {
+                        if (!registrations.Contains(r)) {
+                            continue;
+                        }
+                        if (!r.accuracy_sent) {
+                            r.accuracy_sent = true;
+                            r.listener.OnAccuracyChanged(r.sensor, SensorStatus.AccuracyHigh);
+                        }
+                        if (now >= r.next_time && registrations.Contains(r)) {
+                            SensorEvent e = new SensorEvent(r.sensor, Read(r, now), now, SensorStatus.AccuracyHigh);
+                            r.last_time = now;
+                            r.last_heading = HeadingAt(now);
+                            r.next_time = Math.Max(r.next_time + r.period, now);
+                            r.listener.OnSensorChanged(e);
+                        }
+                    }
+                }
+                Thread.Sleep(2);
+            }
+        }
+
+        private class Registration {
+            public ISensorEventListener listener;
+            public Sensor sensor;
+            public long period;
+            public long last_time;      // the last reading, and where the device pointed then
+            public float last_heading;
+            public long next_time;
+            public bool accuracy_sent;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using Android.App;
+using Android.Views;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ArtemisAway.Tests {
+    /** Plays the phone's part for a test: starts activities on the Android stand-in and reads what they show. */
+    public sealed class Phone : IDisposable {
+        private readonly StringWriter shown = new StringWriter();
+        private readonly TextWriter console = Console.Out;
+
+        public Phone() {
+            Console.SetOut(TextWriter.Synchronized(shown));
+        }
+
+        /** What toasts and dialogs have shown. */
+        public string Shown {
+            get { return shown.ToString(); }
+        }
+
+        public Activity Current {
+            get { return ActivityThread.Current; }
+        }
+
+        public T Start<T>() where T : Activity {
+            return (T)ActivityThread.Launch(typeof(T));
+        }
+
+        public T View<T>(int id) where T : View {
+            return Current.FindViewById<T>(id);
+        }
+
+        public void Tap(int id) {
+            View<View>(id).PerformClick();
+            ActivityThread.RunPending();
+        }
+
+        public bool WaitFor(Func<bool> condition, int timeoutMs = 5000) {
+            return ActivityThread.RunUntil(condition, timeoutMs);
+        }
+
+        public void Dispose() {
+            while (Current != null) {
+                Current.Finish();
+                ActivityThread.RunPending();
+            }
+            Xamarin.Essentials.Connectivity.WiFi = true;
+            Console.SetOut(console);
+        }
+    }
+}
