@@ -42,9 +42,10 @@ namespace ArtemisAway.Tests {
             return ActivityThread.RunUntil(condition, timeoutMs);
         }
 
+        /** Leaves as a user does, with the back key, so that servers and connections close. */
         public void Dispose() {
             while (Current != null) {
-                Current.Finish();
+                ActivityThread.Back();
                 ActivityThread.RunPending();
             }
             Xamarin.Essentials.Connectivity.WiFi = true;
