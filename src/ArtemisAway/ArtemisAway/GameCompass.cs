@@ -132,15 +132,17 @@ namespace ArtemisAway {
             }
         }
 
-        public SensorStatus GetAccelerometerAccuracy() {
+        /** The accelerometer's accuracy: 0 unreliable .. 3 high (SensorStatus). */
+        public int GetAccelerometerAccuracy() {
             lock (sync) {
-                return accel_accuracy;
+                return (int)accel_accuracy;
             }
         }
 
-        public SensorStatus GetMagneticFieldAccuracy() {
+        /** The magnetometer's accuracy: 0 unreliable .. 3 high (SensorStatus). */
+        public int GetMagneticFieldAccuracy() {
             lock (sync) {
-                return mag_accuracy;
+                return (int)mag_accuracy;
             }
         }
 
@@ -175,9 +177,9 @@ namespace ArtemisAway {
                     DrawLetter(canvas, "G", gyro_color, x, y + charHeight * 3.4f);
                 }
             } else {
-                DrawLetter(canvas, "M", mag_color, x + charHeight, y + charHeight);
+                DrawLetter(canvas, "M", mag_color, x + charHeight * 1.2f, y + charHeight);
                 if (gyroscope != null) {
-                    DrawLetter(canvas, "G", gyro_color, x + charHeight * 2, y + charHeight);
+                    DrawLetter(canvas, "G", gyro_color, x + charHeight * 2.4f, y + charHeight);
                 }
             }
         }

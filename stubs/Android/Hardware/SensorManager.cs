@@ -87,85 +87,42 @@ namespace Android.Hardware {
             }
         }
 
-        /** Android's SensorManager.getRotationMatrix. */
+        /**
+         * The rotation from the device's axes to the world's (east, north, up) as a 3x3 matrix, rows east, north
+         * and up; false when gravity is too weak or the field too close to it to tell north. I is not computed.
+         */
         public static bool GetRotationMatrix(float[] R, float[] I, float[] gravity, float[] geomagnetic) {
-            float Ax = gravity[0];
-            float Ay = gravity[1];
-            float Az = gravity[2];
-            float normsqA = Ax * Ax + Ay * Ay + Az * Az;
-            float g = 9.81f;
-            float freeFallGravitySquared = 0.01f * g * g;
-            if (normsqA < freeFallGravitySquared) {
-                // gravity less than 10% of normal value
+            float[] east = Cross(geomagnetic, gravity);
+            if (Length(gravity) < 0.1f * Gravity || Length(east) < 0.1f) {
                 return false;
             }
-            float Ex = geomagnetic[0];
-            float Ey = geomagnetic[1];
-            float Ez = geomagnetic[2];
-            float Hx = Ey * Az - Ez * Ay;
-            float Hy = Ez * Ax - Ex * Az;
-            float Hz = Ex * Ay - Ey * Ax;
-            float normH = (float)Math.Sqrt(Hx * Hx + Hy * Hy + Hz * Hz);
-            if (normH < 0.1f) {
-                // device is close to free fall (or in space?), or close to magnetic north pole
-                return false;
-            }
-            float invH = 1.0f / normH;
-            Hx *= invH;
-            Hy *= invH;
-            Hz *= invH;
-            float invA = 1.0f / (float)Math.Sqrt(Ax * Ax + Ay * Ay + Az * Az);
-            Ax *= invA;
-            Ay *= invA;
-            Az *= invA;
-            float Mx = Ay * Hz - Az * Hy;
-            float My = Az * Hx - Ax * Hz;
-            float Mz = Ax * Hy - Ay * Hx;
-            if (R != null) {
-                if (R.Length == 9) {
-                    R[0] = Hx; R[1] = Hy; R[2] = Hz;
-                    R[3] = Mx; R[4] = My; R[5] = Mz;
-                    R[6] = Ax; R[7] = Ay; R[8] = Az;
-                } else if (R.Length == 16) {
-                    R[0] = Hx; R[1] = Hy; R[2] = Hz; R[3] = 0;
-                    R[4] = Mx; R[5] = My; R[6] = Mz; R[7] = 0;
-                    R[8] = Ax; R[9] = Ay; R[10] = Az; R[11] = 0;
-                    R[12] = 0; R[13] = 0; R[14] = 0; R[15] = 1;
-                }
-            }
-            if (I != null) {
-                // compute the inclination matrix by projecting the geomagnetic vector onto the Z (gravity) and X
-                // (horizontal component of geomagnetic vector) axes.
-                float invE = 1.0f / (float)Math.Sqrt(Ex * Ex + Ey * Ey + Ez * Ez);
-                float c = (Ex * Mx + Ey * My + Ez * Mz) * invE;
-                float s = (Ex * Ax + Ey * Ay + Ez * Az) * invE;
-                if (I.Length == 9) {
-                    I[0] = 1; I[1] = 0; I[2] = 0;
-                    I[3] = 0; I[4] = c; I[5] = s;
-                    I[6] = 0; I[7] = -s; I[8] = c;
-                } else if (I.Length == 16) {
-                    I[0] = 1; I[1] = 0; I[2] = 0;
-                    I[4] = 0; I[5] = c; I[6] = s;
-                    I[8] = 0; I[9] = -s; I[10] = c;
-                    I[3] = I[7] = I[11] = I[12] = I[13] = I[14] = 0;
-                    I[15] = 1;
-                }
-            }
+            float[] up = Scale(gravity, 1f / Length(gravity));
+            east = Scale(east, 1f / Length(east));
+            float[] north = Cross(up, east);
+            Array.Copy(east, 0, R, 0, 3);
+            Array.Copy(north, 0, R, 3, 3);
+            Array.Copy(up, 0, R, 6, 3);
             return true;
         }
 
-        /** Android's SensorManager.getOrientation: azimuth, pitch and roll in radians. */
+        /** Azimuth (about up, clockwise from north), pitch and roll in radians from a rotation matrix. */
         public static float[] GetOrientation(float[] R, float[] values) {
-            if (R.Length == 9) {
-                values[0] = (float)Math.Atan2(R[1], R[4]);
-                values[1] = (float)Math.Asin(-R[7]);
-                values[2] = (float)Math.Atan2(-R[6], R[8]);
-            } else {
-                values[0] = (float)Math.Atan2(R[1], R[5]);
-                values[1] = (float)Math.Asin(-R[9]);
-                values[2] = (float)Math.Atan2(-R[8], R[10]);
-            }
+            values[0] = (float)Math.Atan2(R[1], R[4]);
+            values[1] = (float)Math.Asin(-R[7]);
+            values[2] = (float)Math.Atan2(-R[6], R[8]);
             return values;
+        }
+
+        private static float[] Cross(float[] a, float[] b) {
+            return new float[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
+        }
+
+        private static float Length(float[] v) {
+            return (float)Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
+        }
+
+        private static float[] Scale(float[] v, float factor) {
+            return new float[] { v[0] * factor, v[1] * factor, v[2] * factor };
         }
 
         /** The device's clock, in nanoseconds. */
