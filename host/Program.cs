@@ -12,7 +12,7 @@ using Android.Widget;
 namespace ArtemisAway.Host {
     public static class Program {
         private const string USAGE = "commands: tap <id|dialog button> · pick <spinner id> <position> · type <id> <text> · "
-            + "touch <x> <y> · drag <x1> <y1> <x2> <y2> · back · heading <degrees> · wifi on|off · show · "
+            + "touch <x> <y> · down <x> <y> · up <x> <y> · drag <x1> <y1> <x2> <y2> · back · heading <degrees> · wifi on|off · show · "
             + "screen <file.png> · wait <ms> · quit";
 
         private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
@@ -94,6 +94,8 @@ namespace ArtemisAway.Host {
                     case "pick": Find<Spinner>(words[1]).SetSelection(int.Parse(words[2])); break;
                     case "type": Find<EditText>(words[1]).Text = words.Length > 2 ? line.Substring(line.IndexOf(words[1]) + words[1].Length).Trim() : ""; break;
                     case "touch": Touch(float.Parse(words[1]), float.Parse(words[2])); break;
+                    case "down": GameView().OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, float.Parse(words[1]), float.Parse(words[2]), 0)); break;
+                    case "up": GameView().OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, float.Parse(words[1]), float.Parse(words[2]), 0)); break;
                     case "drag": Drag(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4])); break;
                     case "back": ActivityThread.Back(); break;
                     case "heading": Android.Hardware.SensorManager.SetHeading(float.Parse(words[1])); break;

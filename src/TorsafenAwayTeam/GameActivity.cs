@@ -29,6 +29,10 @@ namespace ArtemisAway
             SetContentView (view);
             game.SetPlayerView (role, view);
             game.SetActivity (this);
+            // A joiner's view said it was ready before it was registered to take the scenario: say it again
+            if (game is AwayTeamClient) {
+                game.InitializeRole (0, role);
+            }
         }
 
         protected override void OnResume () {

@@ -33,6 +33,9 @@ namespace Xamarin.Essentials {
         public static bool WiFi {
             get { return wifi; }
             set {
+                if (wifi == value) {
+                    return;   // as on Android, only a change is reported
+                }
                 wifi = value;
                 ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
             }

@@ -191,6 +191,7 @@ namespace ArtemisAway
                 }
                 views = new AwayTeamView[5];
                 instance.appContext = null;
+                instance.PauseConnection();     // a game left behind no longer follows the WiFi
             }
             instance = game;
         }

@@ -337,12 +337,6 @@ namespace ArtemisAway {
             Socket socket = so.workSocket;
             try {
                 int bytesRead = socket.EndReceive(ar);
-                if (bytesRead == 0 && so.bytesRead == 0) {
-                    AwayTeamGame.MakeToast("Empty packet - still waiting on data");
-                    so.packet = null;
-                    socket.BeginReceive(so.buffer, 0, HEADER_SIZE, SocketFlags.None, new AsyncCallback(ReceiveCallback), so);
-                    return;
-                }
                 bytesRead += so.bytesRead;
                 if (bytesRead > so.bytesRead) {
                     if (so.packet == null) {
