@@ -67,7 +67,7 @@ namespace Android {
 
         public static class Drawable {
             public const int IcMenuCloseClearCancel = 0x01080038;
-            public const int IcMenuMore = 0x01080050;
+            public const int IcMenuMore = 0x01080045;
         }
     }
 }

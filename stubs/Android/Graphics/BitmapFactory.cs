@@ -5,7 +5,12 @@ namespace Android.Graphics {
     public static class BitmapFactory {
         // As Android: an immutable ARGB_8888 bitmap, or null when the file cannot be decoded.
         public static Bitmap DecodeFile(string pathName) {
-            using (var codec = SKCodec.Create(pathName)) {
+            return DecodeStream(System.IO.File.OpenRead(pathName));
+        }
+
+        public static Bitmap DecodeStream(System.IO.Stream stream) {
+            using (stream)
+            using (var codec = SKCodec.Create(stream)) {
                 if (codec == null) {
                     return null;
                 }

@@ -39,9 +39,22 @@ namespace Android.Content.Res {
         internal Drawable GetDrawable(int id) {
             Load();
             if (!names.ContainsKey(id)) {
-                return new BitmapDrawable(this, null);   // a framework icon: blank
+                return new BitmapDrawable(this, BitmapFactory.DecodeStream(OpenFrameworkDrawable(id)));
             }
             return new BitmapDrawable(this, BitmapFactory.DecodeFile(FindFile("drawable", Name(id, "drawable"))));
+        }
+
+        /** A framework icon, from the framework's resources that the build uses too (IcMenuMore: ic_menu_more). */
+        private static Stream OpenFrameworkDrawable(int id) {
+            string name = typeof(Android.Resource.Drawable).GetFields().First(f => (int)f.GetValue(null) == id).Name;
+            name = System.Text.RegularExpressions.Regex.Replace(name, "(?<!^)([A-Z])", "_$1").ToLowerInvariant();
+            var apk = System.IO.Compression.ZipFile.OpenRead("/usr/share/android-framework-res/framework-res.apk");
+            var stream = new MemoryStream();
+            using (apk) {
+                apk.GetEntry("res/drawable-xhdpi-v4/" + name + ".png").Open().CopyTo(stream);
+            }
+            stream.Position = 0;
+            return stream;
         }
 
         internal static string FindFile(string folder, string name) {
