@@ -135,6 +135,19 @@ namespace ArtemisAway.Tests {
         }
 
         [Fact]
+        public void DestroyedEnemyIsGoneFromTheRadar() {
+            using (var phone = new Phone()) {
+                GameActivity screen = StartGame(phone, Resource.Id.leaderButton);
+                AwayTeamObject enemy = AwayTeamGame.GetGame().GetMapObject(AwayTeamGame.NON_COVER_INDEX);
+                enemy.SetLocation(0, 0.1f);
+                enemy.SetHitPoints(float.NaN);
+
+                Touch(screen, CENTRE_X, CENTRE_Y);   // where it stood
+                Assert.False(enemy.IsSelected());
+            }
+        }
+
+        [Fact]
         public void LeavingTheGameScreenStopsItsThread() {
             using (var phone = new Phone()) {
                 GameActivity screen = StartGame(phone, Resource.Id.scoutButton);

@@ -2,7 +2,10 @@ using System.Collections;
 using System.Collections.Generic;
 
 namespace ArtemisAway {
-    /** Walks a GameMap from its start index, skipping the client's null placeholders. */
+    /**
+     * Walks a GameMap from its start index, skipping the client's null placeholders and destroyed objects
+     * (their hit points are NaN): no loop over the map checks for them itself.
+     */
     internal class GameEnumerator : IEnumerator<AwayTeamObject> {
         private readonly GameMap game_map;
         private int index;
@@ -30,7 +33,7 @@ namespace ArtemisAway {
             List<AwayTeamObject> map = game_map.map;
             while (++index < map.Count) {
                 AwayTeamObject obj = map [index];
-                if (obj != null) {
+                if (obj != null && !obj.HasBeenDestroyed ()) {
                     current = obj;
                     return true;
                 }
