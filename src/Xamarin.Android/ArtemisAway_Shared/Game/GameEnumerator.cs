@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ArtemisAway {
     /**
      * Walks a GameMap from its start index, skipping the client's null placeholders and destroyed objects
-     * (their hit points are NaN): no loop over the map checks for them itself.
+     * (their hit points are NaN): the loops that walk the map through it do not check for them.
      */
     internal class GameEnumerator : IEnumerator<AwayTeamObject> {
         private readonly GameMap game_map;
