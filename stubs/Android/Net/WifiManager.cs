@@ -14,7 +14,7 @@ namespace Android.Net.Wifi {
     public class WifiInfo : Java.Lang.Object {
         /** The address as Android gives it: an int in network byte order read little-endian. */
         public int IpAddress {
-            get { return (int)IPAddress.Parse(WifiManager.Address).Address; }
+            get { return System.BitConverter.ToInt32(IPAddress.Parse(WifiManager.Address).GetAddressBytes(), 0); }
         }
     }
 }
