@@ -94,8 +94,8 @@ namespace ArtemisAway.Host {
                     case "pick": Find<Spinner>(words[1]).SetSelection(int.Parse(words[2])); break;
                     case "type": Find<EditText>(words[1]).Text = words.Length > 2 ? line.Substring(line.IndexOf(words[1]) + words[1].Length).Trim() : ""; break;
                     case "touch": Touch(float.Parse(words[1]), float.Parse(words[2])); break;
-                    case "down": GameView().OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, float.Parse(words[1]), float.Parse(words[2]), 0)); break;
-                    case "up": GameView().OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, float.Parse(words[1]), float.Parse(words[2]), 0)); break;
+                    case "down": Finger(MotionEventActions.Down, float.Parse(words[1]), float.Parse(words[2])); break;
+                    case "up": Finger(MotionEventActions.Up, float.Parse(words[1]), float.Parse(words[2])); break;
                     case "drag": Drag(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4])); break;
                     case "back": ActivityThread.Back(); break;
                     case "heading": Android.Hardware.SensorManager.SetHeading(float.Parse(words[1])); break;
@@ -131,27 +131,26 @@ namespace ArtemisAway.Host {
         }
 
         private static void Touch(float x, float y) {
-            View game = GameView();
-            game.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x, y, 0));
-            game.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, x, y, 0));
+            Finger(MotionEventActions.Down, x, y);
+            Finger(MotionEventActions.Up, x, y);
         }
 
         private static void Drag(float x1, float y1, float x2, float y2) {
-            View game = GameView();
             const int steps = 10;
-            game.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x1, y1, 0));
+            Finger(MotionEventActions.Down, x1, y1);
             for (int i = 1; i <= steps; i++) {
-                game.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Move, x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps, 0));
+                Finger(MotionEventActions.Move, x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps);
             }
-            game.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, x2, y2, 0));
+            Finger(MotionEventActions.Up, x2, y2);
         }
 
-        private static View GameView() {
+        /** One touch event on the game screen. */
+        private static void Finger(MotionEventActions action, float x, float y) {
             View view = ActivityThread.Current?.ContentView;
             if (!(view is SurfaceView)) {
                 throw new ArgumentException("touch and drag are for the game screen");
             }
-            return view;
+            view.OnTouchEvent(MotionEvent.Obtain(0, 0, action, x, y, 0));
         }
 
         private static T Find<T>(string name) where T : View {
