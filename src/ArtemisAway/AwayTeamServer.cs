@@ -56,7 +56,9 @@ namespace ArtemisAway
             {
                 try
                 {
-                    serverSocket?.Close(); serverSocket = null; serverThread.Join(1000);   // Thread.Abort throws on .NET: closing the socket ends the listening loop
+                    serverThread.Interrupt();   // Thread.Abort throws on .NET: Interrupt stops the thread at its wait
+                    serverThread.Join();
+                    acceptDone.WaitOne(1000);   // the cancelled accept reports before a new server waits on it
                     serverThread = null;
                     for (int i = 0; i < clientSockets.Count; i++)
                     {

@@ -14,7 +14,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void RadarFollowsTheSensorsAndTheGyroscopeAloneWithTheMagnetometerOff() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone);
+                GameActivity screen = phone.StartGame(Resource.Id.technicianButton);
                 SensorManager.SetHeading(90);
                 Assert.True(phone.WaitFor(() => IsHeading(screen, 90)));
 
@@ -27,7 +27,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void WithManualOnADragAcrossTheRadarTurnsItInsteadOfTheSensors() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone);
+                GameActivity screen = phone.StartGame(Resource.Id.technicianButton);
                 TapOption(phone, screen, 870, 1215);   // Manual
 
                 View view = screen.ContentView;
@@ -41,17 +41,6 @@ namespace ArtemisAway.Tests {
                 SensorManager.SetHeading(120);
                 Assert.False(phone.WaitFor(() => !IsHeading(screen, 50), 1000));
             }
-        }
-
-        /** Hosts a game, takes the Technician and waits until its screen is drawn facing north. */
-        private static GameActivity StartGame(Phone phone) {
-            SensorManager.SetHeading(0);
-            phone.Start<HostActivity>();
-            phone.Tap(Resource.Id.startButton);
-            phone.Tap(Resource.Id.technicianButton);
-            var screen = (GameActivity)phone.Current;
-            Assert.True(phone.WaitFor(() => IsHeading(screen, 0)));
-            return screen;
         }
 
         private static bool IsHeading(GameActivity screen, float degrees) {

@@ -10,7 +10,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void InstructionIsCompleteWhenTheGridLeadsItsSourceToItsDestination() {
             using (var phone = new Phone()) {
-                StartGame(phone, Resource.Id.evanButton);   // Core Breach
+                phone.StartGame(Resource.Id.technicianButton, Resource.Id.evanButton);   // Core Breach
                 ConsoleObject junction = FindConsole(ConsoleObject.SHIELD_JUNCTION);
                 var connect1to3 = new Instruction(1, 3, true, true, junction);
                 var connect4to2 = new Instruction(4, 2, true, true, junction);
@@ -36,7 +36,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void RepairFollowsItsInstructionsToTheEndAndTheCoreBreachStateResets() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.evanButton);   // Core Breach
+                GameActivity screen = phone.StartGame(Resource.Id.technicianButton, Resource.Id.evanButton);   // Core Breach
                 AwayTeamScore score = AwayTeamGame.GetScore(screen);
                 ConsoleObject junction = FindConsole(ConsoleObject.SHIELD_JUNCTION);
                 score.SetScenarioState(3);   // the Power Core's analysis found the Shield Junction failing
@@ -71,7 +71,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void ConsoleRefusesARoleItIsNotForAndWarnsWhenItCannotBeUsedYet() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.jobButton);   // Plague
+                GameActivity screen = phone.StartGame(Resource.Id.technicianButton, Resource.Id.jobButton);   // Plague
                 var technician = (AwayTeamView)screen.ContentView;
                 int role = AwayTeamGame.TECHNICIAN;
 
@@ -88,15 +88,6 @@ namespace ArtemisAway.Tests {
                 Assert.Equal(AwayTeamObject.ACTIVATE_WARN, hydroponics.RightTextClick(role, technician));
                 Assert.Equal("Please wait", hydroponics.GetWarnMessage());
             }
-        }
-
-        /** Hosts a game of the category and takes the Technician. */
-        private static GameActivity StartGame(Phone phone, int category) {
-            phone.Start<HostActivity>();
-            phone.Tap(category);
-            phone.Tap(Resource.Id.startButton);
-            phone.Tap(Resource.Id.technicianButton);
-            return (GameActivity)phone.Current;
         }
 
         private static ConsoleObject FindConsole(int subtype) {

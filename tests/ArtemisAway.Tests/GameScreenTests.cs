@@ -18,7 +18,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void LeaderTakesCover() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.leaderButton);
+                GameActivity screen = phone.StartGame(Resource.Id.leaderButton);
                 AwayTeamGame game = AwayTeamGame.GetGame();
 
                 Touch(screen, 540, 1323);   // Take Cover
@@ -29,7 +29,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void ScoutScansTheObjectItSelected() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.scoutButton);
+                GameActivity screen = phone.StartGame(Resource.Id.scoutButton);
                 AwayTeamObject cover = AwayTeamGame.GetGame().GetMapObject(0);
                 cover.SetLocation(0, 0.1f);
                 Assert.Equal(0, cover.GetScanLevel());
@@ -43,7 +43,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void MarineFiresAtTheEnemyAhead() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.marineButton);
+                GameActivity screen = phone.StartGame(Resource.Id.marineButton);
                 AwayTeamObject enemy = AwayTeamGame.GetGame().GetMapObject(AwayTeamGame.NON_COVER_INDEX);
                 Assert.IsType<EnemyObject>(enemy);
                 enemy.SetLocation(0, 4);
@@ -57,7 +57,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void DoctorBoostsAWoundedTeammate() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.doctorButton);
+                GameActivity screen = phone.StartGame(Resource.Id.doctorButton);
                 AwayTeamGame game = AwayTeamGame.GetGame();
                 game.SetHitPoints(60, AwayTeamGame.MARINE);   // a Marine has joined, wounded
 
@@ -71,7 +71,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void TechnicianReroutesANodeOfTheRepairGrid() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.technicianButton);
+                GameActivity screen = phone.StartGame(Resource.Id.technicianButton);
                 AwayTeamGame game = AwayTeamGame.GetGame();
                 var locker = (ConsoleObject)game.GetMapObject(game.GetMapObjectCount() - 1);   // the resupply locker
                 locker.SetLocation(0, 0.1f);
@@ -91,7 +91,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void OptionsPanePausesShowsHowToPlayAndEndsTheGame() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.leaderButton);
+                GameActivity screen = phone.StartGame(Resource.Id.leaderButton);
                 AwayTeamGame game = AwayTeamGame.GetGame();
                 AwayTeamScore score = AwayTeamGame.GetScore(screen);
 
@@ -123,7 +123,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void GameIsOverWhenNoHostileEnemyIsLeft() {
             using (var phone = new Phone()) {
-                StartGame(phone, Resource.Id.marineButton);
+                phone.StartGame(Resource.Id.marineButton);
                 AwayTeamGame game = AwayTeamGame.GetGame();
                 for (int i = AwayTeamGame.NON_COVER_INDEX; i < game.GetMapObjectCount(); i++) {
                     if (game.GetMapObject(i) is EnemyObject enemy && enemy.IsHostile()) {
@@ -137,11 +137,13 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void DestroyedEnemyIsGoneFromTheRadar() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.leaderButton);
+                GameActivity screen = phone.StartGame(Resource.Id.leaderButton);
                 AwayTeamObject enemy = AwayTeamGame.GetGame().GetMapObject(AwayTeamGame.NON_COVER_INDEX);
                 enemy.SetLocation(0, 0.1f);
-                enemy.SetHitPoints(float.NaN);
+                Touch(screen, CENTRE_X, CENTRE_Y);
+                Assert.True(enemy.IsSelected());
 
+                enemy.SetHitPoints(float.NaN);
                 Touch(screen, CENTRE_X, CENTRE_Y);   // where it stood
                 Assert.False(enemy.IsSelected());
             }
@@ -150,7 +152,7 @@ namespace ArtemisAway.Tests {
         [Fact]
         public void LeavingTheGameScreenStopsItsThread() {
             using (var phone = new Phone()) {
-                GameActivity screen = StartGame(phone, Resource.Id.scoutButton);
+                GameActivity screen = phone.StartGame(Resource.Id.scoutButton);
                 var thread = (Thread)typeof(AwayTeamView).GetField("gameThread", BindingFlags.NonPublic | BindingFlags.Instance)
                     .GetValue(screen.ContentView);
                 Assert.True(thread.IsAlive);
@@ -160,19 +162,6 @@ namespace ArtemisAway.Tests {
                 Assert.IsType<RoleActivity>(phone.Current);
                 Assert.False(thread.IsAlive);
             }
-        }
-
-        /** Hosts a game, takes the role and waits until its screen is drawn facing north. */
-        private static GameActivity StartGame(Phone phone, int roleButton) {
-            SensorManager.SetHeading(0);
-            phone.Start<HostActivity>();
-            phone.Tap(Resource.Id.startButton);
-            phone.Tap(roleButton);
-            var screen = (GameActivity)phone.Current;
-            // the view takes its heading from the compass when it draws a frame; until then it ignores touches
-            MethodInfo heading = typeof(AwayTeamView).GetMethod("GetHeading", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(phone.WaitFor(() => Math.Abs((float)heading.Invoke(screen.ContentView, null)) < 1));
-            return screen;
         }
 
         private static void Touch(GameActivity screen, float x, float y) {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Android.App;
+using Android.Hardware;
 using Android.Views;
 using Xunit;
 
@@ -40,6 +42,20 @@ namespace ArtemisAway.Tests {
 
         public bool WaitFor(Func<bool> condition, int timeoutMs = 5000) {
             return ActivityThread.RunUntil(condition, timeoutMs);
+        }
+
+        /** Hosts a game of the category, takes the role and waits until its screen is drawn facing north. */
+        public GameActivity StartGame(int roleButton, int category = Resource.Id.torsafenButton) {
+            SensorManager.SetHeading(0);
+            Start<HostActivity>();
+            Tap(category);
+            Tap(Resource.Id.startButton);
+            Tap(roleButton);
+            var screen = (GameActivity)Current;
+            // the view takes its heading from the compass when it draws a frame; until then it ignores touches
+            MethodInfo heading = typeof(AwayTeamView).GetMethod("GetHeading", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(WaitFor(() => Math.Abs((float)heading.Invoke(screen.ContentView, null)) < 1));
+            return screen;
         }
 
         /** Leaves as a user does, with the back key, so that servers and connections close. */

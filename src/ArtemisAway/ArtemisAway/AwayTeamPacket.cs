@@ -39,8 +39,8 @@ namespace ArtemisAway {
         internal const int GAME_OVER_PACKET     = 1006;    // indicates the end game message
         internal const int SCENARIO_PACKET      = 1007;    // indicates random seeding for a scenario to configure
 
-        public const int SCORE_SCENARIO_STATE = 52;   // UpdateScorePacket category: scenario state
-        public const int SCORE_BLOOD_SAMPLE   = 70;   // UpdateScorePacket category: 70 + resource index
+        internal const int SCORE_SCENARIO_STATE = 52;   // UpdateScorePacket category: scenario state
+        internal const int SCORE_BLOOD_SAMPLE   = 70;   // UpdateScorePacket category: 70 + resource index
 
         // server origin packet constants
         protected const int ORIGIN_SERVER = 1;
