@@ -12,7 +12,7 @@ using Android.Widget;
 namespace ArtemisAway.Host {
     public static class Program {
         private const string USAGE = "commands: tap <id|dialog button> · pick <spinner id> <position> · type <id> <text> · "
-            + "touch <x> <y> · down <x> <y> · up <x> <y> · drag <x1> <y1> <x2> <y2> · back · heading <degrees> · wifi on|off · show · "
+            + "touch <x> <y> · down <x> <y> · up <x> <y> · drag <x1> <y1> <x2> <y2> · back · heading <degrees> · wifi on|off|noaccess · show · "
             + "screen <file.png> · wait <ms> · quit";
 
         private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
@@ -99,19 +99,24 @@ namespace ArtemisAway.Host {
                     case "drag": Drag(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4])); break;
                     case "back": ActivityThread.Back(); break;
                     case "heading": Android.Hardware.SensorManager.SetHeading(float.Parse(words[1])); break;
-                    case "wifi": Xamarin.Essentials.Connectivity.WiFi = words[1] == "on"; break;
+                    case "wifi" when new[] { "on", "off", "noaccess" }.Contains(words[1]): Xamarin.Essentials.Connectivity.SetWiFi(words[1] != "off", words[1] == "on"); break;
                     case "show": Show(); break;
                     case "screen": Console.WriteLine(ActivityThread.SaveFrame(words[1]) ? "saved " + words[1] : "no frame to save"); break;
                     case "quit": quit = true; break;
                     default: Console.WriteLine(USAGE); break;
                 }
-            } catch (IndexOutOfRangeException) {
+            } catch (IndexOutOfRangeException e) when (!ThrownInTheApp(e)) {
                 Console.WriteLine(USAGE);
-            } catch (FormatException) {
+            } catch (FormatException e) when (!ThrownInTheApp(e)) {
                 Console.WriteLine(USAGE);
-            } catch (ArgumentException e) {
+            } catch (ArgumentException e) when (!ThrownInTheApp(e)) {
                 Console.WriteLine(e.Message);
             }
+        }
+
+        /** Whether the app's own code was running: what it throws goes on, as on a device, where it stops the app. */
+        private static bool ThrownInTheApp(Exception e) {
+            return new System.Diagnostics.StackTrace(e).GetFrames().Any(frame => frame.GetMethod()?.DeclaringType?.Assembly == typeof(MainActivity).Assembly);
         }
 
         private static void Tap(string name) {

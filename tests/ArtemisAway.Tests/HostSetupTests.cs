@@ -14,6 +14,9 @@ namespace ArtemisAway.Tests {
                 var host = (HostActivity)phone.Current;
                 var help = phone.View<TextView>(Resource.Id.helpTextView);
                 Assert.Equal("127.0.0.1", phone.View<TextView>(Resource.Id.addressTextView).Text);
+                Xamarin.Essentials.Connectivity.SetWiFi(true, false);   // joined, without network access
+                Assert.Equal(host.Resources.GetString(Resource.String.no_wifi_message), phone.View<TextView>(Resource.Id.addressTextView).Text);
+                Xamarin.Essentials.Connectivity.SetWiFi(true, true);
 
                 phone.Tap(Resource.Id.jobButton);
                 Assert.StartsWith(host.Resources.GetString(Resource.String.sandbox_help), help.Text);
@@ -44,8 +47,8 @@ namespace ArtemisAway.Tests {
                 }
                 Assert.IsType<MainActivity>(phone.Current);
                 // the WiFi drops and comes back while the menu shows: the server left behind stays down
-                Xamarin.Essentials.Connectivity.WiFi = false;
-                Xamarin.Essentials.Connectivity.WiFi = true;
+                Xamarin.Essentials.Connectivity.SetWiFi(false, false);
+                Xamarin.Essentials.Connectivity.SetWiFi(true, true);
                 phone.Tap(Resource.Id.hostButton);
                 Assert.IsType<HostActivity>(phone.Current);
                 Assert.True(phone.WaitFor(() => ((AwayTeamServer)AwayTeamGame.GetGame()).IsListening()));

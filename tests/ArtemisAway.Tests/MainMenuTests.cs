@@ -21,12 +21,17 @@ namespace ArtemisAway.Tests {
                 Assert.True(phone.View<Button>(Resource.Id.joinButton).Enabled);
 
                 phone.View<EditText>(Resource.Id.editText).Text = "127.0.0.1";
-                Xamarin.Essentials.Connectivity.WiFi = false;
+                Xamarin.Essentials.Connectivity.SetWiFi(false, false);
                 phone.Tap(Resource.Id.joinButton);
                 Assert.Contains(main.Resources.GetString(Resource.String.no_connected_message), phone.Shown);
                 Assert.Same(main, phone.Current);
 
-                Xamarin.Essentials.Connectivity.WiFi = true;
+                Xamarin.Essentials.Connectivity.SetWiFi(true, false);   // joined, without network access
+                phone.Tap(Resource.Id.joinButton);
+                Assert.Contains(main.Resources.GetString(Resource.String.connected_no_ip_message), phone.Shown);
+                Assert.Same(main, phone.Current);
+
+                Xamarin.Essentials.Connectivity.SetWiFi(true, true);
                 phone.Tap(Resource.Id.joinButton);
                 Assert.IsType<RoleActivity>(phone.Current);
             }

@@ -64,7 +64,7 @@ namespace ArtemisAway.Tests {
                 ActivityThread.Back();
                 ActivityThread.RunPending();
             }
-            Xamarin.Essentials.Connectivity.WiFi = true;
+            Xamarin.Essentials.Connectivity.SetWiFi(true, true);
             Console.SetOut(console);
         }
     }

@@ -36,9 +36,6 @@ namespace Android.App {
         protected virtual void OnCreate(Bundle savedInstanceState) {
         }
 
-        protected virtual void OnStart() {
-        }
-
         protected virtual void OnPostCreate(Bundle savedInstanceState) {
         }
 
@@ -46,12 +43,6 @@ namespace Android.App {
         }
 
         protected virtual void OnPause() {
-        }
-
-        protected virtual void OnStop() {
-        }
-
-        protected virtual void OnRestart() {
         }
 
         protected virtual void OnDestroy() {
@@ -97,19 +88,15 @@ namespace Android.App {
 
         internal void PerformCreate() {
             OnCreate(null);
-            OnStart();
             OnPostCreate(null);
             OnResume();
         }
 
         internal void PerformPause() {
             OnPause();
-            OnStop();
         }
 
         internal void PerformRestart() {
-            OnRestart();
-            OnStart();
             OnResume();
         }
 

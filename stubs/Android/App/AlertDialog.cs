@@ -7,8 +7,6 @@ using Android.Widget;
 
 namespace Android.App {
     public class AlertDialog : Java.Lang.Object {
-        public const int ButtonNegative = -2;
-
         private readonly string title;
         private readonly View view;
         private readonly string negativeText;
@@ -52,7 +50,7 @@ namespace Android.App {
             }
             Dismiss();
             if (negative != null) {
-                negative(this, new DialogClickEventArgs(ButtonNegative));
+                negative(this, new DialogClickEventArgs());
             }
             return true;
         }
@@ -102,8 +100,7 @@ namespace Android.App {
 
 namespace Android.Widget {
     public enum ToastLength {
-        Short = 0,
-        Long = 1
+        Short = 0
     }
 
     public class Toast : Java.Lang.Object {

@@ -74,18 +74,12 @@ namespace Android.Content {
     }
 
     public class DialogClickEventArgs : EventArgs {
-        public DialogClickEventArgs(int which) {
-            Which = which;
-        }
-
-        public int Which { get; }
     }
 }
 
 namespace Android.Content.PM {
     public enum ScreenOrientation {
         Unspecified = -1,
-        Landscape = 0,
         Portrait = 1,
         SensorLandscape = 6
     }

@@ -1,10 +1,10 @@
-// Stand-in of Xamarin.Essentials: the device's connectivity (WiFi on or off, a setting) and the main thread.
+// Stand-in of Xamarin.Essentials: the device's connectivity (WiFi off, on, or on without network access: a setting)
+// and the main thread.
 using System;
 using System.Collections.Generic;
 
 namespace Xamarin.Essentials {
     public enum ConnectionProfile {
-        Unknown = 0,
         WiFi = 4
     }
 
@@ -26,19 +26,18 @@ namespace Xamarin.Essentials {
 
     public static class Connectivity {
         private static bool wifi = true;
+        private static bool access = true;
 
         public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
 
-        /** Whether the device is on a WiFi network with access (a setting of the stand-in); a change is reported. */
-        public static bool WiFi {
-            get { return wifi; }
-            set {
-                if (wifi == value) {
-                    return;   // as on Android, only a change is reported
-                }
-                wifi = value;
-                ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
+        /** Whether the device is on a WiFi network, and whether it has network access there; a change is reported. */
+        internal static void SetWiFi(bool joined, bool withAccess) {
+            if (wifi == joined && access == withAccess) {
+                return;   // as on Android, only a change is reported
             }
+            wifi = joined;
+            access = withAccess;
+            ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
         }
 
         public static IEnumerable<ConnectionProfile> ConnectionProfiles {
@@ -46,7 +45,7 @@ namespace Xamarin.Essentials {
         }
 
         public static NetworkAccess NetworkAccess {
-            get { return wifi ? NetworkAccess.Internet : NetworkAccess.None; }
+            get { return wifi && access ? NetworkAccess.Internet : NetworkAccess.None; }
         }
     }
 

@@ -5,20 +5,10 @@ namespace Android.Graphics {
     public class Canvas {
         private static readonly SKSamplingOptions Filtered = new SKSamplingOptions(SKFilterMode.Linear);
 
-        private readonly Bitmap bitmap;
         internal readonly SKCanvas Sk;
 
         public Canvas(Bitmap bitmap) {
-            this.bitmap = bitmap;
             Sk = new SKCanvas(bitmap.Sk);
-        }
-
-        public int Width {
-            get { return bitmap.Width; }
-        }
-
-        public int Height {
-            get { return bitmap.Height; }
         }
 
         public int Save() {

@@ -5,11 +5,11 @@ using SkiaSharp;
 
 namespace Android.Graphics {
     public class Paint {
-        public enum Style { Fill, Stroke, FillAndStroke }
+        public enum Style { Fill, Stroke }
 
-        public enum Cap { Butt, Round, Square }
+        public enum Cap { Butt, Square = 2 }
 
-        public enum Align { Left, Center, Right }
+        public enum Align { Left, Right = 2 }
 
         internal readonly SKPaint Sk;
         internal readonly SKFont Font;
@@ -73,9 +73,6 @@ namespace Android.Graphics {
             switch (style) {
                 case Style.Stroke:
                     Sk.Style = SKPaintStyle.Stroke;
-                    break;
-                case Style.FillAndStroke:
-                    Sk.Style = SKPaintStyle.StrokeAndFill;
                     break;
                 default:
                     Sk.Style = SKPaintStyle.Fill;

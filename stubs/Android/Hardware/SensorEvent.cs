@@ -3,11 +3,10 @@ using System.Collections.Generic;
 
 namespace Android.Hardware {
     public class SensorEvent {
-        internal SensorEvent(Sensor sensor, float[] values, long timestamp, SensorStatus accuracy) {
+        internal SensorEvent(Sensor sensor, float[] values, long timestamp) {
             Sensor = sensor;
             Values = values;
             Timestamp = timestamp;
-            Accuracy = accuracy;
         }
 
         public Sensor Sensor { get; }
@@ -17,7 +16,5 @@ namespace Android.Hardware {
 
         /** When the reading was taken, in nanoseconds. */
         public long Timestamp { get; }
-
-        public SensorStatus Accuracy { get; }
     }
 }

@@ -11,6 +11,7 @@ namespace Android.Hardware {
         /** How fast the device turns towards the heading the host sets, in degrees a second. */
         public const float TurnRate = 360f;
 
+        private const long Period = 20000000;   // Android's nominal rate for SensorDelay.Game, the app's, in nanoseconds
         private const float Gravity = 9.81f;
         private const float FieldNorth = 22f;   // horizontal part of the earth's field, microtesla
         private const float FieldDown = 40f;    // vertical part, pointing down
@@ -27,9 +28,6 @@ namespace Android.Hardware {
         private static float turn_from;
         private static float turn_to;
         private static long turn_time;
-
-        /** Whether the device has a gyroscope (set by the host before the app asks for its sensors). */
-        public static bool HasGyroscope { get; set; } = true;
 
         public SensorManager() {
         }
@@ -51,7 +49,7 @@ namespace Android.Hardware {
                 case SensorType.MagneticField:
                     return magnetic_field;
                 case SensorType.Gyroscope:
-                    return HasGyroscope ? gyroscope : null;
+                    return gyroscope;
             }
             return null;
         }
@@ -67,10 +65,8 @@ namespace Android.Hardware {
                     }
                 }
                 long now = Now();
-                long period = GetPeriod(delay);
                 registrations.Add(new Registration {
-                    listener = listener, sensor = sensor, period = period, last_time = now, last_heading = HeadingAt(now),
-                    next_time = now + period
+                    listener = listener, sensor = sensor, last_time = now, last_heading = HeadingAt(now), next_time = now + Period
                 });
                 if (thread == null) {
                     thread = new Thread(Run) { IsBackground = true, Name = "Sensors" };
@@ -130,19 +126,6 @@ namespace Android.Hardware {
             return clock.Elapsed.Ticks * 100;
         }
 
-        /** Android's nominal rates for each delay, in nanoseconds. */
-        private static long GetPeriod(SensorDelay delay) {
-            switch (delay) {
-                case SensorDelay.Fastest:
-                    return 5000000;
-                case SensorDelay.Game:
-                    return 20000000;
-                case SensorDelay.Ui:
-                    return 66667000;
-            }
-            return 200000000;
-        }
-
         private static float Wrap(float degrees) {
             degrees %= 360f;
             if (degrees > 180f) {
@@ -197,10 +180,10 @@ namespace Android.Hardware {
                             r.listener.OnAccuracyChanged(r.sensor, SensorStatus.AccuracyHigh);
                         }
                         if (now >= r.next_time && registrations.Contains(r)) {
-                            SensorEvent e = new SensorEvent(r.sensor, Read(r, now), now, SensorStatus.AccuracyHigh);
+                            SensorEvent e = new SensorEvent(r.sensor, Read(r, now), now);
                             r.last_time = now;
                             r.last_heading = HeadingAt(now);
-                            r.next_time = Math.Max(r.next_time + r.period, now);
+                            r.next_time = Math.Max(r.next_time + Period, now);
                             r.listener.OnSensorChanged(e);
                         }
                     }
@@ -212,7 +195,6 @@ namespace Android.Hardware {
         private class Registration {
             public ISensorEventListener listener;
             public Sensor sensor;
-            public long period;
             public long last_time;      // the last reading, and where the device pointed then
             public float last_heading;
             public long next_time;

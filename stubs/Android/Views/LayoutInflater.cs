@@ -31,16 +31,8 @@ namespace Android.Views {
             if (id != null) {
                 view.Id = Resources.GetId("id", id.Substring(id.IndexOf('/') + 1));
             }
-            string visibility = (string)element.Attribute(android + "visibility");
-            if (visibility != null) {
-                view.Visibility = (ViewStates)Enum.Parse(typeof(ViewStates), visibility, true);
-            }
-            if ((string)element.Attribute(android + "enabled") == "false") {
-                view.Enabled = false;
-            }
             if (view is TextView text) {
                 text.Text = Resources.Resolve((string)element.Attribute(android + "text")) ?? "";
-                text.Hint = Resources.Resolve((string)element.Attribute(android + "hint"));
             }
             if (view is CompoundButton button) {
                 button.Checked = (string)element.Attribute(android + "checked") == "true";

@@ -7,18 +7,15 @@ using Android.Graphics;
 namespace Android.Views {
     public enum ViewStates {
         Visible = 0,
-        Invisible = 4,
-        Gone = 8
+        Invisible = 4
     }
 
     public class View : Java.Lang.Object {
         public View(Context context) {
-            Context = context;
         }
 
         public event EventHandler Click;
 
-        public Context Context { get; }
         public int Id { get; set; } = -1;
         public ViewStates Visibility { get; set; } = ViewStates.Visible;
         public bool Enabled { get; set; } = true;
@@ -56,10 +53,6 @@ namespace Android.Views {
             return null;
         }
 
-        public T FindViewById<T>(int id) where T : View {
-            return (T)FindViewById(id);
-        }
-
         /** This view and those inside it, in layout order. */
         internal IEnumerable<T> FindAll<T>() where T : View {
             if (this is T self) {
@@ -94,7 +87,6 @@ namespace Android.Views {
 
     [Flags]
     public enum SystemUiFlags {
-        Visible = 0,
         HideNavigation = 2,
         Fullscreen = 4,
         ImmersiveSticky = 4096
@@ -107,7 +99,6 @@ namespace Android.Views {
     public enum SurfaceOrientation {
         Rotation0 = 0,
         Rotation90 = 1,
-        Rotation180 = 2,
         Rotation270 = 3
     }
 
@@ -137,7 +128,6 @@ namespace Android.Views {
         Down = 0,
         Up = 1,
         Move = 2,
-        Cancel = 3,
         Mask = 255
     }
 

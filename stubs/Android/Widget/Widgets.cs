@@ -20,7 +20,6 @@ namespace Android.Widget {
         }
 
         public string Text { get; set; } = "";
-        public string Hint { get; set; }
     }
 
     public class EditText : TextView {
@@ -110,17 +109,11 @@ namespace Android.Widget {
         }
 
         public class ItemSelectedEventArgs : EventArgs {
-            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id) {
-                Parent = parent;
-                View = view;
+            public ItemSelectedEventArgs(int position) {
                 Position = position;
-                Id = id;
             }
 
-            public AdapterView Parent { get; }
-            public View View { get; }
             public int Position { get; }
-            public long Id { get; }
         }
     }
 
@@ -170,7 +163,7 @@ namespace Android.Widget {
                 return;
             }
             reported = SelectedItemPosition;
-            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, null, SelectedItemPosition, SelectedItemPosition));
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(SelectedItemPosition));
         }
     }
 }
