@@ -1,5 +1,3 @@
-using System;
-using System.Reflection;
 using Android.Hardware;
 using Android.Views;
 using Xunit;
@@ -16,11 +14,11 @@ namespace ArtemisAway.Tests {
             using (var phone = new Phone()) {
                 GameActivity screen = phone.StartGame(Resource.Id.technicianButton);
                 SensorManager.SetHeading(90);
-                Assert.True(phone.WaitFor(() => IsHeading(screen, 90)));
+                Assert.True(phone.WaitFor(() => Phone.IsHeading(screen, 90)));
 
                 TapOption(phone, screen, 540, 1215);   // Magntr: off
                 SensorManager.SetHeading(-150);        // turning the short way, past south
-                Assert.True(phone.WaitFor(() => IsHeading(screen, -150)));
+                Assert.True(phone.WaitFor(() => Phone.IsHeading(screen, -150)));
             }
         }
 
@@ -36,17 +34,11 @@ namespace ArtemisAway.Tests {
                     view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Move, x, 300, 0));
                 }
                 view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, 800, 300, 0));
-                Assert.True(IsHeading(screen, 50));   // a degree for each 10 pixels
+                Assert.True(Phone.IsHeading(screen, 50));   // a degree for each 10 pixels
 
                 SensorManager.SetHeading(120);
-                Assert.False(phone.WaitFor(() => !IsHeading(screen, 50), 1000));
+                Assert.False(phone.WaitFor(() => !Phone.IsHeading(screen, 50), 1000));
             }
-        }
-
-        private static bool IsHeading(GameActivity screen, float degrees) {
-            MethodInfo heading = typeof(AwayTeamView).GetMethod("GetHeading", BindingFlags.NonPublic | BindingFlags.Instance);
-            float off = ((float)heading.Invoke(screen.ContentView, null) - degrees + 540) % 360 - 180;
-            return Math.Abs(off) < 1;
         }
 
         /** Opens the options pane, taps one of its buttons once the pane is drawn, and closes it. */

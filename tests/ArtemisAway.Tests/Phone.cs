@@ -53,9 +53,15 @@ namespace ArtemisAway.Tests {
             Tap(roleButton);
             var screen = (GameActivity)Current;
             // the view takes its heading from the compass when it draws a frame; until then it ignores touches
-            MethodInfo heading = typeof(AwayTeamView).GetMethod("GetHeading", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(WaitFor(() => Math.Abs((float)heading.Invoke(screen.ContentView, null)) < 1));
+            Assert.True(WaitFor(() => IsHeading(screen, 0)));
             return screen;
+        }
+
+        /** Whether the game screen draws the radar within a degree of the heading. */
+        public static bool IsHeading(GameActivity screen, float degrees) {
+            MethodInfo heading = typeof(AwayTeamView).GetMethod("GetHeading", BindingFlags.NonPublic | BindingFlags.Instance);
+            float off = ((float)heading.Invoke(screen.ContentView, null) - degrees + 540) % 360 - 180;
+            return Math.Abs(off) < 1;
         }
 
         /** Leaves as a user does, with the back key, so that servers and connections close. */
