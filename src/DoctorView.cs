@@ -810,6 +810,7 @@ namespace ArtemisAway
                                     AwayTeamView.score.SetScenarioState(0);
                                     game.UpdateScoreCommand(52, AwayTeamView.score.GetScenarioState());
                                     DisplayBigMessage("Cure Failed");
+                                    player_cured[player_selected - 1] = false;
                                     hypos[hypo_selected] = 0;
                                     return;
                                 }

@@ -17,6 +17,7 @@ namespace ArtemisAway
         private static Socket serverSocket = null;
         private static List<StateObject> clientSockets = new List<StateObject>();
         public static ManualResetEvent acceptDone = new ManualResetEvent(false);
+        private static StateObject acceptedClient = null;
         private string ipAddress = null;
         private const string WELCOME_MESSAGE = "You have connected to Jordan Vale's Artemis Away Team Simulator.";
         private int hostRole = -1;
@@ -60,13 +61,23 @@ namespace ArtemisAway
                     serverThread.Join();
                     acceptDone.WaitOne(1000);   // the cancelled accept reports before a new server waits on it
                     serverThread = null;
-                    for (int i = 0; i < clientSockets.Count; i++)
+                    lock (clientSockets)
                     {
-                        // Shut down each client socket.
-                        clientSockets[i].workSocket.Shutdown(SocketShutdown.Both);
-                        clientSockets[i].workSocket.Close();
+                        for (int i = 0; i < clientSockets.Count; i++)
+                        {
+                            // Shut down each client socket.
+                            try
+                            {
+                                clientSockets[i].workSocket.Shutdown(SocketShutdown.Both);
+                            }
+                            catch (SocketException e)
+                            {
+                                Log.Debug(TAG, "Shutdown Exception: " + e.Message);
+                            }
+                            clientSockets[i].workSocket.Close();
+                        }
+                        clientSockets.Clear();
                     }
-                    clientSockets.Clear();
                 }
                 catch (Exception e)
                 {
@@ -112,11 +123,14 @@ namespace ArtemisAway
             base.SetGameOver(reason, elapsed_time, role);
 
             // Send the final map state to the clients
-            for (int i = 0; i < clientSockets.Count; i++)
+            lock (clientSockets)
             {
-                if (IsRoleTaken(clientSockets[i].role))
+                for (int i = 0; i < clientSockets.Count; i++)
                 {
-                    TransmitMapData(clientSockets[i], false);
+                    if (IsRoleTaken(clientSockets[i].role))
+                    {
+                        TransmitMapData(clientSockets[i], false);
+                    }
                 }
             }
             SendPacketToAllClients(new GameOverPacket(reason, elapsed_time));
@@ -170,9 +184,12 @@ namespace ArtemisAway
                 }
             }
             // Send the new role status to the clients
-            for (int i = 0; i < clientSockets.Count; i++)
+            lock (clientSockets)
             {
-                Send(clientSockets[i].workSocket, new RoleStatusPacket(0, status, clientSockets[i].role));
+                for (int i = 0; i < clientSockets.Count; i++)
+                {
+                    Send(clientSockets[i].workSocket, new RoleStatusPacket(0, status, clientSockets[i].role));
+                }
             }
         }
         public int GetClientCount()
@@ -182,42 +199,55 @@ namespace ArtemisAway
 
         public string GetClientInfo(int index, string[] role_names)
         {
-            string str = "No Role";
-            int role = clientSockets[index].role;
-            bool connected = clientSockets[index].workSocket.Connected;
-            if (role >= 0)
+            lock (clientSockets)
             {
-                str = role_names[role];
+                if (index >= clientSockets.Count)
+                {
+                    return "";   // the client left since it was counted
+                }
+                string str = "No Role";
+                int role = clientSockets[index].role;
+                bool connected = clientSockets[index].workSocket.Connected;
+                if (role >= 0)
+                {
+                    str = role_names[role];
+                }
+                if (connected)
+                {
+                    str = "#" + clientSockets[index].c + "     " + str + "     Connected";
+                }
+                else
+                {
+                    str = "#" + clientSockets[index].c + "     " + str + "     Lost Connection";
+                }
+                return str;
             }
-            if (connected)
-            {
-                str = "#" + clientSockets[index].c + "     " + str + "     Connected";
-            }
-            else
-            {
-                str = "#" + clientSockets[index].c + "     " + str + "     Lost Connection";
-            }
-            return str;
         }
 
         public void SendPacketToClient(int role, AwayTeamPacket packet)
         {
-            for (int i = 0; i < clientSockets.Count;  i++)
+            lock (clientSockets)
             {
-                if (clientSockets[i].role == role)
+                for (int i = 0; i < clientSockets.Count;  i++)
                 {
-                    Send(clientSockets[i].workSocket, packet);
+                    if (clientSockets[i].role == role)
+                    {
+                        Send(clientSockets[i].workSocket, packet);
+                    }
                 }
             }
         }
 
         public void SendPacketToAllClients(AwayTeamPacket packet)
         {
-            for (int i = 0; i < clientSockets.Count; i++)
+            lock (clientSockets)
             {
-                if (IsRoleTaken(clientSockets[i].role))
+                for (int i = 0; i < clientSockets.Count; i++)
                 {
-                    Send(clientSockets[i].workSocket, packet);
+                    if (IsRoleTaken(clientSockets[i].role))
+                    {
+                        Send(clientSockets[i].workSocket, packet);
+                    }
                 }
             }
         }
@@ -235,11 +265,14 @@ namespace ArtemisAway
         {
             scenario = AwayTeamScenario.Create(scenario_str, ship_race);
             // Notify all Clients and provide them with the new map
-            for (int i = 0; i < clientSockets.Count; i++)
+            lock (clientSockets)
             {
-                if (IsRoleTaken(clientSockets[i].role))
+                for (int i = 0; i < clientSockets.Count; i++)
                 {
-                    TransmitMapData(clientSockets[i], true);
+                    if (IsRoleTaken(clientSockets[i].role))
+                    {
+                        TransmitMapData(clientSockets[i], true);
+                    }
                 }
             }
         }
@@ -295,7 +328,7 @@ namespace ArtemisAway
                             SetHitPoints(hp, i);
                         }
                     }
-                    else if (GetHitPoints(i) < 50)
+                    else if (GetHitPoints(i) < 50 && GetHitPoints(i) >= 25)
                     {
                         // With regen not active, health regenerates slowly until 50%, then stops.
                         float hp = GetHitPoints(i) + 0.2f / fps;
@@ -490,7 +523,7 @@ namespace ArtemisAway
                                     {
                                         target = (int)(AwayTeamGame.Random() * 5);
                                     }
-                                    while (IsRoleAvailable(target))
+                                    for (int tries = 0; tries < 5 && IsRoleAvailable(target); tries++)
                                     {
                                         target--;
                                         if (target < 0)
@@ -609,11 +642,14 @@ namespace ArtemisAway
             if (last_game_update == -1L || (Environment.TickCount - last_game_update > 250))
             {
                 last_game_update = Environment.TickCount;
-                for (int i = 0; i < clientSockets.Count; i++)
+                lock (clientSockets)
                 {
-                    if (IsRoleTaken(clientSockets[i].role))
+                    for (int i = 0; i < clientSockets.Count; i++)
                     {
-                        TransmitMapData(clientSockets[i], false);
+                        if (IsRoleTaken(clientSockets[i].role))
+                        {
+                            TransmitMapData(clientSockets[i], false);
+                        }
                     }
                 }
             }
@@ -1023,6 +1059,7 @@ namespace ArtemisAway
                 {
                     // Set the event to nonsignaled state.  
                     acceptDone.Reset();
+                    acceptedClient = null;
 
                     // Start an asynchronous socket to listen for connections.  
                     serverSocket.BeginAccept(
@@ -1032,7 +1069,11 @@ namespace ArtemisAway
                     acceptDone.WaitOne();
 
                     // send welcome message
-                    StateObject state = clientSockets[clientSockets.Count - 1];
+                    StateObject state = acceptedClient;
+                    if (state == null)
+                    {
+                        continue;   // the accept failed
+                    }
                     Socket socket = state.workSocket;
 
                     Send(socket, new WelcomePacket(WELCOME_MESSAGE));
@@ -1100,7 +1141,11 @@ namespace ArtemisAway
                 StateObject state = new StateObject(BUFFER_SIZE, handler);
 
                 // Add this to the list of connected clients
-                clientSockets.Add(state);
+                lock (clientSockets)
+                {
+                    clientSockets.Add(state);
+                }
+                acceptedClient = state;
                 Log.Debug(TAG, "Connection request " + clientSockets.Count);
                 handler.BeginReceive(state.buffer, 0, 24, 0,
                     new AsyncCallback(ReadCallback), state);
@@ -1127,6 +1172,7 @@ namespace ArtemisAway
             // Retrieve the state object and the handler socket  
             // from the asynchronous state object.  
             bool disconnect = false;
+            bool dropped = false;
             StateObject state = (StateObject)ar.AsyncState;
             Socket handler = state.workSocket;
 
@@ -1203,20 +1249,32 @@ namespace ArtemisAway
                 Log.Debug(TAG, "Exception: " + e.Message);
                 Log.Verbose(TAG, e.StackTrace);
                 disconnect = true;
+                dropped = true;
             }
             finally
             {
-                if (disconnect && clientSockets.Remove(state))
+                lock (clientSockets)
                 {
-                    try
+                    if (disconnect && clientSockets.Remove(state))
                     {
-                        state.workSocket.Shutdown(SocketShutdown.Both);
-                        state.workSocket.Close();
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Debug(TAG, "Shutdown Exception: " + e.Message);
-                        Log.Verbose(TAG, e.StackTrace);
+                        try
+                        {
+                            if (dropped)
+                            {
+                                // the connection dropped: its role is available again and the other clients are told
+                                SendRoleStatus(state, LoadRoleStatus(state.role, GetGame()));
+                            }
+                            state.workSocket.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Debug(TAG, "Shutdown Exception: " + e.Message);
+                            Log.Verbose(TAG, e.StackTrace);
+                        }
+                        finally
+                        {
+                            state.workSocket.Close();
+                        }
                     }
                 }
             }
@@ -1247,11 +1305,14 @@ namespace ArtemisAway
         private static void SendRoleStatus(StateObject state, byte[] status)
         {
             // notify other clients
-            for (int i = 0; i < clientSockets.Count; i++)
+            lock (clientSockets)
             {
-                if (clientSockets[i] != state)
+                for (int i = 0; i < clientSockets.Count; i++)
                 {
-                    Send(clientSockets[i].workSocket, new RoleStatusPacket(0, status, clientSockets[i].role));
+                    if (clientSockets[i] != state)
+                    {
+                        Send(clientSockets[i].workSocket, new RoleStatusPacket(0, status, clientSockets[i].role));
+                    }
                 }
             }
         }
@@ -1384,11 +1445,14 @@ namespace ArtemisAway
                     int number = ((UpdateScorePacket)packet).GetNumber();
                     AwayTeamView.UpdateScore(category, number);
                     // send updated score to clients. 
-                    for (int i = 0; i < clientSockets.Count; i++)
+                    lock (clientSockets)
                     {
-                        if (clientSockets[i] != state)
+                        for (int i = 0; i < clientSockets.Count; i++)
                         {
-                            Send(clientSockets[i].workSocket, packet);
+                            if (clientSockets[i] != state)
+                            {
+                                Send(clientSockets[i].workSocket, packet);
+                            }
                         }
                     }
                     break;
@@ -1421,11 +1485,14 @@ namespace ArtemisAway
                     {
                         console.SetActive(active);
                     }
-                    for (int i = 0; i < clientSockets.Count; i++)
+                    lock (clientSockets)
                     {
-                        if (clientSockets[i] != state)
+                        for (int i = 0; i < clientSockets.Count; i++)
                         {
-                            Send(clientSockets[i].workSocket, packet);
+                            if (clientSockets[i] != state)
+                            {
+                                Send(clientSockets[i].workSocket, packet);
+                            }
                         }
                     }
                     break;
@@ -1438,11 +1505,14 @@ namespace ArtemisAway
                         // If the ProcessCommsMessage return is true, there is something to update for the other MiniGames
                         if (game.ProcessCommsMessage(type, state2))
                         {
-                            for (int i = 0; i < clientSockets.Count; i++)
+                            lock (clientSockets)
                             {
-                                if (clientSockets[i] != state)
+                                for (int i = 0; i < clientSockets.Count; i++)
                                 {
-                                    Send(clientSockets[i].workSocket, packet);
+                                    if (clientSockets[i] != state)
+                                    {
+                                        Send(clientSockets[i].workSocket, packet);
+                                    }
                                 }
                             }
                         }
@@ -1464,11 +1534,14 @@ namespace ArtemisAway
                         // If the ProcessCommsMessage return is true, there is something to update for the other MiniGames
                         if (game.ProcessCommsMessage(type, target2, destination2))
                         {
-                            for (int i = 0; i < clientSockets.Count; i++)
+                            lock (clientSockets)
                             {
-                                if (clientSockets[i] != state)
+                                for (int i = 0; i < clientSockets.Count; i++)
                                 {
-                                    Send(clientSockets[i].workSocket, packet);
+                                    if (clientSockets[i] != state)
+                                    {
+                                        Send(clientSockets[i].workSocket, packet);
+                                    }
                                 }
                             }
                         }
@@ -1532,11 +1605,14 @@ namespace ArtemisAway
         private void TransmitScoreData()
         {
             // Share our scoreboard data with a new client
-            for (int i = 0; i < clientSockets.Count; i++)
+            lock (clientSockets)
             {
-                if (IsRoleTaken(clientSockets[i].role))
+                for (int i = 0; i < clientSockets.Count; i++)
                 {
-                    TransmitScoreData(clientSockets[i]);
+                    if (IsRoleTaken(clientSockets[i].role))
+                    {
+                        TransmitScoreData(clientSockets[i]);
+                    }
                 }
             }
         }

@@ -202,6 +202,8 @@ namespace ArtemisAway
 
         private bool HandleShipComms(int choice)
         {
+            if (scenario == null)
+                return false;
             switch (choice)
             {
                 case HAIL_MISSION:
@@ -308,7 +310,7 @@ namespace ArtemisAway
                             if (obj.GetSubtype() == 3 ||
                                 obj.GetSubtype() == 4)
                                 rand = 0;
-                            if (obj.GetSubtype() != 1)
+                            else if (obj.GetSubtype() != 1)
                                 rand = 0.7f;
                             if (AwayTeamGame.Random() > rand)
                             {
@@ -626,7 +628,7 @@ namespace ArtemisAway
                                 communicator = COMMUNICATOR_ALLY;
                             break;
                         case COMMUNICATOR_ENEMY:
-                            if (!eo.IsHostile())
+                            if (!eo.IsHostile() && !eo.IsSurrendered())
                                 communicator = COMMUNICATOR_NATIVE;
                             else if (eo.IsSurrendered())
                                 communicator = COMMUNICATOR_SHIP;
@@ -703,7 +705,7 @@ namespace ArtemisAway
             canvas.DrawRect(blaster_button, paint);
 
             paint.Color = Android.Graphics.Color.Black;
-            if (last_cover_time > 0)
+            if (last_cover_time != 0 && last_cover_time != -1)
             {
                 paint.Color = primaryColor;
                 float percent = (System.Environment.TickCount - last_cover_time) / (float)COVER_RECHARGE_TIME;

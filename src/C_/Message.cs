@@ -54,8 +54,8 @@ namespace ArtemisAway
             if (text.Length > 14)
             {
                 int spaceIndex = text.LastIndexOf(' ', 14);
-                line_one = text.Substring(0, spaceIndex); ;
-                line_two = text.Substring(spaceIndex + 1);
+                line_one = text.Substring(0, spaceIndex < 0 ? 14 : spaceIndex); ;
+                line_two = text.Substring(spaceIndex < 0 ? 14 : spaceIndex + 1);
             }
             else
             {

@@ -41,6 +41,7 @@ namespace ArtemisAway
                 AwayTeamGame.GetGame().Destroy();
                 AwayTeamGame.SetGame(null);
                 server = new AwayTeamServer(Application.Context);
+                AwayTeamGame.SetGame(server);
             }
             else
             {
@@ -127,6 +128,7 @@ namespace ArtemisAway
             base.OnDestroy ();
             server.Destroy ();
             AwayTeamGame.SetGame (null);
+            soundPool.Release ();
         }
 
         protected override void OnPause () {

@@ -77,6 +77,11 @@ namespace ArtemisAway
             joinButton.Enabled = true;
         }
 
+        protected override void OnDestroy () {
+            base.OnDestroy ();
+            soundPool.Release ();
+        }
+
         public void HostMessage (object sender, System.EventArgs a) {
             FindViewById<Button> (Resource.Id.hostButton).Enabled = false;
             soundPool.Play (uibeepID, uibeepVol, uibeepVol, 0, 0, 1f);

@@ -211,6 +211,7 @@ namespace ArtemisAway {
 
                                 ie.SetMined (false);
                                 objects_mined.Remove (ie);
+                                j--;   // the next mine has moved to this index
                                 break;
                             }
                         }

@@ -39,6 +39,10 @@ namespace ArtemisAway
                 game = AwayTeamGame.GetGame ();
                 connection = ((AwayTeamServer)game).GetIpAddress ();
                 game.SetActivity (this);
+            } else if (savedInstanceState != null && AwayTeamGame.GetGame () is AwayTeamClient client) {
+                // the screen was made again (a rotation): the joiner keeps its connection
+                game = client;
+                game.SetActivity (this);
             } else {
                 string address = Intent.GetStringExtra (MainActivity.ADDRESS_MESSAGE);
                 connection = "Connecting to " + address;

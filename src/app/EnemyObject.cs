@@ -148,7 +148,7 @@ namespace ArtemisAway
 			if ((selection & MELEE_FLAG) == MELEE_FLAG)
 			{
 				enter_melee_range = true;
-				SetSelectionBits(selection & ~MELEE_FLAG);
+				SetSelectionBits(selection);
 			}
 			if ((selection & HEAL_FLAG) == HEAL_FLAG)
 			{
@@ -298,7 +298,7 @@ namespace ArtemisAway
 
 		public bool IsReadyToSurrender()
 		{
-			if (hit_points == 100f)
+			if (hit_points == half_max_hp * 2)
 				return false;
 			if (last_surrender_request == -1 || Environment.TickCount - last_surrender_request > 10000)
 			{
@@ -320,7 +320,7 @@ namespace ArtemisAway
 
 		public bool IsBehindCover()
 		{
-			return mined_flash > -1;
+			return mined_flash != -1;
 		}
 
 		public override bool IsMined()
@@ -332,14 +332,14 @@ namespace ArtemisAway
 		{
 			if (following_orders)
 				return true;
-			return taunt_time > -1;
+			return taunt_time != -1;
 		}
 
 		public bool HasBeenBluffed()
 		{
 			if (following_orders)
 				return true;
-			return bluff_time > -1;
+			return bluff_time != -1;
 		}
 
 		public bool IsFollowingOrders()
@@ -471,7 +471,7 @@ namespace ArtemisAway
 
 		public void SetHostile(bool hostile)
 		{
-			if (side < HOSTILE_SIDE)
+			if (side < NATIVE_SIDE)
 			{
 				if (hostile)
 					side = ENEMY_SIDE;
@@ -572,11 +572,11 @@ namespace ArtemisAway
 			if ((selection & MELEE_FLAG) == MELEE_FLAG)
 			{
 				enter_melee_range = true;
-				SetSelectionBits(selection & ~MELEE_FLAG);
+				selection &= ~MELEE_FLAG;
 			}
 			if ((selection & HEAL_FLAG) == HEAL_FLAG)
 			{
-				SetSelectionBits(selection & ~HEAL_FLAG);
+				selection &= ~HEAL_FLAG;
 			}
 			base.SetSelectionBits(selection);
 		}
@@ -712,7 +712,7 @@ namespace ArtemisAway
 					if (Dist > desired_dist)
 					{
 						SetLocation(Angle, Dist - moveDist);
-						if (IsHostile() && taunt_time > 0 && Environment.TickCount - taunt_time > 15000)
+						if (IsHostile() && taunt_time != 0 && taunt_time != -1 && Environment.TickCount - taunt_time > 15000)
 						{
 							SetCommsOrder(-1);
 							taunt_time = 0;
@@ -727,7 +727,7 @@ namespace ArtemisAway
 						hit_points = 0;
 						SetCommsOrder(-1);
 					}
-					if (IsHostile() && bluff_time > 0 && Environment.TickCount - bluff_time > 15000)
+					if (IsHostile() && bluff_time != 0 && bluff_time != -1 && Environment.TickCount - bluff_time > 15000)
 					{
 						SetCommsOrder(-1);
 						bluff_time = 0;
@@ -757,7 +757,7 @@ namespace ArtemisAway
 					}
 					else
 					{
-						if (path_cover.IsDestroyed())
+						if (path_cover == null || path_cover.IsDestroyed())
 						{
 							following_orders = false;
 							comms_order = -1;
@@ -771,7 +771,7 @@ namespace ArtemisAway
 					}
 					return true;
 				case 2:
-					if (path_cover.IsDestroyed() || ((EnemyObject) path_cover).IsSurrendered())
+					if (path_cover == null || path_cover.IsDestroyed() || ((EnemyObject) path_cover).IsSurrendered())
 					{
 						following_orders = false;
 						comms_order = -1;
@@ -811,7 +811,7 @@ namespace ArtemisAway
 					}
 					((CoverObject) path_cover).SetCoverObject(this);
 				}
-				if (mined_flash > -1)
+				if (mined_flash != -1)
 				{
 					if (Environment.TickCount - mined_flash > 10000)
 					{

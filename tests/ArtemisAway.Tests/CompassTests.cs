@@ -43,17 +43,11 @@ namespace ArtemisAway.Tests {
 
         /** Opens the options pane, taps one of its buttons once the pane is drawn, and closes it. */
         private static void TapOption(Phone phone, GameActivity screen, float x, float y) {
-            Touch(screen, 1020, 60);
+            Phone.Touch(screen, 1020, 60);
             // drawn, the pane hides the system bars
             Assert.True(phone.WaitFor(() => screen.Window.DecorView.SystemUiVisibility != StatusBarVisibility.Visible));
-            Touch(screen, x, y);
-            Touch(screen, 1020, 60);
-        }
-
-        private static void Touch(GameActivity screen, float x, float y) {
-            View view = screen.ContentView;
-            view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x, y, 0));
-            view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, x, y, 0));
+            Phone.Touch(screen, x, y);
+            Phone.Touch(screen, 1020, 60);
         }
     }
 }

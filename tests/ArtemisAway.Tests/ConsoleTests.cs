@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 namespace ArtemisAway.Tests {
@@ -87,6 +88,22 @@ namespace ArtemisAway.Tests {
                 Assert.Equal(AwayTeamObject.ACTIVATE_CONSOLE, hydroponics.RightTextClick(role, technician));
                 Assert.Equal(AwayTeamObject.ACTIVATE_WARN, hydroponics.RightTextClick(role, technician));
                 Assert.Equal("Please wait", hydroponics.GetWarnMessage());
+            }
+        }
+
+        [Fact]
+        public void AnActivationStampedWhileTheTickCountIsNegativeCompletes() {
+            using (var phone = new Phone()) {
+                GameActivity screen = phone.StartGame(Resource.Id.technicianButton, Resource.Id.jobButton);   // Plague
+                ConsoleObject hydroponics = FindConsole(ConsoleObject.HYDROPONICS);
+                hydroponics.SetLocation(0, 0.1f);
+                Phone.Touch(screen, GameScreenTests.CENTRE_X, GameScreenTests.CENTRE_Y);   // selects it
+                Assert.Equal(AwayTeamObject.ACTIVATE_CONSOLE, hydroponics.RightTextClick(AwayTeamGame.TECHNICIAN, (AwayTeamView)screen.ContentView));
+
+                // after some 25 days up, the device's tick count is negative: the search began 4 s before
+                typeof(ConsoleObject).GetField("last_activated_time", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .SetValue(hydroponics, -4000L - System.Environment.TickCount);
+                Assert.True(phone.WaitFor(() => !hydroponics.IsActive()));
             }
         }
 

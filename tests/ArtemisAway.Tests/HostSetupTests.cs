@@ -56,6 +56,18 @@ namespace ArtemisAway.Tests {
         }
 
         [Fact]
+        public void HostingWhileAJoinersGameIsCurrentHostsItsOwnGame() {
+            using (var phone = new Phone()) {
+                phone.Start<MainActivity>();
+                AwayTeamGame.SetGame(new AwayTeamClient("127.0.0.1", AwayTeamGame.SERVER_SOCKET_PORT, Application.Context));
+                phone.Tap(Resource.Id.hostButton);
+                Assert.IsType<AwayTeamServer>(AwayTeamGame.GetGame());
+                phone.Tap(Resource.Id.startButton);
+                Assert.IsType<RoleActivity>(phone.Current);
+            }
+        }
+
+        [Fact]
         public void StartBuildsEachScenariosMap() {
             // difficulty 1 on a Terran ship: each scenario's numbers are fixed
             var scenarios = new Dictionary<int, string[]> {

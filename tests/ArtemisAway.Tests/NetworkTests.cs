@@ -1,6 +1,9 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Widget;
 using Xunit;
@@ -74,6 +77,52 @@ namespace ArtemisAway.Tests {
         }
 
         [Fact]
+        public void AJoinerWhoseConnectionIsResetLosesItsRole() {
+            using (var phone = new Phone()) {
+                phone.Start<HostActivity>();
+                AwayTeamGame server = AwayTeamGame.GetGame();
+                using (var joiner = Joiner.Connect(phone)) {
+                    joiner.SkipGreeting();
+                    joiner.Send(new SetRolePacket(0, AwayTeamGame.SCOUT));
+                    Assert.True(phone.WaitFor(() => !server.IsRoleAvailable(AwayTeamGame.SCOUT)));
+                    joiner.Stream.Socket.Close(0);   // the connection is reset, not closed
+                }
+                Assert.True(phone.WaitFor(() => server.IsRoleAvailable(AwayTeamGame.SCOUT)));
+            }
+        }
+
+        [Fact]
+        public void JoinerReadsPacketsThatArriveInPieces() {
+            using (var phone = new Phone())
+            using (var server = RawServer.Join(phone)) {
+                byte[] welcome = new WelcomePacket("Welcome").ToByteArray();
+                byte[] bytes = welcome.Concat(new VersionPacket("0.0").ToByteArray()).ToArray();
+                // the welcome's payload, then the version's header, each in two pieces
+                int sent = 0;
+                foreach (int end in new[] { AwayTeamPacket.HEADER_LENGTH + 3, welcome.Length + 10, bytes.Length }) {
+                    Thread.Sleep(500);   // the joiner has read what came before
+                    server.Client.GetStream().Write(bytes, sent, end - sent);
+                    sent = end;
+                }
+                var status = phone.View<TextView>(Resource.Id.statusTextView);
+                Assert.True(phone.WaitFor(() => status.Text == "Version Mismatch - Simulation may not work properly"));
+            }
+        }
+
+        [Fact]
+        public void AServerThatLeavesDuringTheHandshakeReleasesTheJoinersWait() {
+            using (var phone = new Phone())
+            using (var server = RawServer.Join(phone)) {
+                server.Send(new WelcomePacket("Welcome"));
+                server.Client.Close();
+                var status = phone.View<TextView>(Resource.Id.statusTextView);
+                Assert.True(phone.WaitFor(() => status.Text == "Server disconnected"));
+                var handshake = (ManualResetEvent)typeof(AwayTeamClient).GetField("receiveDone", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.True(handshake.WaitOne(5000));
+            }
+        }
+
+        [Fact]
         public void JoinerRetriesARefusedConnectionThenReportsAVersionMismatchAndTheLostServer() {
             using (var phone = new Phone()) {
                 phone.Start<MainActivity>();
@@ -101,6 +150,38 @@ namespace ArtemisAway.Tests {
                     listener.Stop();
                 }
             }
+        }
+    }
+
+    /** A server played over a raw TCP listener on this machine, that a joiner from the main menu connects to. */
+    internal sealed class RawServer : IDisposable {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, AwayTeamGame.SERVER_SOCKET_PORT);
+
+        public TcpClient Client { get; private set; }
+
+        /** Joins from the main menu and accepts the joiner's connection. */
+        public static RawServer Join(Phone phone) {
+            var server = new RawServer();
+            server.listener.Start();
+            phone.Start<MainActivity>();
+            phone.View<EditText>(Resource.Id.editText).Text = "127.0.0.1";
+            Task<TcpClient> accepted = server.listener.AcceptTcpClientAsync();
+            phone.Tap(Resource.Id.joinButton);
+            Assert.True(phone.WaitFor(() => accepted.IsCompleted));
+            server.Client = accepted.Result;
+            server.Client.NoDelay = true;
+            return server;
+        }
+
+        public void Send(params AwayTeamPacket[] packets) {
+            foreach (AwayTeamPacket packet in packets) {
+                Client.GetStream().Write(packet.ToByteArray());
+            }
+        }
+
+        public void Dispose() {
+            Client.Dispose();
+            listener.Stop();
         }
     }
 

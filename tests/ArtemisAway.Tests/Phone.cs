@@ -64,6 +64,13 @@ namespace ArtemisAway.Tests {
             return Math.Abs(off) < 1;
         }
 
+        /** A finger on the game screen at (x, y), lifted there. */
+        public static void Touch(GameActivity screen, float x, float y) {
+            View view = screen.ContentView;
+            view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x, y, 0));
+            view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, x, y, 0));
+        }
+
         /** Leaves as a user does, with the back key, so that servers and connections close. */
         public void Dispose() {
             while (Current != null) {

@@ -839,12 +839,13 @@ namespace ArtemisAway
                 }
                 else
                 {
-                    if (objectSelected != null)
+                    AwayTeamObject selected = objectSelected;   // a touch may clear it meanwhile
+                    if (selected != null)
                     {
                         // Update in case some other crew member is monitoring
-                        if (!objectSelected.IsSelected(role_selection))
+                        if (!selected.IsSelected(role_selection))
                         {
-                            objectSelected.SetSelected(true, role_selection);
+                            selected.SetSelected(true, role_selection);
                         }
                     }
                     // Show background
@@ -859,7 +860,7 @@ namespace ArtemisAway
                     paint.TextSize = charHeightSmall;
                     int an = (int)(angle * 10f);
                     if (an < 0) an += 3600;
-                    string a = "00" + (an / 10.0).ToString();
+                    string a = "00" + (an / 10.0).ToString(System.Globalization.CultureInfo.InvariantCulture);
                     if (a[a.Length - 2] != '.') a += ".0";
                     canvas.DrawText("| " + a.Substring(a.Length - 5, 5) + " |", offset + gridx * 4.3f, charHeightRadar,
                         paint);
@@ -883,7 +884,7 @@ namespace ArtemisAway
                         gridx, strokeWidth,
                         role, canvas, paint, tablet_mode);
 
-                    if (last_warn_time > -1)
+                    if (last_warn_time != -1)
                     {
                         paint.Color = Color.Yellow;
                         paint.SetStyle(Paint.Style.Fill);

@@ -416,7 +416,7 @@ namespace ArtemisAway
                         }
                     }
                     canvas.DrawText(text.Substring(0, index), x, y, paint);
-                    text = text.Substring(index + 1);
+                    text = text.Substring(text[index] == ' ' ? index + 1 : index);
                 }
                 y += charHeight;
             }

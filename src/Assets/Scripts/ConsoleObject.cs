@@ -388,7 +388,7 @@ namespace ArtemisAway
             if (center_check)
             {
                 Color draw_color = Color.White;
-                if (mined_flash >= 0)
+                if (mined_flash != -1)
                 {
                     if (Environment.TickCount - mined_flash < 250)
                         draw_color = Color.Red;
@@ -520,7 +520,7 @@ namespace ArtemisAway
                     case HYDROPONICS:
                         paint.Color = Color.White;
                         paint.SetStyle (Paint.Style.Fill);
-                        if (last_locked_time < 0)
+                        if (last_locked_time == -1)
                         {
                             canvas.DrawText ("Search for", full_point, y + grid * 0.65f, paint);
                             canvas.DrawText ("Plant Sample", full_point, y + grid * 1.05f, paint);
@@ -622,7 +622,7 @@ namespace ArtemisAway
                 {
                     if (subtype == HYDROPONICS)
                     {
-                        if (last_locked_time >= 0 && last_activated_time == -1 && 
+                        if (last_locked_time != -1 && last_activated_time == -1 && 
                             Environment.TickCount - last_locked_time >= 3000 &&
                             Environment.TickCount - last_locked_time <= 6000)
                         {
@@ -668,7 +668,7 @@ namespace ArtemisAway
                 can_activate = role == SCIENCE_ROLE || role == ENGINEERING_ROLE || role == 0;
                 if (role == ENGINEERING_ROLE || role == 0)
                 {
-                    if (last_locked_time > 0 && last_activated_time == -1 && 
+                    if (last_locked_time != -1 && last_activated_time == -1 && 
                         Environment.TickCount - last_locked_time > 3000 &&
                         Environment.TickCount - last_locked_time < 6000)
                         return;
@@ -679,7 +679,7 @@ namespace ArtemisAway
             if (Dist <= AwayTeamObject.SCANNER_DISTANCE & can_activate)
             {
                 paint.SetStyle (Paint.Style.Fill);
-                if (last_activated_time > -1)
+                if (last_activated_time != -1)
                 {
                     if (this.hit_points <= 1)
                     {
@@ -877,7 +877,7 @@ namespace ArtemisAway
                         else
                             return AwayTeamObject.ACTIVATE_WARN;
                     case HYDROPONICS:
-                        if (!active && last_locked_time < 0)
+                        if (!active && last_locked_time == -1)
                         {
                             last_locked_time = Environment.TickCount;
                             last_activated_time = Environment.TickCount;

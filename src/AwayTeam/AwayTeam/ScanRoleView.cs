@@ -76,7 +76,7 @@ namespace ArtemisAway {
                     analyzeLoopID = -1;
                     last_analyze_time = -1;
                 } else {
-                    if (last_analyze_time < 0) {
+                    if (last_analyze_time == -1) {
                         last_analyze_time = startFrameTime;
                         return;
                     }
@@ -152,7 +152,7 @@ namespace ArtemisAway {
                 }
             } else {
                 if (last_analyze_target == GetObjectSelected() &&
-                    fps > 0 && last_analyze_time > 0) {
+                    fps > 0 && last_analyze_time != -1) {
                     last_analyze_time += 1000 / fps;
                 }
             }

@@ -285,7 +285,7 @@ namespace ArtemisAway {
                     canvas.DrawRect(bounds, paint);
                 }
             }
-            if (analyzeLoopID != -1 && last_analyze_time > 0) {
+            if (analyzeLoopID != -1 && last_analyze_time != -1) {
                 paint.Color = primaryColor;
                 bounds.Set(progress_indicator.Right - ((progress_indicator.Right - progress_indicator.Left) * (Environment.TickCount - last_analyze_time) / 5000f), progress_indicator.Top,
                     progress_indicator.Right, progress_indicator.Bottom);

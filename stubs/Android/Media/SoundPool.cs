@@ -68,6 +68,13 @@ namespace Android.Media {
         public void Stop(int streamID) {
         }
 
+        /** Releases the loaded sounds: the pool plays none of them any more. */
+        public void Release() {
+            lock (sounds) {
+                sounds.Clear();
+            }
+        }
+
         public void AutoPause() {
         }
 

@@ -189,7 +189,7 @@ namespace ArtemisAway
 
         public void SetPaused(bool paused,long tick_count)
         {
-            if(this.game_start>0)
+            if(this.game_start!=0)
             {
                 if(paused)
                 {
@@ -200,7 +200,7 @@ namespace ArtemisAway
                 }
                 else
                 {
-                    if(this.game_paused>0)
+                    if(this.game_paused!=0)
                     {
                         var elapsed = (int)(tick_count-this.game_paused);
                         this.game_start += elapsed;
@@ -263,7 +263,7 @@ namespace ArtemisAway
 
         public void SetFriendlyKills(int kills,int ship_race)
         {
-            if(ship_race<0||ship_race>2)
+            if(ship_race<0||ship_race>1)
             {
                 killed[6] = kills;
             }

@@ -638,22 +638,23 @@ namespace ArtemisAway
                     bounds[i] = null;
                 }
             }
-            if (bounds[0] == null)
+            RectF end_bounds = bounds[0];   // ending the game on the UI thread clears it meanwhile
+            if (end_bounds == null)
             {
-                bounds[0] = new RectF(width - (grid * 5.8f) - 2.0f, y, width - (grid * 0.6f) + 2.0f, y + grid * 1.0f);
+                end_bounds = bounds[0] = new RectF(width - (grid * 5.8f) - 2.0f, y, width - (grid * 0.6f) + 2.0f, y + grid * 1.0f);
             }
-            canvas.DrawRect(bounds[0], paint);
+            canvas.DrawRect(end_bounds, paint);
 
             // border
             paint.Color = foreground;
             paint.SetStyle(Paint.Style.Stroke);
-            canvas.DrawRect(bounds[0], paint);
+            canvas.DrawRect(end_bounds, paint);
 
             // labels
             paint.Color = Color.White;
             paint.SetStyle(Paint.Style.Fill);
             paint.TextSize = charHeight * 1.12f;
-            canvas.DrawText("End Game", bounds[0].Left + grid, bounds[0].Top + charHeight + (grid * 0.3f), paint);
+            canvas.DrawText("End Game", end_bounds.Left + grid, end_bounds.Top + charHeight + (grid * 0.3f), paint);
 
             return y + grid * 0.4f;
         }
@@ -793,12 +794,12 @@ namespace ArtemisAway
         protected static void MakeToast(string message)
         {
             toast_message = message;
-            MainThread.BeginInvokeOnMainThread(ToastCallback);
+            MainThread.BeginInvokeOnMainThread(() => ToastCallback(message));
         }
 
-        private static void ToastCallback ()
+        private static void ToastCallback (string message)
         {
-            Toast.MakeText(Application.Context, toast_message, ToastLength.Short).Show();
+            Toast.MakeText(Application.Context, message, ToastLength.Short).Show();
         }
     }
 

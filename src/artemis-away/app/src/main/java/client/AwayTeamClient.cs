@@ -256,7 +256,9 @@ namespace ArtemisAway {
         }
 
         public static bool PingServer(string ip_address) {
-            return new Ping().Send(IPAddress.Parse(ip_address), 5000).Status == IPStatus.Success;
+            using (Ping ping = new Ping()) {
+                return ping.Send(IPAddress.Parse(ip_address), 5000).Status == IPStatus.Success;
+            }
         }
 
         private static void RetryConnection(object timerState) {
@@ -324,6 +326,7 @@ namespace ArtemisAway {
                         retryTimer = new Timer(new TimerCallback(RetryConnection), null, 1000, 1000);
                     }
                 }
+                ((Socket)ar.AsyncState).Close();
                 client = null;
             } catch (Exception e) {
                 Log.Debug(TAG, "Exception: " + e.Message);
@@ -369,6 +372,7 @@ namespace ArtemisAway {
                             receiveDone.Set();
                         }
                         so.packet = null;
+                        so.bytesRead = 0;
                         socket.BeginReceive(so.buffer, 0, HEADER_SIZE, SocketFlags.None, new AsyncCallback(ReceiveCallback), so);
                     }
                 } else {
@@ -393,6 +397,9 @@ namespace ArtemisAway {
                         Log.Verbose(TAG, e.StackTrace);
                         AwayTeamGame.GameConnected("SocketException: " + e.Message);
                     }
+                    // a handshake still waiting for the server's response ends with the connection
+                    response = "Server disconnected";
+                    receiveDone.Set();
                 }
             }
         }
@@ -529,6 +536,9 @@ namespace ArtemisAway {
                 }
                 AwayTeamObject target = game.map[commsPacket.GetTargetIndex()];
                 AwayTeamObject destination = null;
+                if (commsType == 5 || commsType == 6) {
+                    destination = game.map[commsPacket.GetDestinationIndex()];
+                }
                 game.ProcessCommsMessage(commsType, target, destination);
                 break;
             }

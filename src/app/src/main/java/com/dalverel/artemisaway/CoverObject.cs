@@ -62,7 +62,7 @@ namespace ArtemisAway
 
 		public override void Draw(float x, float y, float strokeWidth, float meterRange, float angle, Canvas canvas, Paint paint) 
 		{
-			if(mined_flash >= 0)
+			if(mined_flash != -1)
 			{
 				if(Environment.TickCount - mined_flash < 250.0f)
 					paint = new Paint(paint) { Color = Color.Red };

@@ -87,7 +87,7 @@ namespace ArtemisAway
 
 			canvas.DrawRect(back_button, paint);
 
-			if(analyzeLoopID != -1 && last_analyze_time > 0)
+			if(analyzeLoopID != -1 && last_analyze_time != -1)
 			{
 				paint.Color = primaryColor;
 				bounds.Set(progress_indicator.Right - (progress_indicator.Right - progress_indicator.Left) *
