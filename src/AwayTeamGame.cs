@@ -71,7 +71,7 @@ namespace ArtemisAway
         private readonly float[] hit_points;
         private readonly float[] stun_level;
         private readonly bool[] regen_active;
-        private EnemyObject regen_enemy;
+        private EnemyObject regen_ally;
 
         // status flags
         private bool under_cover;
@@ -95,7 +95,7 @@ namespace ArtemisAway
             hit_points      = new float[5];
             stun_level      = new float[5];
             regen_active    = new bool[5];
-            regen_enemy     = null;
+            regen_ally      = null;
 
             under_cover = false;
             resupplied  = false;
@@ -318,7 +318,7 @@ namespace ArtemisAway
 
                 regen_active[role] = false;
             }
-            regen_enemy = null;
+            regen_ally = null;
 
             difficulty = -1;
         }
@@ -391,7 +391,7 @@ namespace ArtemisAway
 
         protected EnemyObject GetRegenAlly()
         {
-            return regen_enemy;
+            return regen_ally;
         }
 
         public void SetHitPoints(float hit_points, int role)
@@ -487,7 +487,7 @@ namespace ArtemisAway
 
         public virtual void SetRegenAlly(EnemyObject enemy)
         {
-            regen_enemy = enemy;
+            regen_ally = enemy;
         }
 
         internal void DrawHealthIndicator(float x, float y, float grid, float strokeWidth, int role, Canvas canvas, Paint paint, bool tablet_mode)
@@ -830,16 +830,16 @@ namespace ArtemisAway
         {
             if (activity != null)
             {
-                RoleActivity raActivity = activity as RoleActivity;
-                if (raActivity != null)
+                RoleActivity roleActivity = activity as RoleActivity;
+                if (roleActivity != null)
                 {
                     if (type == GAME_CONNECTED)
                     {
-                        raActivity.OnGameConnected(response);
+                        roleActivity.OnGameConnected(response);
                     }
                     else
                     {
-                        raActivity.OnGameUpdated();
+                        roleActivity.OnGameUpdated();
                     }
                 }
             }

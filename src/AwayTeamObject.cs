@@ -356,7 +356,7 @@ namespace ArtemisAway
                     (role == 3 && IsBiological()) ||
                     (role == 4 && !IsBiological()))
             {
-                float hive = x + strokeWidth * 24;
+                float bar_left = x + strokeWidth * 24;
                 RectF bounds = new RectF();
                 paint.Color = AwayTeamGame.GetAccentColor();
                 paint.StrokeCap = Paint.Cap.Butt;
@@ -364,12 +364,12 @@ namespace ArtemisAway
                 paint.Alpha = 192;
                 if (hit_points > 1)
                 {
-                    bounds.Set(hive, y, hive + grid * hit_points / 50, y + grid * 0.2f);
+                    bounds.Set(bar_left, y, bar_left + grid * hit_points / 50, y + grid * 0.2f);
                     canvas.DrawRect(bounds, paint);
                 }
                 paint.SetStyle(Paint.Style.Stroke);
                 paint.Color = Color.White;
-                bounds.Set(hive, y, hive + grid * 2, y + grid * 0.2f);
+                bounds.Set(bar_left, y, bar_left + grid * 2, y + grid * 0.2f);
                 canvas.DrawRect(bounds, paint);
             }
         }
@@ -394,24 +394,24 @@ namespace ArtemisAway
                                            Context context, Canvas canvas, Paint paint)
         {
             y += charHeight;
-            int right = (int)(width / (charHeight * 0.5f));
+            int line_chars = (int)(width / (charHeight * 0.5f));
             string text = GetRightText(context);
             while (text.Length > 0)
             {
-                if (text.Length <= right)
+                if (text.Length <= line_chars)
                 {
                     canvas.DrawText(text, x, y, paint);
                     text = "";
                 }
                 else
                 {
-                    int index = right;
+                    int index = line_chars;
                     while (text[index] != ' ')
                     {
                         index--;
                         if (index < 1)
                         {
-                            index = right;
+                            index = line_chars;
                             break;
                         }
                     }

@@ -29,7 +29,7 @@ namespace ArtemisAway
 
         private int shots_fired;
         private int grenades_thrown;
-        private int heal_attempts;
+        private int boosts_used;
         private int stims_used;
         private int blood_drawn;
         private int cures_used;
@@ -90,7 +90,7 @@ namespace ArtemisAway
 
             shots_fired = 0;
             grenades_thrown = 0;
-            heal_attempts = 0;
+            boosts_used = 0;
             stims_used = 0;
             blood_drawn = 0;
             cures_used = 0;
@@ -320,17 +320,17 @@ namespace ArtemisAway
 
         public int GetBoostsUsed()
         {
-            return this.heal_attempts;
+            return this.boosts_used;
         }
 
         public void BoostUsed()
         {
-            this.heal_attempts++;
+            this.boosts_used++;
         }
 
         public void SetBoostsUsed(int number)
         {
-            this.heal_attempts = number;
+            this.boosts_used = number;
         }
 
         public int GetStimsUsed()
@@ -730,11 +730,11 @@ namespace ArtemisAway
                 canvas.DrawText(grenades_thrown.ToString(),grid*6,y,paint);
             }
 
-            if(heal_attempts>0)
+            if(boosts_used>0)
             {
                 y += (int)y_step;
                 canvas.DrawText("Boosts used:",grid,y,paint);
-                canvas.DrawText(heal_attempts.ToString(),grid*6,y,paint);
+                canvas.DrawText(boosts_used.ToString(),grid*6,y,paint);
             }
 
             if(stims_used>0)

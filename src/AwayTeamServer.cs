@@ -214,11 +214,11 @@ namespace ArtemisAway
                 }
                 if (connected)
                 {
-                    str = "#" + clientSockets[index].c + "     " + str + "     Connected";
+                    str = "#" + clientSockets[index].clientNumber + "     " + str + "     Connected";
                 }
                 else
                 {
-                    str = "#" + clientSockets[index].c + "     " + str + "     Lost Connection";
+                    str = "#" + clientSockets[index].clientNumber + "     " + str + "     Lost Connection";
                 }
                 return str;
             }
@@ -1078,7 +1078,7 @@ namespace ArtemisAway
 
                     Send(socket, new WelcomePacket(WELCOME_MESSAGE));
                     Send(socket, new VersionPacket(GetVersion()));
-                    int status_role = 0;
+                    int team = 0;
 
                     byte[] status = new byte[5];
                     // Load the array with the roles to be displayed
@@ -1093,8 +1093,8 @@ namespace ArtemisAway
                             status[i] = 1;
                         }
                     }
-                    Send(socket, new RoleStatusPacket(status_role, status, -1));
-                    Log.Info(TAG, "Welcome Packets sent to client #" + state.c);
+                    Send(socket, new RoleStatusPacket(team, status, -1));
+                    Log.Info(TAG, "Welcome Packets sent to client #" + state.clientNumber);
                     // ready for the next client
                 }
 
@@ -1196,7 +1196,7 @@ namespace ArtemisAway
                         if (state.packet == null)
                         {
                             // Client logged off
-                            MakeToast("Client #" + state.c + " has disconnected");
+                            MakeToast("Client #" + state.clientNumber + " has disconnected");
                             // return role to available
                             byte[] status = LoadRoleStatus(state.role, GetGame());
                             SendRoleStatus(state, status);
@@ -1231,7 +1231,7 @@ namespace ArtemisAway
                 else
                 {
                     Log.Info(TAG, "Empty response packet recieved");
-                    MakeToast("Client #" + state.c + " has disconnected");
+                    MakeToast("Client #" + state.clientNumber + " has disconnected");
                     // return status to available to server
                     byte[] status = LoadRoleStatus(state.role, GetGame());
                     // notify other clients
@@ -1368,14 +1368,14 @@ namespace ArtemisAway
                         {
                             // Deselecting a role
                             state.role = -1;
-                            Log.Debug(TAG, "Client #" + state.c + " unselected his role");
+                            Log.Debug(TAG, "Client #" + state.clientNumber + " unselected his role");
                         }
                         else if (!game.IsRoleAvailable(index))
                         {
                             // Taken Role
                             state.role = -1;
                             Send(state.workSocket, new RoleStatusPacket(0, status, state.role));
-                            Log.Debug(TAG, "Client #" + state.c + " chose Taken role " + index);
+                            Log.Debug(TAG, "Client #" + state.clientNumber + " chose Taken role " + index);
                         }
                         else
                         {
@@ -1383,7 +1383,7 @@ namespace ArtemisAway
                             game.SetRoleTaken(index);
                             state.role = index;
                             status[index] = 1;
-                            Log.Debug(TAG, "Client #" + state.c + " chose role " + index);
+                            Log.Debug(TAG, "Client #" + state.clientNumber + " chose role " + index);
                         }
                         // notify all clients of the status of the roles
                         SendRoleStatus(state, status);
@@ -1412,10 +1412,10 @@ namespace ArtemisAway
                     break;
                 case 5002:
                     // Object selected
-                    int obj = ((ObjectSelectedPacket)packet).GetObjectIndex();
+                    int selected_index = ((ObjectSelectedPacket)packet).GetObjectIndex();
                     RoleSelection.Select role = ((ObjectSelectedPacket)packet).GetRole();
                     bool selected = ((ObjectSelectedPacket)packet).IsSelected();
-                    game.map[obj].SetSelected(selected, role);
+                    game.map[selected_index].SetSelected(selected, role);
                     break;
                 case 5003:
                     // Blaster fired

@@ -626,7 +626,7 @@ namespace ArtemisAway
         private void Update(long startFrameTime)
         {
             // Check to see if game is over
-            bool intruders_found = true;
+            bool intruders_all_down = true;
             for(int index = 100; index < game.GetMapObjectCount(); index++){
                 AwayTeamObject obj = game.GetMapObject(index);
                 if (!obj.HasBeenDestroyed())
@@ -640,7 +640,7 @@ namespace ArtemisAway
                         if (obj is EnemyObject enemy)
                         {
                             if (enemy.IsHostile()){
-                                intruders_found = false;
+                                intruders_all_down = false;
                             }
                         }
                     }
@@ -657,7 +657,7 @@ namespace ArtemisAway
 
             if (game.IsElimination())
             {
-                if (intruders_found)
+                if (intruders_all_down)
                 {
                     // 3 is Phasers Down
                     game.SetGameOver(3, 

@@ -325,8 +325,8 @@ namespace ArtemisAway
                 return null;
             int src_i = (int)(AwayTeamGame.Random () * 5.0);
             int dst_i = (int)(AwayTeamGame.Random () * 5.0);
-            bool correct = src_i != dst_i;
-            Instruction instr = new Instruction (src_i, dst_i, correct, true, this);
+            bool connect = src_i != dst_i;
+            Instruction instr = new Instruction (src_i, dst_i, connect, true, this);
             instr.ToggleDuplicate (instructions);
             instructions.Add (instr);
 
@@ -335,10 +335,10 @@ namespace ArtemisAway
 
         public void AddInstruction (byte [] instr)
         {
-            bool correct = instr [2] == 1;
+            bool connect = instr [2] == 1;
             if (instr [3] != instructions.Count)
                 Log.Debug ("AwayTeamPacket", "Instruction messages out of sync");
-            Instruction instr_to_add = new Instruction (instr [0], instr [1], correct, false, this);
+            Instruction instr_to_add = new Instruction (instr [0], instr [1], connect, false, this);
             instructions.Add (instr_to_add);
         }
 

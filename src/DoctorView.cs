@@ -427,8 +427,8 @@ namespace ArtemisAway
             // Draw the frames
             paint.Color = buttonForegroundColor;
             paint.SetStyle(Paint.Style.Stroke);
-            Paint tmppaint = new Paint(paint);
-            tmppaint.StrokeWidth = paint.StrokeWidth * 2;
+            Paint thicker = new Paint(paint);
+            thicker.StrokeWidth = paint.StrokeWidth * 2;
             canvas.DrawRect(target_button, paint); // player button
             if (cantTakeSample)
             {
@@ -455,7 +455,7 @@ namespace ArtemisAway
                 if (hypos[i] >= 0)
                 {
                     canvas.DrawRect(radio_btns[i], paint);
-                    canvas.DrawCircle(radio_btns[i].Left, radio_btns[i].Top + (float)gridx * 0.26f, (float)gridx * 0.28f, tmppaint);
+                    canvas.DrawCircle(radio_btns[i].Left, radio_btns[i].Top + (float)gridx * 0.26f, (float)gridx * 0.28f, thicker);
                 }
             }
 
@@ -635,18 +635,18 @@ namespace ArtemisAway
 
 
             // The following will only be allowed if the game is not paused
-            int tmp = -1;   // The hypo selected by new radio button press
-            int tmpplayer;
+            int hypo_clicked = -1;   // The hypo selected by new radio button press
+            int selected_role;
             for (int hypo = 0; hypo < hypos.Length; hypo++)
             {
                 if (hypos[hypo] >= 0 && radio_btns[hypo].Contains(x, y))
                 {
-                    tmp = hypo;
+                    hypo_clicked = hypo;
                 }
             }
-            if (tmp != -1)
+            if (hypo_clicked != -1)
             {
-                hypo_selected = tmp;
+                hypo_selected = hypo_clicked;
                 soundPool.Play(uibeepID, uibeepVol, uibeepVol, 0, 0, 1);
                 return;
             }
@@ -726,19 +726,19 @@ namespace ArtemisAway
                 }
                 else
                 {
-                    tmpplayer = player_selected - 1;
-                    if (IsRoleAvailable(tmpplayer))
+                    selected_role = player_selected - 1;
+                    if (IsRoleAvailable(selected_role))
                     {
                         soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1);
                         return;
                     }
-                    if (hypo_selected == DoctorView.DRAW_BLOOD_HYPO && blood_drawn[tmpplayer])
+                    if (hypo_selected == DoctorView.DRAW_BLOOD_HYPO && blood_drawn[selected_role])
                     {
                         soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1);
                         SetWarnMessage("Player sample taken");
                         return;
                     }
-                    if (hypo_selected == DoctorView.CURE_HYPO && player_cured[tmpplayer])
+                    if (hypo_selected == DoctorView.CURE_HYPO && player_cured[selected_role])
                     {
                         soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1);
                         SetWarnMessage("Player already cured");

@@ -354,12 +354,12 @@ namespace ArtemisAway
 
 		public EnemyObject GetLastTarget()
 		{
-			if (path_cover is EnemyObject posCheck)
+			if (path_cover is EnemyObject enemy)
 			{
-				if (!path_cover.IsDestroyed() && !posCheck.IsSurrendered() &&
+				if (!path_cover.IsDestroyed() && !enemy.IsSurrendered() &&
 					GetDistanceTo(path_cover) <= 10)
 				{
-					return posCheck;
+					return enemy;
 				}
 				path_cover = null;
 			}
@@ -388,59 +388,59 @@ namespace ArtemisAway
 
 		public override float GetHPDamage(int setting)
 		{
-			var extra_damage = base.GetHPDamage(setting);
+			var damage = base.GetHPDamage(setting);
 			switch (setting)
 			{
 			case 1:
-				return extra_damage * 0.5f;
+				return damage * 0.5f;
 			case 2:
-				return extra_damage * 0.75f;
+				return damage * 0.75f;
 			case 3:
-				return extra_damage * 1.12f;
+				return damage * 1.12f;
 			case 4:
-				return extra_damage * 1.25f;
+				return damage * 1.25f;
 			case 5:
-				return extra_damage * 1.5f;
+				return damage * 1.5f;
 			default:
-				return extra_damage;
+				return damage;
 			}
 		}
 
 		public float GetStunDamage(int setting)
 		{
-			var extra_damage = 28f;
+			var damage = 28f;
 			if (setting == 0)
-				return extra_damage;
+				return damage;
 			switch (setting)
 			{
 			case 1:
-				extra_damage *= 1.5f;
+				damage *= 1.5f;
 				break;
 			case 2:
-				extra_damage *= 1.25f;
+				damage *= 1.25f;
 				break;
 			default:
-				extra_damage *= 1.12f;
+				damage *= 1.12f;
 				break;
 			case 4:
-				extra_damage *= 0.75f;
+				damage *= 0.75f;
 				break;
 			case 5:
-				extra_damage *= 0.5f;
+				damage *= 0.5f;
 				break;
 			}
 			switch (GetResistance(setting - 1))
 			{
 			case 0:
-				return extra_damage * 2.0f;
+				return damage * 2.0f;
 			case 1:
-				return extra_damage * 1.5f;
+				return damage * 1.5f;
 			case 2:
-				return extra_damage * 1.25f;
+				return damage * 1.25f;
 			case 3:
-				return extra_damage;
+				return damage;
 			default:
-				return extra_damage * 0.75f;
+				return damage * 0.75f;
 			}
 		}
 
@@ -648,37 +648,37 @@ namespace ArtemisAway
 				lowest_dist = 10;
 			foreach (AwayTeamObject obj in map)
 			{
-				if (!(obj is EnemyObject posCheck))
+				if (!(obj is EnemyObject enemy))
 				{
 					break;
 				}
 				if (!IsHostile())
 				{
-					if (!posCheck.IsHostile())
+					if (!enemy.IsHostile())
 						continue;
 				}
 				else if (IsNative())
 				{
-					if (posCheck.IsNative())
+					if (enemy.IsNative())
 						continue;
 				}
 				else
 				{
-					if (posCheck.IsHostile())
+					if (enemy.IsHostile())
 					{
-						if (!posCheck.IsNative())
+						if (!enemy.IsNative())
 							continue;
 					}
 					else
 					{
-						if (posCheck.IsNative())
+						if (enemy.IsNative())
 							continue;
 					}
 				}
 				var dist = GetDistanceTo(obj);
 				if (dist < lowest_dist)
 				{
-					result = posCheck;
+					result = enemy;
 					lowest_dist = dist;
 				}
 			}
@@ -741,9 +741,9 @@ namespace ArtemisAway
 					SetCoordinates(moveX1, moveY1);
 					return true;
 				case 1:
-					if (path_cover is EnemyObject posCheck)
+					if (path_cover is EnemyObject enemy)
 					{
-						if (path_cover.IsDestroyed() || posCheck.IsSurrendered())
+						if (path_cover.IsDestroyed() || enemy.IsSurrendered())
 						{
 							following_orders = false;
 							comms_order = -1;
@@ -860,7 +860,7 @@ namespace ArtemisAway
 			float baseX = x + strokeWidth * 8;
 			float midX = x + strokeWidth * 12;
 			float endX = x + strokeWidth * 16;
-			float width = x + strokeWidth * 18;
+			float rightX = x + strokeWidth * 18;
 			float textX = x + strokeWidth * 24;
 
 			//All Enemies Have Stun Levels
@@ -939,13 +939,13 @@ namespace ArtemisAway
 						{
 							paint.Color = Color.Green;
 							paint.Alpha = 172;
-							rect.Set(midX + local_x, y + (resistance * grid * 0.2f), width + local_x, y + (0.6f * grid));
+							rect.Set(midX + local_x, y + (resistance * grid * 0.2f), rightX + local_x, y + (0.6f * grid));
 						}
 						else
 						{
 							paint.Color = Color.Red;
 							paint.Alpha = 192;
-							rect.Set(midX + local_x, y + (0.54f * grid), width + local_x, y + (resistance * grid * 0.2f));
+							rect.Set(midX + local_x, y + (0.54f * grid), rightX + local_x, y + (resistance * grid * 0.2f));
 						}
 						canvas.DrawRect(rect, paint);
 						paint.Color = Color.White;

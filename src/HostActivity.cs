@@ -103,12 +103,12 @@ namespace ArtemisAway
             terrainSpinner.ItemSelected += ItemSelected;
             raceSpinner.ItemSelected += ItemSelected;
 
-            RadioButton host_button = FindViewById<RadioButton> (Resource.Id.torsafenButton);
+            RadioButton torsafen_button = FindViewById<RadioButton> (Resource.Id.torsafenButton);
             RadioButton job_button = FindViewById<RadioButton> (Resource.Id.jobButton);
             RadioButton evan_button = FindViewById<RadioButton> (Resource.Id.evanButton);
             RadioButton at_button = FindViewById<RadioButton> (Resource.Id.atButton);
             startButton.Click += RoleMessage;
-            host_button.Click += RadioButtonClicked;
+            torsafen_button.Click += RadioButtonClicked;
             job_button.Click += RadioButtonClicked;
             evan_button.Click += RadioButtonClicked;
             at_button.Click += RadioButtonClicked;

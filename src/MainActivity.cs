@@ -97,9 +97,9 @@ namespace ArtemisAway
             var profiles = Xamarin.Essentials.Connectivity.ConnectionProfiles;
             if (profiles.Contains(Xamarin.Essentials.ConnectionProfile.WiFi)) {
                 // Next, check if wifi connection has network access
-                var profiles2 = Xamarin.Essentials.Connectivity.NetworkAccess;
-                if (profiles2 == Xamarin.Essentials.NetworkAccess.None
-                        || profiles2 == Xamarin.Essentials.NetworkAccess.Unknown) {
+                var access = Xamarin.Essentials.Connectivity.NetworkAccess;
+                if (access == Xamarin.Essentials.NetworkAccess.None
+                        || access == Xamarin.Essentials.NetworkAccess.Unknown) {
                     Toast.MakeText (Application.Context, Resource.String.connected_no_ip_message, ToastLength.Short).Show();
                     FindViewById<Button> (Resource.Id.joinButton).Enabled = true;
                     return;

@@ -193,10 +193,10 @@ namespace ArtemisAway {
             // Detonate mines if an enemy is within range
             if (objects_mined.Count > 0) {
                 for (int j = 0; j < objects_mined.Count; j++) {
-                    AwayTeamObject ie = objects_mined[j];
-                    float dist = ie.Dist;
-                    float x = (float)(-(dist * Math.Sin(ie.Angle * System.Math.PI / 180)));
-                    float y = (float)(-(dist * Math.Cos(ie.Angle * System.Math.PI / 180)));
+                    AwayTeamObject mined = objects_mined[j];
+                    float dist = mined.Dist;
+                    float x = (float)(-(dist * Math.Sin(mined.Angle * System.Math.PI / 180)));
+                    float y = (float)(-(dist * Math.Cos(mined.Angle * System.Math.PI / 180)));
 
                     foreach (AwayTeamObject o in GetMapEnumerable(100)) {
                         if (o is EnemyObject) {
@@ -209,8 +209,8 @@ namespace ArtemisAway {
                                 game.UpdateScoreCommand (9, score.GetMinesDetonated());
                                 triggersMapUpdate = true;
 
-                                ie.SetMined (false);
-                                objects_mined.Remove (ie);
+                                mined.SetMined (false);
+                                objects_mined.Remove (mined);
                                 j--;   // the next mine has moved to this index
                                 break;
                             }

@@ -22,22 +22,22 @@ namespace ArtemisAway
         // Used to deal with Chat Buttons, which correspond to pre-defined strings with a given index
         public Message(int communicator, int choice, int id)
         {
-            string temp = "";
+            string text = "";
             type = communicator;
             if (type == 4)
                 type = 3;
 
-            temp = default_text[communicator][choice];
+            text = default_text[communicator][choice];
 
-            if (temp.Length > 14)
+            if (text.Length > 14)
             {
-                int spaceIndex = temp.LastIndexOf(' ', 14);
-                line_one = temp.Substring(0, spaceIndex);
-                line_two = temp.Substring(spaceIndex + 1);
+                int spaceIndex = text.LastIndexOf(' ', 14);
+                line_one = text.Substring(0, spaceIndex);
+                line_two = text.Substring(spaceIndex + 1);
             }
             else
             {
-                line_one = temp;
+                line_one = text;
                 line_two = "";
             }
 

@@ -28,9 +28,9 @@ namespace ArtemisAway
 		protected Color radarForegroundColor;
 		private bool show_arc = true;
 
-		public RadarViewport (Context context, float gridx, int offst) {
+		public RadarViewport (Context context, float gridx, int offset) {
 			grid = gridx;
-			offset = offst;
+			this.offset = offset;
 			paint = new Paint ();
 			maxRange = (float)Math.Sqrt (grid * grid * 25 + grid * grid * 25);
 			ZoomInOut (2);

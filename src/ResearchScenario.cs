@@ -16,7 +16,7 @@ namespace ArtemisAway
         public const int RESOURCE_BLOOD = 0;
         public const int RESOURCE_ALKALOID = 1;
         public const int RESOURCE_GLYCOSIDE = 2;
-        public const int RESOURSE_PHENOL = 3;
+        public const int RESOURCE_PHENOL = 3;
 
         protected override void GenerateMap(int type, int ship_race)
         {
@@ -158,7 +158,7 @@ namespace ArtemisAway
                 "You have " + score.GetResourceCount(RESOURCE_BLOOD) + " blood samples",
                 "You have " + score.GetResourceCount(RESOURCE_ALKALOID) + " alkaloid samples",
                 "You have " + score.GetResourceCount(RESOURCE_GLYCOSIDE) + " glycoside samples",
-                "You have " + score.GetResourceCount(RESOURSE_PHENOL) + " phenol samples",
+                "You have " + score.GetResourceCount(RESOURCE_PHENOL) + " phenol samples",
             };
         }
 

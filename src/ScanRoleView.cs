@@ -15,13 +15,13 @@ namespace ArtemisAway {
             frequency = FREQ_GAMMA;
 
             float top = controlAreaTop + (gridy * 4.2f);
-            float right = gridx * 6.9f;
-            float left = gridx * 9.4f;
+            float scan_left = gridx * 6.9f;
+            float scan_right = gridx * 9.4f;
 
             if (tablet_mode) {
                 top -= gridy * 1.5f;
-                right = offset * 2 - offset / 2 + (gridx * 6.9f);
-                left = offset * 2 - offset / 2 + (gridx * 10.7f);
+                scan_left = offset * 2 - offset / 2 + (gridx * 6.9f);
+                scan_right = offset * 2 - offset / 2 + (gridx * 10.7f);
             }
 
             InitBlasterMode();
@@ -29,7 +29,7 @@ namespace ArtemisAway {
             progress_indicator = new RectF(offset + (gridx * 1.2f), controlAreaTop + gridy * 2.5f,
                                             offset + (gridx * 3.3f), controlAreaTop + gridy * 3.3f);
 
-            scan_button = new RectF(right, top, left, top + gridy * 1.4f);
+            scan_button = new RectF(scan_left, top, scan_right, top + gridy * 1.4f);
 
             analyzeID = soundPool.Load(context, Resource.Raw.analyze, 0);
             scanID = soundPool.Load(context, Resource.Raw.scan, 0);

@@ -26,14 +26,14 @@ namespace ArtemisAway
 		protected override void GenerateRepairInstruction(AwayTeamObject last_analyze_target, 
 			float hit_points, bool frequency_ok) 
 		{
-			Instruction i = null;
+			Instruction instr = null;
 			if(frequency_ok)
 			{
 				IRepairable r = last_analyze_target as IRepairable;
 				if(r != null)
 				{
-					i = r.AddInstruction();
-					if(i != null)
+					instr = r.AddInstruction();
+					if(instr != null)
 					{
 						int instruction_count = (last_analyze_target as ConsoleObject).GetInstructionCount();
 						readout_panel.AutoScroll(instruction_count);
@@ -41,7 +41,7 @@ namespace ArtemisAway
 				}
 			}
 
-			game.ObjectAnalyzed(last_analyze_target, hit_points, i);
+			game.ObjectAnalyzed(last_analyze_target, hit_points, instr);
 		}
 
 		protected override void DrawControlArea(float charHeight)
@@ -51,15 +51,15 @@ namespace ArtemisAway
 				return;
 
 			AwayTeamObject obj = GetObjectSelected();
-			bool dependent = true;
-			bool analysis_ok = true;
+			bool analysis_disabled = true;
+			bool scan_disabled = true;
 			if(obj != null && obj.Dist <= 3.0f)
 			{
-				dependent = (!(obj is IRepairable));
+				analysis_disabled = (!(obj is IRepairable));
 			}
 			if(obj != null && obj.IsWithinQuadrant(GetHeading()))
 			{
-				analysis_ok = obj.IsScanComplete();
+				scan_disabled = obj.IsScanComplete();
 			}
 
 			paint.Color = buttonBackgroundColor;
@@ -71,18 +71,18 @@ namespace ArtemisAway
 			canvas.DrawRect(buttons[frequency], paint);
 
 			paint.Color = buttonBackgroundColor;
-			if(dependent)
+			if(analysis_disabled)
 				paint.Alpha = 128;
 			canvas.DrawRect(primary_button, paint);
 			
-			if(analysis_ok)
+			if(scan_disabled)
 				paint.Alpha = 128;
-			else if(dependent)
+			else if(analysis_disabled)
 				paint.Alpha = 255;
 
 			canvas.DrawRect(scan_button, paint);
 
-			if(analysis_ok)
+			if(scan_disabled)
 				paint.Alpha = 255;
 
 			canvas.DrawRect(back_button, paint);
@@ -104,18 +104,18 @@ namespace ArtemisAway
 				canvas.DrawRect(buttons[i], paint);
 			canvas.DrawRect(progress_indicator, paint);
 
-			if(dependent)
+			if(analysis_disabled)
 				paint.Alpha = 128;
 			canvas.DrawRect(primary_button, paint);
 			
-			if(analysis_ok)
+			if(scan_disabled)
 				paint.Alpha = 128;
-			else if(dependent)
+			else if(analysis_disabled)
 				paint.Alpha = 255;
 
 			canvas.DrawRect(scan_button, paint);
 
-			if(analysis_ok)
+			if(scan_disabled)
 				paint.Alpha = 255;
 
 			canvas.DrawRect(back_button, paint);
@@ -149,15 +149,15 @@ namespace ArtemisAway
 			paint.FakeBoldText = true;
 			for(int i=0;i<5;i++)
 				DrawButtonLabel(ScanRoleView.label[i], buttons[i]);
-			if(dependent)
+			if(analysis_disabled)
 				paint.Alpha = 128;
 			DrawButtonLabel("Analysis", primary_button);
-			if(analysis_ok)
+			if(scan_disabled)
 				paint.Alpha = 128;
-			else if(dependent)
+			else if(analysis_disabled)
 				paint.Alpha = 255;
 			DrawButtonLabel("Scan", scan_button);
-			if(analysis_ok)
+			if(scan_disabled)
 				paint.Alpha = 255;
 			DrawButtonLabel("Blaster", back_button);
 

@@ -7,14 +7,14 @@ namespace ArtemisAway {
 		public int bytesRead;
 		public AwayTeamPacket packet;
 		public int role = -1;
-		public int c;
-		public static int c_index = 0;
+		public int clientNumber;
+		public static int lastClientNumber = 0;
 
 		// Constructor
 		public StateObject(int bufferSize, Socket socket) {
 			this.workSocket = socket;
 			buffer = new byte[bufferSize];
-			c = c_index = (c_index + 1);
+			clientNumber = lastClientNumber = (lastClientNumber + 1);
 		}
 	}
 }

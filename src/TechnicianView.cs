@@ -32,8 +32,8 @@ namespace ArtemisAway {
                 row_top -= gridy * 1.5f;
                 col_left = offset / 2 - gridx * 0.7f;
                 col_right = offset / 2 + gridx * 3.1f;
-                float padding = (offset * 2 - offset / 2 + gridx * 6.9f); // left positions excluding padding
-                analyze_left = (int)((primary_button.Left + padding) / 2 + gridx * 0.6f); // analyze is midway between repair and scan
+                float scan_left = (offset * 2 - offset / 2 + gridx * 6.9f); // left positions excluding padding
+                analyze_left = (int)((primary_button.Left + scan_left) / 2 + gridx * 0.6f); // analyze is midway between repair and scan
             }
 
             recharge_button = new RectF(col_left, row_top, col_right, row_top + gridy * 1.4f);
@@ -134,43 +134,43 @@ namespace ArtemisAway {
                 }
                 paint.SetStyle(Paint.Style.Stroke);
                 paint.Color = Color.White;
-                Paint line2 = new Paint(paint) {
+                Paint thicker = new Paint(paint) {
                     StrokeWidth = paint.StrokeWidth * 3f
                 };
 
 
                 for (int row = 0; row < 5; row++) { // draw line from start node
-                    int hi = 0;
-                    int lo = row;
-                    canvas.DrawLine(offset + gridx * 2f, gridx * (row * 0.85f + 2.8f), offset + gridx * 2.5f, gridx * (row * 0.85f + 2.8f), line2);
-                    while (hi < 5) { // draw lines through middle
-                        int next_x = hi + 1;
-                        int next_y = lo;
-                        switch (repairable.GetNode(hi, lo)) {
+                    int node_x = 0;
+                    int node_y = row;
+                    canvas.DrawLine(offset + gridx * 2f, gridx * (row * 0.85f + 2.8f), offset + gridx * 2.5f, gridx * (row * 0.85f + 2.8f), thicker);
+                    while (node_x < 5) { // draw lines through middle
+                        int next_x = node_x + 1;
+                        int next_y = node_y;
+                        switch (repairable.GetNode(node_x, node_y)) {
                             case NodeState.UP: // traveling up if goes up
-                                canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f), gridx * (lo * 0.85f + 2.8f) - paint.StrokeWidth * 8f, offset + gridx * (hi * 0.85f + 2.5f) - paint.StrokeWidth * 5f, gridx * (lo * 0.85f + 2.8f) - paint.StrokeWidth * 3f, line2);
-                                canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f), gridx * (lo * 0.85f + 2.8f) - paint.StrokeWidth * 8f, offset + gridx * (hi * 0.85f + 2.5f) + paint.StrokeWidth * 5f, gridx * (lo * 0.85f + 2.8f) - paint.StrokeWidth * 3f, line2);
+                                canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f) - paint.StrokeWidth * 8f, offset + gridx * (node_x * 0.85f + 2.5f) - paint.StrokeWidth * 5f, gridx * (node_y * 0.85f + 2.8f) - paint.StrokeWidth * 3f, thicker);
+                                canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f) - paint.StrokeWidth * 8f, offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 5f, gridx * (node_y * 0.85f + 2.8f) - paint.StrokeWidth * 3f, thicker);
                                 next_y--;
                                 if (next_y < 0)
                                     next_y = 0;
                                 break;
                             case NodeState.RIGHT: // traveling horizontally if goes right
-                                canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f) + paint.StrokeWidth * 8f, gridx * (lo * 0.85f + 2.8f), offset + gridx * (hi * 0.85f + 2.5f) + paint.StrokeWidth * 3f, gridx * (lo * 0.85f + 2.8f) - paint.StrokeWidth * 5f, line2);
-                                canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f) + paint.StrokeWidth * 8f, gridx * (lo * 0.85f + 2.8f), offset + gridx * (hi * 0.85f + 2.5f) + paint.StrokeWidth * 3f, gridx * (lo * 0.85f + 2.8f) + paint.StrokeWidth * 5f, line2);
+                                canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 8f, gridx * (node_y * 0.85f + 2.8f), offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 3f, gridx * (node_y * 0.85f + 2.8f) - paint.StrokeWidth * 5f, thicker);
+                                canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 8f, gridx * (node_y * 0.85f + 2.8f), offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 3f, gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 5f, thicker);
                                 break;
                             case NodeState.DOWN: // traveling down if goes down
-                                canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f), gridx * (lo * 0.85f + 2.8f) + paint.StrokeWidth * 8f, offset + gridx * (hi * 0.85f + 2.5f) - paint.StrokeWidth * 5f, gridx * (lo * 0.85f + 2.8f) + paint.StrokeWidth * 3f, line2);
-                                canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f), gridx * (lo * 0.85f + 2.8f) + paint.StrokeWidth * 8f, offset + gridx * (hi * 0.85f + 2.5f) + paint.StrokeWidth * 5f, gridx * (lo * 0.85f + 2.8f) + paint.StrokeWidth * 3f, line2);
+                                canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 8f, offset + gridx * (node_x * 0.85f + 2.5f) - paint.StrokeWidth * 5f, gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 3f, thicker);
+                                canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 8f, offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 5f, gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 3f, thicker);
                                 next_y++;
                                 if (next_y >= 5)
                                     next_y = 4;
                                 break;
                         }
-                        canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f), gridx * (lo * 0.85f + 2.8f), offset + gridx * (next_x * 0.85f + 2.5f), gridx * (next_y * 0.85f + 2.8f), line2);
-                        hi = next_x;
-                        lo = next_y;
+                        canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f), offset + gridx * (next_x * 0.85f + 2.5f), gridx * (next_y * 0.85f + 2.8f), thicker);
+                        node_x = next_x;
+                        node_y = next_y;
                     }
-                    canvas.DrawLine(offset + gridx * (hi * 0.85f + 2.5f), gridx * (lo * 0.85f + 2.8f), offset + gridx * (hi * 0.85f + 3f), gridx * (lo * 0.85f + 2.8f), line2); // draw end node
+                    canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f), offset + gridx * (node_x * 0.85f + 3f), gridx * (node_y * 0.85f + 2.8f), thicker); // draw end node
                 }
                 paint.SetStyle(Paint.Style.Fill);
 
@@ -383,15 +383,15 @@ namespace ArtemisAway {
             // Select Repair Node
             float bestDist = gridx;
             int best_x = -1, best_y = -1;
-            for (int row = 0; row < 5; row++) {
-                for (int col = 0; col < 5; col++) {
-                    float dx = offset + gridx * (row * 0.85f + 2.5f) - x; // location of repair node clicked
-                    float dy = gridx * (col * 0.85f + 2.8f) - y;
+            for (int node_x = 0; node_x < 5; node_x++) {
+                for (int node_y = 0; node_y < 5; node_y++) {
+                    float dx = offset + gridx * (node_x * 0.85f + 2.5f) - x; // location of repair node clicked
+                    float dy = gridx * (node_y * 0.85f + 2.8f) - y;
                     float distFromControl = (float)Math.Sqrt((dx * dx) + (dy * dy));
                     if (distFromControl < bestDist) {
                         bestDist = distFromControl;
-                        best_x = row;
-                        best_y = col;
+                        best_x = node_x;
+                        best_y = node_y;
                     }
                 }
             }
