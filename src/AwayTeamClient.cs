@@ -143,7 +143,7 @@ namespace ArtemisAway {
         public override void SetRegenActive(bool active, int role) {
             base.SetRegenActive(active, role);
             int type = active ? 101 : 100;
-            SendPacketToServer(new MedikitUsedPacket(type, role, (EnemyObject)null));
+            SendPacketToServer(new MedikitUsedPacket(type, role, null));
         }
 
         public override void SetRegenAlly(EnemyObject enemy) {
@@ -211,7 +211,7 @@ namespace ArtemisAway {
         }
 
         public override void CommsMessageSent(int type, EnemyObject target, AwayTeamObject destination) {
-            ProcessCommsMessage(type, (AwayTeamObject)target, destination);
+            ProcessCommsMessage(type, target, destination);
             SendPacketToServer(new CommsMessagePacket(type, target, destination));
         }
 

@@ -747,7 +747,7 @@ namespace ArtemisAway
                     WifiManager manager = (WifiManager)Application.Context.GetSystemService(Context.WifiService);
                     try
                     {
-                        IPAddress ipAddress = new IPAddress ((long)(uint)manager.ConnectionInfo.IpAddress);
+                        IPAddress ipAddress = new IPAddress ((uint)manager.ConnectionInfo.IpAddress);
                         ip = ipAddress.ToString();
                         wifi_available = true;
                     }

@@ -147,7 +147,7 @@ namespace ArtemisAway
 
         public override float GetHPDamage (int setting)
         {
-            float ret = (float)14;
+            float ret = 14;
             if (setting == 0)
                 ret *= 0.75f;
             return ret;
@@ -338,8 +338,7 @@ namespace ArtemisAway
             bool connect = instr [2] == 1;
             if (instr [3] != instructions.Count)
                 Log.Debug ("AwayTeamPacket", "Instruction messages out of sync");
-            Instruction instr_to_add = new Instruction (instr [0], instr [1], connect, false, this);
-            instructions.Add (instr_to_add);
+            instructions.Add (new Instruction (instr [0], instr [1], connect, false, this));
         }
 
         public void RepairComplete ()
@@ -443,7 +442,7 @@ namespace ArtemisAway
                     y += grid * 0.82f;
                     for (int i = 0; i < 5; i++)
                     {
-                        float adjust = ((float)i * grid) * 0.65f;
+                        float adjust = i * grid * 0.65f;
                         if (role == ENGINEERING_ROLE)
                         {
                             if (i == 1 || i == 3)

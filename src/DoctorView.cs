@@ -46,42 +46,42 @@ namespace ArtemisAway
             float btnleft;
             float btnright;
 
-            btntop = controlAreaTop + (float)gridy * 4.5f;
-            btnleft = (float)gridx * 0.8f;
-            btnright = (float)gridx * 3.1f;
+            btntop = controlAreaTop + gridy * 4.5f;
+            btnleft = gridx * 0.8f;
+            btnright = gridx * 3.1f;
             if (tablet_mode)
             {
-                btntop -= (float)gridy * 1.5f;
-                btnleft = (float)(offset / 2) - (float)gridx * 0.4f;
-                btnright = (float)(offset / 2) + (float)gridx * 3.1f;
+                btntop -= gridy * 1.5f;
+                btnleft = offset / 2 - gridx * 0.4f;
+                btnright = offset / 2 + gridx * 3.1f;
             }
 
             // The target button
-            target_button = new RectF((float)offset + (float)gridx * 3.55f, controlAreaTop + (float)gridy * 1.6f + 20,
-                                    (float)offset + (float)gridx * 6.45f, controlAreaTop + (float)gridy * 3.0f + 20);
+            target_button = new RectF(offset + gridx * 3.55f, controlAreaTop + gridy * 1.6f + 20,
+                                    offset + gridx * 6.45f, controlAreaTop + gridy * 3.0f + 20);
 
             // The heal button
-            heal_button = new RectF((float)offset + (float)gridx * 6.9f, controlAreaTop + (float)gridy * 2.2f,
-                                    (float)offset + (float)gridx * 9.4f, controlAreaTop + (float)gridy * 3.6f);
+            heal_button = new RectF(offset + gridx * 6.9f, controlAreaTop + gridy * 2.2f,
+                                    offset + gridx * 9.4f, controlAreaTop + gridy * 3.6f);
 
             // The use hypo button
-            hypo_button = new RectF(btnleft - (float)gridx * 0.2f, btntop - (float)gridy * 2.3f,
-                                   btnright, btntop - (float)gridy * 0.9f);
+            hypo_button = new RectF(btnleft - gridx * 0.2f, btntop - gridy * 2.3f,
+                                   btnright, btntop - gridy * 0.9f);
 
             // Stim button pos
-            radio_btns[0] = new RectF(btnleft, btntop, btnright, btntop + (float)gridy * 0.8f);
+            radio_btns[0] = new RectF(btnleft, btntop, btnright, btntop + gridy * 0.8f);
 
             // Boost button pos
-            radio_btns[1] = new RectF(btnleft, btntop + (float)gridy * 1.3f,
-                                    btnright, btntop + (float)gridy * 2.1f);
+            radio_btns[1] = new RectF(btnleft, btntop + gridy * 1.3f,
+                                    btnright, btntop + gridy * 2.1f);
 
             // blood sample button pos
-            radio_btns[2] = new RectF(btnleft, btntop + (float)gridy * 2.6f,
-                                    btnright, btntop + (float)gridy * 3.4f);
+            radio_btns[2] = new RectF(btnleft, btntop + gridy * 2.6f,
+                                    btnright, btntop + gridy * 3.4f);
 
             // cure serum button pos
-            radio_btns[3] = new RectF(btnleft, btntop + (float)gridy * 3.9f,
-                                    btnright, btntop + (float)gridy * 4.7f);
+            radio_btns[3] = new RectF(btnleft, btntop + gridy * 3.9f,
+                                    btnright, btntop + gridy * 4.7f);
 
             // antirad button pos same as blood sample
             radio_btns[4] = radio_btns[2];
@@ -104,19 +104,19 @@ namespace ArtemisAway
                 blood_drawn[i] = false;
             }
 
-            hypos[(int)DoctorView.DRAW_BLOOD_HYPO] = -1;
-            hypos[(int)DoctorView.CURE_HYPO] = -1;
-            hypos[(int)DoctorView.ANTIRAD_HYPO] = -1;
+            hypos[DoctorView.DRAW_BLOOD_HYPO] = -1;
+            hypos[DoctorView.CURE_HYPO] = -1;
+            hypos[DoctorView.ANTIRAD_HYPO] = -1;
 
             if (scenario.IsDrawBloodScenario())
             {
                 // add blood sample hypo
-                hypos[(int)DoctorView.DRAW_BLOOD_HYPO] = 0;
-                hypos[(int)DoctorView.CURE_HYPO] = 0;
+                hypos[DoctorView.DRAW_BLOOD_HYPO] = 0;
+                hypos[DoctorView.CURE_HYPO] = 0;
             }
             else if (scenario.IsRadiationScenario())
             {
-                hypos[(int)DoctorView.ANTIRAD_HYPO] = 20;
+                hypos[DoctorView.ANTIRAD_HYPO] = 20;
             }
 
             // reset doctor scenario state
@@ -138,11 +138,11 @@ namespace ArtemisAway
             {
                 soundPool.Play(reloadID, reloadVol, reloadVol, 0, 0, 1);
 
-                hypos[(int)DoctorView.STIM_HYPO] = 20;  // set stims to max, 20
+                hypos[DoctorView.STIM_HYPO] = 20;  // set stims to max, 20
                                                         // set boosts to at least 3
-                if (hypos[(int)DoctorView.BOOST_HYPO] < 3)
+                if (hypos[DoctorView.BOOST_HYPO] < 3)
                 {
-                    hypos[(int)DoctorView.BOOST_HYPO] = 3;
+                    hypos[DoctorView.BOOST_HYPO] = 3;
                 }
             }
 
@@ -155,7 +155,7 @@ namespace ArtemisAway
         //==============================================================================================================
         public bool TryUseHypo(int hypo)
         {
-            if (hypos[(int)hypo] == 0)    // out of stims
+            if (hypos[hypo] == 0)    // out of stims
                 return false;
             hypos[hypo]--;
             return true;
@@ -166,7 +166,7 @@ namespace ArtemisAway
         //==============================================================================================================
         public void AddHypo(int hypo)
         {
-            if (hypo == (int)DoctorView.CURE_HYPO)
+            if (hypo == DoctorView.CURE_HYPO)
             {
                 hypos[hypo] += 3;
                 return;
@@ -455,22 +455,22 @@ namespace ArtemisAway
                 if (hypos[i] >= 0)
                 {
                     canvas.DrawRect(radio_btns[i], paint);
-                    canvas.DrawCircle(radio_btns[i].Left, radio_btns[i].Top + (float)gridx * 0.26f, (float)gridx * 0.28f, thicker);
+                    canvas.DrawCircle(radio_btns[i].Left, radio_btns[i].Top + gridx * 0.26f, gridx * 0.28f, thicker);
                 }
             }
 
 
             // Draw lines to connect the selected player's medikit or bio scanner to the selected player button
-            canvas.DrawRect(buttons[0].Left + (float)gridx * 0.2f, buttons[0].Bottom, buttons[4].Right - (float)gridx * 0.2f, buttons[0].Bottom + (float)gridx * 0.15f, paint);
-            canvas.DrawRect((float)offset + (float)gridx * 7.9f, buttons[0].Bottom + (float)gridx * 0.15f, (float)offset + (float)gridx * 8.1f, heal_button.Top, paint);
+            canvas.DrawRect(buttons[0].Left + gridx * 0.2f, buttons[0].Bottom, buttons[4].Right - gridx * 0.2f, buttons[0].Bottom + gridx * 0.15f, paint);
+            canvas.DrawRect(offset + gridx * 7.9f, buttons[0].Bottom + gridx * 0.15f, offset + gridx * 8.1f, heal_button.Top, paint);
             if (tablet_mode)
             {
-                canvas.DrawRect(hypo_button.Right, buttons[0].Bottom, buttons[4].Right - (float)gridx * 0.2f, buttons[0].Bottom + (float)gridx * 0.15f, paint);
+                canvas.DrawRect(hypo_button.Right, buttons[0].Bottom, buttons[4].Right - gridx * 0.2f, buttons[0].Bottom + gridx * 0.15f, paint);
             }
             else
             {
-                canvas.DrawRect((float)offset + (float)gridx * 1.9f, buttons[0].Bottom + (float)gridx * 0.15f, (float)offset + (float)gridx * 2.1f, hypo_button.Top, paint);
-                canvas.DrawRect(buttons[0].Left + (float)gridx * 0.2f, buttons[0].Bottom, buttons[4].Right - (float)gridx * 0.2f, buttons[0].Bottom + (float)gridx * 0.15f, paint);
+                canvas.DrawRect(offset + gridx * 1.9f, buttons[0].Bottom + gridx * 0.15f, offset + gridx * 2.1f, hypo_button.Top, paint);
+                canvas.DrawRect(buttons[0].Left + gridx * 0.2f, buttons[0].Bottom, buttons[4].Right - gridx * 0.2f, buttons[0].Bottom + gridx * 0.15f, paint);
             }
 
             // Fill the holes in the radio buttons
@@ -480,13 +480,13 @@ namespace ArtemisAway
             {
                 if (hypos[i] >= 0)
                 {
-                    canvas.DrawCircle(radio_btns[i].Left, radio_btns[i].Top + (float)gridx * 0.26f, (float)gridx * 0.23f, paint);
+                    canvas.DrawCircle(radio_btns[i].Left, radio_btns[i].Top + gridx * 0.26f, gridx * 0.23f, paint);
                 }
             }
 
             // Draw the filled radio button
             paint.Color = buttonForegroundColor;
-            canvas.DrawCircle(radio_btns[hypo_selected].Left, radio_btns[hypo_selected].Top + (float)gridx * 0.26f, (float)gridx * 0.16f, paint);
+            canvas.DrawCircle(radio_btns[hypo_selected].Left, radio_btns[hypo_selected].Top + gridx * 0.26f, gridx * 0.16f, paint);
 
 
             //=====================================
@@ -755,20 +755,20 @@ namespace ArtemisAway
                 game.MedikitUsed(hypo_selected, player_selected - 1, targetAlien);
                 switch (hypo_selected)
                 {
-                    case (int)DoctorView.STIM_HYPO:
+                    case DoctorView.STIM_HYPO:
                         AwayTeamView.score.StimUsed();
                         game.UpdateScoreCommand(4, AwayTeamView.score.GetStimsUsed());
                         break;
-                    case (int)DoctorView.BOOST_HYPO:
+                    case DoctorView.BOOST_HYPO:
                         AwayTeamView.score.BoostUsed();
                         game.UpdateScoreCommand(3, AwayTeamView.score.GetBoostsUsed());
-                        if (player_selected != 0 && hypos[(int)DoctorView.DRAW_BLOOD_HYPO] > -1)
+                        if (player_selected != 0 && hypos[DoctorView.DRAW_BLOOD_HYPO] > -1)
                         {
                             AwayTeamView.score.ExtendTimer(30);
                             game.UpdateScoreCommand(50, 30);
                         }
                         break;
-                    case (int)DoctorView.DRAW_BLOOD_HYPO:
+                    case DoctorView.DRAW_BLOOD_HYPO:
                         hypos[hypo_selected]++;
                         if (player_selected == 0)
                         {
@@ -781,7 +781,7 @@ namespace ArtemisAway
                             blood_drawn[player_selected - 1] = true;
                         }
                         break;
-                    case (int)DoctorView.CURE_HYPO:
+                    case DoctorView.CURE_HYPO:
                         if (player_selected == 0)
                         {
                             AwayTeamView.score.CureUsed();

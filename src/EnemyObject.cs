@@ -63,7 +63,7 @@ namespace ArtemisAway
 			}
 			else
 			{
-				subtype = (int) (AwayTeamGame.Random() * (double) MAX_TYPE);
+				subtype = (int) (AwayTeamGame.Random() * MAX_TYPE);
 				if (subtype < 2)
 					subtype = 2;
 				if (subtype == TORGOTH && !include_torgoth)
@@ -1098,8 +1098,7 @@ namespace ArtemisAway
 
 		private void CopyTerranPortrait(Canvas c_temp, Bitmap b_temp)
 		{
-			var ptype = AwayTeamGame.Random();
-			if (ptype > 0.5)
+			if (AwayTeamGame.Random() > 0.5)
 			{
 				CopyPortrait(c_temp, b_temp, 0);
 				CopyPortraitThreeCol(c_temp, b_temp, 6, 1, 0);
@@ -1128,7 +1127,7 @@ namespace ArtemisAway
 					mixUp += 3;
 				if (mixUp > 11)
 					mixUp += 3;
-				srcRect = new Rect(1542 * 2 + (514 * (mixUp % 3)), 514 * (int) (mixUp / 3), 512 + 1542 * 2 + (514 * (mixUp % 3)), 512 + (514 * (int) (mixUp / 3)));
+				srcRect = new Rect(1542 * 2 + (514 * (mixUp % 3)), 514 * (mixUp / 3), 512 + 1542 * 2 + (514 * (mixUp % 3)), 512 + (514 * (mixUp / 3)));
 				c_temp.DrawBitmap(b_temp, srcRect, destRect, null);
 				CopyPortraitThreeCol(c_temp, b_temp, 18, 0, 1542 * 2);
 				if (AwayTeamGame.Random() < 0.5)
@@ -1180,7 +1179,7 @@ namespace ArtemisAway
 		private void CopyPortraitThreeCol(Canvas c_temp, Bitmap b_temp, int options, int start, int offset)
 		{
 			var piece = (int) (AwayTeamGame.Random() * options) + start;
-			srcRect = new Rect(offset + (514 * (piece % 3)), 1 + (514 * (int) (piece / 3)), 512 + offset + (514 * (piece % 3)), 513 + (514 * (int) (piece / 3)));
+			srcRect = new Rect(offset + (514 * (piece % 3)), 1 + (514 * (piece / 3)), 512 + offset + (514 * (piece % 3)), 513 + (514 * (piece / 3)));
 			c_temp.DrawBitmap(b_temp, srcRect, destRect, null);
 		}
 

@@ -248,8 +248,7 @@ namespace ArtemisAway
                 return;
             }
 
-            int id = button.Id;
-            switch (id) {
+            switch (button.Id) {
                 case Resource.Id.torsafenButton: {
                     soundPool.Play (uibeepID, uibeepVol, uibeepVol, 0, 0, 1f);
                     category = 0;

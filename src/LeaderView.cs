@@ -156,15 +156,13 @@ namespace ArtemisAway
         public void AddMessage(int comm, int choice)
         {
             messages.Add(new Message(comm, choice, messages.Count));
-            int message_count = GetMessageCount();
-            readout_panel.AutoScroll(message_count);
+            readout_panel.AutoScroll(GetMessageCount());
         }
 
         public void AddMessage(int comm, string text)
         {
             messages.Add(new Message(comm, text, messages.Count));
-            int message_count = GetMessageCount();
-            readout_panel.AutoScroll(message_count);
+            readout_panel.AutoScroll(GetMessageCount());
         }
 
         public void ClearMessages()

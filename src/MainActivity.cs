@@ -112,7 +112,7 @@ namespace ArtemisAway
 
             Intent intent = new Intent (this, typeof(RoleActivity));
 
-            string ipAddress = ((EditText)FindViewById<EditText> (Resource.Id.editText)).Text;
+            string ipAddress = FindViewById<EditText> (Resource.Id.editText).Text;
             if (System.String.IsNullOrEmpty (ipAddress)) {
                 Toast.MakeText (Application.Context, Resource.String.no_ip_message, ToastLength.Short).Show ();
                 FindViewById<Button> (Resource.Id.joinButton).Enabled = true;

@@ -22,12 +22,11 @@ namespace ArtemisAway
         // Used to deal with Chat Buttons, which correspond to pre-defined strings with a given index
         public Message(int communicator, int choice, int id)
         {
-            string text = "";
             type = communicator;
             if (type == 4)
                 type = 3;
 
-            text = default_text[communicator][choice];
+            string text = default_text[communicator][choice];
 
             if (text.Length > 14)
             {

@@ -9,7 +9,7 @@ namespace ArtemisAway
         }
         public System.Collections.Generic.IEnumerator<Message> GetEnumerator()
         {
-            return (System.Collections.Generic.IEnumerator<Message>)messages.GetEnumerator();
+            return messages.GetEnumerator();
         }
         System.Collections.IEnumerator GetEnumeratorImpl()
         {

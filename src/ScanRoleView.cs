@@ -95,8 +95,7 @@ namespace ArtemisAway {
                             repaired = true;
                         }
 
-                        int rsv = last_analyze_target.GetResistance(frequency);
-                        switch (rsv) {
+                        switch (last_analyze_target.GetResistance(frequency)) {
                             case 0:
                                 if (hit_points < 75) {
                                     hit_points += analyze_repair;
