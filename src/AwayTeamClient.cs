@@ -108,19 +108,19 @@ namespace ArtemisAway {
 
         public override bool Update(long fps, long startFrameTime, ref long lastHitTaken) {
             bool hitTaken = false;
-            foreach (AwayTeamObject obj in GetMapEnumerable(100)) {
+            foreach (AwayTeamObject obj in GetMapEnumerable(NON_COVER_INDEX)) {
                 EnemyObject enemy = obj as EnemyObject;
                 if (enemy != null && !(enemy.GetStunLevel() < 0f) && enemy.IsHostile()) {
-                    if (obj.Dist < 0.25 && obj.GetSubtype() == 2) {
+                    if (obj.Dist < 0.25 && obj.GetSubtype() == EnemyObject.KRALIEN) {
                         last_enemy_grenade = -2L;
                     }
-                    if (obj.Dist < 5d && enemy.IsReadyToFire()) {
+                    if (obj.Dist < SHORT_RANGE && enemy.IsReadyToFire()) {
                         hitTaken = true;
                         if (lastHitTaken == -1L) {
                             lastHitTaken = startFrameTime;
                         }
                     }
-                    if (obj.Dist < 10d && last_enemy_grenade == -1L && !enemy.IsNative() && enemy.GetSubtype() == 5 && enemy.IsReadyToThrow()) {
+                    if (obj.Dist < 10d && last_enemy_grenade == -1L && !enemy.IsNative() && enemy.GetSubtype() == EnemyObject.SKARAAN && enemy.IsReadyToThrow()) {
                         last_enemy_grenade = startFrameTime;
                     }
                 }
@@ -228,11 +228,11 @@ namespace ArtemisAway {
                 ((EnemyObject)target).SetBluffed();
                 break;
             case 5:
-                ((EnemyObject)target).SetCommsOrder(1);
+                ((EnemyObject)target).SetCommsOrder(LeaderView.HAIL_ALLY_DEFEND);
                 ((EnemyObject)target).SetCommsTarget(destination);
                 break;
             case 6:
-                ((EnemyObject)target).SetCommsOrder(2);
+                ((EnemyObject)target).SetCommsOrder(LeaderView.HAIL_ALLY_ATTACK);
                 ((EnemyObject)target).SetCommsTarget(destination);
                 break;
             case 7:
@@ -423,15 +423,15 @@ namespace ArtemisAway {
         private static void ProcessIncomingPacket(StateObject state, AwayTeamClient game) {
             AwayTeamPacket packet = state.packet;
             switch (packet.GetPacketType()) {
-            case 1000:
+            case AwayTeamPacket.WELCOME_PACKET:
                 response = ((WelcomePacket)packet).GetMessage();
                 break;
-            case 1001:
+            case AwayTeamPacket.VERSION_PACKET:
                 if (!((VersionPacket)packet).Matches(AwayTeamGame.GetVersion())) {
                     response = "Version Mismatch - Simulation may not work properly";
                 }
                 break;
-            case 1002: {
+            case AwayTeamPacket.ROLE_STATUS_PACKET: {
                 byte[] status = ((RoleStatusPacket)packet).GetStatus();
                 for (int role = 0; role < 5; role++) {
                     if (status[role] == 1) {
@@ -445,10 +445,10 @@ namespace ArtemisAway {
                 AwayTeamGame.GameUpdated();
                 break;
             }
-            case 1003:
+            case AwayTeamPacket.PAUSE_PACKET:
                 game.SetPausedImpl(((PausePacket)packet).IsPaused());
                 break;
-            case 1004: {
+            case AwayTeamPacket.GAME_OBJECT_PACKET: {
                 GameObjectPacket objectPacket = (GameObjectPacket)packet;
                 int index = objectPacket.GetIndex();
                 if (game.map.Count > index) {
@@ -468,7 +468,7 @@ namespace ArtemisAway {
                 }
                 break;
             }
-            case 1005: {
+            case AwayTeamPacket.PLAYER_STATS_PACKET: {
                 PlayerStatsPacket statsPacket = (PlayerStatsPacket)packet;
                 for (int role = 0; role < 5; role++) {
                     game.SetHitPoints(statsPacket.GetHitPoints(role), role);
@@ -476,13 +476,13 @@ namespace ArtemisAway {
                 }
                 break;
             }
-            case 1006: {
+            case AwayTeamPacket.GAME_OVER_PACKET: {
                 int reason = ((GameOverPacket)packet).GetReason();
                 int elapsed = ((GameOverPacket)packet).GetElapsedTime();
                 game.SetGameOver(reason, elapsed, state.role);
                 break;
             }
-            case 1007: {
+            case AwayTeamPacket.SCENARIO_PACKET: {
                 AwayTeamView view = game.GetPlayerView(state.role);
                 if (view == null) {
                     break;
@@ -500,7 +500,7 @@ namespace ArtemisAway {
                 AwayTeamView.InitScore(numEnemies, numAllies, elapsed);
                 break;
             }
-            case 5004: {
+            case AwayTeamPacket.POWER_CELL_PACKET: {
                 int command = ((PowerCellPacket)packet).GetCommand();
                 int role = ((PowerCellPacket)packet).GetRole();
                 if (role != state.role) {
@@ -512,13 +512,13 @@ namespace ArtemisAway {
                 }
                 break;
             }
-            case 5006: {
+            case AwayTeamPacket.UPDATE_SCORE_PACKET: {
                 int category = ((UpdateScorePacket)packet).GetCategory();
                 int number = ((UpdateScorePacket)packet).GetNumber();
                 AwayTeamView.UpdateScore(category, number);
                 break;
             }
-            case 5009: {
+            case AwayTeamPacket.OBJECT_ACTIVE_PACKET: {
                 int index = ((ObjectActivePacket)packet).GetObjectIndex();
                 bool active = ((ObjectActivePacket)packet).IsActive();
                 ConsoleObject console = game.map[index] as ConsoleObject;
@@ -527,7 +527,7 @@ namespace ArtemisAway {
                 }
                 break;
             }
-            case 5010: {
+            case AwayTeamPacket.COMMS_MESSAGE_PACKET: {
                 CommsMessagePacket commsPacket = (CommsMessagePacket)packet;
                 int commsType = commsPacket.GetCommsType();
                 if (commsType < 2) {
@@ -542,7 +542,7 @@ namespace ArtemisAway {
                 game.ProcessCommsMessage(commsType, target, destination);
                 break;
             }
-            case 5011: {
+            case AwayTeamPacket.OBJECT_ANALYZED_PACKET: {
                 ObjectAnalyzedPacket analyzedPacket = (ObjectAnalyzedPacket)packet;
                 int index = analyzedPacket.GetObjectIndex();
                 float hitPoints = analyzedPacket.GetHitPoints();
@@ -552,7 +552,7 @@ namespace ArtemisAway {
                     break;
                 }
                 repairable.AddInstruction(analyzedPacket.GetInstructionArray());
-                if (state.role != 4) {
+                if (state.role != TECHNICIAN) {
                     break;
                 }
                 TechnicianView technician = (TechnicianView)game.GetPlayerView(state.role);
@@ -561,7 +561,7 @@ namespace ArtemisAway {
                 }
                 break;
             }
-            case 5012: {
+            case AwayTeamPacket.OBJECT_REPAIRED_PACKET: {
                 int index = ((ObjectRepairedPacket)packet).GetObjectIndex();
                 int currentInstruction = ((ObjectRepairedPacket)packet).GetCurrentInstruction();
                 IRepairable repairable = game.map[index] as IRepairable;

@@ -271,7 +271,7 @@ namespace ArtemisAway
             paused = true;
 
             GetPlayerView(role).SetGameOver(reason, elapsed_time);
-            if (reason == 4)
+            if (reason == AwayTeamScore.GAME_OVER_TIMEOUT)
             {
                 scenario.GameTimedOut(score);
             }
@@ -467,7 +467,7 @@ namespace ArtemisAway
             foreach (AwayTeamObject map_obj in GetMapEnumerable(NON_COVER_INDEX))
             {
                 ConsoleObject resupplier = map_obj as ConsoleObject;
-                if (resupplier != null && resupplier.GetSubtype() == 0 && map_obj.Dist < resupplyDist)
+                if (resupplier != null && resupplier.GetSubtype() == ConsoleObject.RESUPPLY_LOCKER && map_obj.Dist < resupplyDist)
                 {
                     resupplyObject = resupplier;
                     resupplyDist = map_obj.Dist;

@@ -63,7 +63,7 @@ namespace ArtemisAway
             selected = new RoleSelection();
         }
 
-        public AwayTeamObject(float min_dist, float max_dist) : this(0, 100)
+        public AwayTeamObject(float min_dist, float max_dist) : this(UNIDENTIFIED, 100)
         {
             Angle = (float)(AwayTeamGame.Random() * 360) - 180;
             Dist = (float)(AwayTeamGame.Random() * (max_dist - min_dist) + min_dist);
@@ -153,7 +153,7 @@ namespace ArtemisAway
 
         public virtual bool IsScanComplete()
         {
-            return scan_level > 0;
+            return scan_level > UNIDENTIFIED;
         }
 
         public bool IsDestroyed()
@@ -200,7 +200,7 @@ namespace ArtemisAway
 
         public virtual float GetHPDamage(int setting)
         {
-            float base_damage = 14f;
+            float base_damage = AwayTeamGame.PLAYER_DAMAGE;
             if (setting == 0)
             {
                 return base_damage * 0.75f;
@@ -265,7 +265,7 @@ namespace ArtemisAway
             }
             float ang = (int)newAngle - Angle;
             ang += (ang > 180 ? -360 : (ang < -180 ? 360 : 0));
-            return ang >= -10 && ang <= 10;
+            return ang >= -AwayTeamGame.BLASTER_ANGLE && ang <= AwayTeamGame.BLASTER_ANGLE;
         }
 
         public void SetLocation(float angle, float dist)
@@ -352,9 +352,9 @@ namespace ArtemisAway
         public virtual void DrawHealthIndicator(float x, float y, float grid, float strokeWidth,
                                     int role, Canvas canvas, Paint paint)
         {
-            if (role == 1 ||
-                    (role == 3 && IsBiological()) ||
-                    (role == 4 && !IsBiological()))
+            if (role == TACTICAL_ROLE ||
+                    (role == SCIENCE_ROLE && IsBiological()) ||
+                    (role == ENGINEERING_ROLE && !IsBiological()))
             {
                 float bar_left = x + strokeWidth * 24;
                 RectF bounds = new RectF();

@@ -248,7 +248,7 @@ namespace ArtemisAway
         public int GetEnemyKills()
         {
             var num_killed = 0;
-            for(var i = 2; i<6; i++)
+            for(var i = 2; i<EnemyObject.MAX_TYPE; i++)
             {
                 num_killed += killed[i];
             }
@@ -258,14 +258,14 @@ namespace ArtemisAway
 
         public int GetFriendlyKills()
         {
-            return killed[0]+killed[1]+killed[6];
+            return killed[0]+killed[1]+killed[NATIVE_RACE];
         }
 
         public void SetFriendlyKills(int kills,int ship_race)
         {
             if(ship_race<0||ship_race>1)
             {
-                killed[6] = kills;
+                killed[NATIVE_RACE] = kills;
             }
             else
             {
@@ -685,7 +685,7 @@ namespace ArtemisAway
             paint.Color = AwayTeamGame.GetTextColor();
             paint.TextSize = y_step;
             paint.FakeBoldText = false;
-            for(var i = 0; i<6; i++)
+            for(var i = 0; i<EnemyObject.MAX_TYPE; i++)
             {
                 if(killed[i]>0)
                 {

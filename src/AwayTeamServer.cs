@@ -255,7 +255,7 @@ namespace ArtemisAway
         public void GenerateMap(int difficulty, bool shipboard)
         {
             SetDifficulty(difficulty);
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < NON_COVER_INDEX; i++)
             {
                 map.Add(CoverObject.Create(shipboard));
             }
@@ -311,7 +311,7 @@ namespace ArtemisAway
                     // react to stun damage
                     if (GetStunLevel(i) < 100)
                     {
-                        float stun = GetStunLevel(i) + 5f / fps;
+                        float stun = GetStunLevel(i) + STUN_RECOVERY / fps;
                         if (stun > 100)
                             stun = 100;
                         SetStunLevel(stun, i);
@@ -322,7 +322,7 @@ namespace ArtemisAway
                         // With regen active, health regenerates quickly.
                         if (GetHitPoints(i) < 100)
                         {
-                            float hp = GetHitPoints(i) + 5f / fps;
+                            float hp = GetHitPoints(i) + DOCTOR_HEAL / fps;
                             if (hp > 100)
                                 hp = 100;
                             SetHitPoints(hp, i);
@@ -355,7 +355,7 @@ namespace ArtemisAway
                 }
                 else
                 {
-                    float hp = GetRegenAlly().GetHitPoints() + 5f / fps;
+                    float hp = GetRegenAlly().GetHitPoints() + DOCTOR_HEAL / fps;
                     if (hp > 100)
                         hp = 100;
                     GetRegenAlly().SetHitPoints(hp);
@@ -363,7 +363,7 @@ namespace ArtemisAway
             }
 
             // enemy unit logic
-            foreach (AwayTeamObject obj in GetMapEnumerable(100))
+            foreach (AwayTeamObject obj in GetMapEnumerable(NON_COVER_INDEX))
             {
                 if (obj is EnemyObject enemy)
                 {
@@ -375,7 +375,7 @@ namespace ArtemisAway
                     // Low stun recovers quickly, high stun recovers slowly
                     if (enemy.GetStunLevel() < 100)
                     {
-                        float stun = enemy.GetStunLevel() + 5f / fps;
+                        float stun = enemy.GetStunLevel() + STUN_RECOVERY / fps;
                         if (stun > 100)
                             stun = 100;
                         enemy.SetStunLevel(stun);
@@ -393,7 +393,7 @@ namespace ArtemisAway
                     // move the enemy unless they are overstunned
                     if (enemy.GetStunLevel() >= 0)
                     {
-                        float distance = 0.5f * enemy.GetStunLevel() / (fps * 100);
+                        float distance = ENEMY_SPEED * enemy.GetStunLevel() / (fps * 100);
                         ConsoleObject console = null;
                         for (int i = map.Count - 6; i < map.Count; i++)
                         {
@@ -441,7 +441,7 @@ namespace ArtemisAway
                                         }
                                     }
                                     console.SetHitPoints(consoleHP);
-                                    if (enemy.Dist < 10f)
+                                    if (enemy.Dist < LONG_RANGE)
                                     {
                                         combat = true;
                                     }
@@ -512,13 +512,13 @@ namespace ArtemisAway
                                     }
                                 }
                                 // Enemy fires at the group
-                                if (obj.Dist < 5 && enemy.IsReadyToFire())
+                                if (obj.Dist < SHORT_RANGE && enemy.IsReadyToFire())
                                 {
                                     combat = true;
                                     if (lastHitTaken == -1)
                                         lastHitTaken = startFrameTime;
                                     // choose a random target taking into account target availability
-                                    int target = 2;
+                                    int target = MARINE;
                                     if (IsRoleAvailable(target) || AwayTeamGame.Random() > 0.5)
                                     {
                                         target = (int)(AwayTeamGame.Random() * 5);
@@ -550,7 +550,7 @@ namespace ArtemisAway
                                 else if (enemy.IsReadyToFire())
                                 {
                                     // fires at closest ally
-                                    EnemyObject closest_enemy = enemy.GetNearestEnemy(GetMapEnumerable(100));
+                                    EnemyObject closest_enemy = enemy.GetNearestEnemy(GetMapEnumerable(NON_COVER_INDEX));
                                     if (closest_enemy != null)
                                     {
                                         float hit = enemy.GetPlayerDamage(GetDifficulty());
@@ -580,7 +580,7 @@ namespace ArtemisAway
                                 EnemyObject closestEnemy = enemy.GetLastTarget();
                                 if (closestEnemy == null)
                                 {
-                                    closestEnemy = enemy.GetNearestEnemy(GetMapEnumerable(100));
+                                    closestEnemy = enemy.GetNearestEnemy(GetMapEnumerable(NON_COVER_INDEX));
                                 }
                                 if (closestEnemy != null)
                                 {
@@ -589,7 +589,7 @@ namespace ArtemisAway
                                     {
                                         hit /= 2;
                                     }
-                                    if (enemy.GetDistanceTo(closestEnemy) > 5)
+                                    if (enemy.GetDistanceTo(closestEnemy) > SHORT_RANGE)
                                     {
                                         hit /= 2;
                                     }
@@ -606,7 +606,7 @@ namespace ArtemisAway
 
                                     closestEnemy.SetHitPoints(hitPoints);
                                     closestEnemy.SetStunLevel(closestEnemy.GetStunLevel() - (hit * 2));
-                                    if (enemy.Dist < 10)
+                                    if (enemy.Dist < LONG_RANGE)
                                     {
                                         combat = true;
                                     }
@@ -751,7 +751,7 @@ namespace ArtemisAway
                 {
                     switch (type)
                     {
-                        case 2:
+                        case MarineView.EMP_GRENADE:
                             if (obj is EnemyObject g)
                             {
                                 g.SlowFireRate();
@@ -766,9 +766,9 @@ namespace ArtemisAway
                                 obj.SetHitPoints(hitPoints);
                             }
                             break;
-                        case 1:
-                        case 3:
-                            float hitPts = obj.GetHitPoints() - 80;
+                        case MarineView.FRAG_GRENADE:
+                        case MarineView.LIMPET_MINE:
+                            float hitPts = obj.GetHitPoints() - GRENADE_DAMAGE;
                             if (hitPts <= 0)
                             {
                                 obj.SetHitPoints(0);
@@ -778,7 +778,7 @@ namespace ArtemisAway
                                 obj.SetHitPoints(hitPts);
                             }
                             break;
-                        case 0:
+                        case MarineView.STUN_GRENADE:
                             if (obj is EnemyObject enemy)
                             {
                                 float stun = enemy.GetStunLevel() - 160;
@@ -795,7 +795,7 @@ namespace ArtemisAway
                 {
                     switch (type)
                     {
-                        case 2:
+                        case MarineView.EMP_GRENADE:
                             // let the player handle this event, it will result in a command to notify the clients
                             if (i == hostRole)
                             {
@@ -806,12 +806,12 @@ namespace ArtemisAway
                                 SendPacketToClient(i, new PowerCellPacket(100, i));
                             }
                             break;
-                        case 1:
-                        case 3:
-                            float hitPoints = GetHitPoints(i) - 80;
+                        case MarineView.FRAG_GRENADE:
+                        case MarineView.LIMPET_MINE:
+                            float hitPoints = GetHitPoints(i) - GRENADE_DAMAGE;
                             SetHitPoints(hitPoints, i);
                             break;
-                        case 0:
+                        case MarineView.STUN_GRENADE:
                             float stun = GetStunLevel(i) - 160;
                             SetStunLevel(stun, i);
                             break;
@@ -824,7 +824,7 @@ namespace ArtemisAway
         {
             switch (hypo_selected)
             {
-                case 0:
+                case DoctorView.STIM_HYPO:
                     if (enemy != null)
                     {
                         enemy.SetStunLevel(100);
@@ -834,7 +834,7 @@ namespace ArtemisAway
                         SetStunLevel(100, role);
                     }
                     break;
-                case 1:
+                case DoctorView.BOOST_HYPO:
                     if (enemy != null)
                     {
                         enemy.SetHitPoints(100);
@@ -909,8 +909,8 @@ namespace ArtemisAway
                     if (resupply != null)
                     {
                         // make the objects visible again
-                        SendPacketToClient(2, new ObjectActivePacket(resupply, true));
-                        SendPacketToClient(3, new ObjectActivePacket(resupply, true));
+                        SendPacketToClient(MARINE, new ObjectActivePacket(resupply, true));
+                        SendPacketToClient(DOCTOR, new ObjectActivePacket(resupply, true));
                     }
                     break;
             }
@@ -946,12 +946,12 @@ namespace ArtemisAway
                     break;
                 case 5:
                     // move to destination
-                    ((EnemyObject)target).SetCommsOrder(1);
+                    ((EnemyObject)target).SetCommsOrder(LeaderView.HAIL_ALLY_DEFEND);
                     ((EnemyObject)target).SetCommsTarget(destination);
                     break;
                 case 6:
                     // run to destination
-                    ((EnemyObject)target).SetCommsOrder(2);
+                    ((EnemyObject)target).SetCommsOrder(LeaderView.HAIL_ALLY_ATTACK);
                     ((EnemyObject)target).SetCommsTarget(destination);
                     break;
                 case 7:
@@ -980,25 +980,25 @@ namespace ArtemisAway
             obj.SetHitPoints(hit_points);
             if (instr != null)
             {
-                if (hostRole == 1)
+                if (hostRole == SCOUT)
                 {
                     // security sends to the technician
-                    SendPacketToClient(4, new ObjectAnalyzedPacket(obj, hit_points, instr));
+                    SendPacketToClient(TECHNICIAN, new ObjectAnalyzedPacket(obj, hit_points, instr));
                 }
-                else if (hostRole == 4)
+                else if (hostRole == TECHNICIAN)
                 {
                     // regardless of whether or not the technician was doing the analysis, other team members
                     // need to be notified about the analyzed device, by sending it to security
-                    SendPacketToClient(1, new ObjectAnalyzedPacket(obj, hit_points, instr));
+                    SendPacketToClient(SCOUT, new ObjectAnalyzedPacket(obj, hit_points, instr));
                 }
             }
         }
 
         public override void ObjectRepaired(AwayTeamObject obj, int current_instruction)
         {
-            if (hostRole == 4)
+            if (hostRole == TECHNICIAN)
             {
-                SendPacketToClient(1, new ObjectRepairedPacket(obj, current_instruction));
+                SendPacketToClient(SCOUT, new ObjectRepairedPacket(obj, current_instruction));
             }
         }
 
@@ -1147,7 +1147,7 @@ namespace ArtemisAway
                 }
                 acceptedClient = state;
                 Log.Debug(TAG, "Connection request " + clientSockets.Count);
-                handler.BeginReceive(state.buffer, 0, 24, 0,
+                handler.BeginReceive(state.buffer, 0, AwayTeamPacket.HEADER_LENGTH, 0,
                     new AsyncCallback(ReadCallback), state);
             }
             catch (ObjectDisposedException)
@@ -1186,10 +1186,10 @@ namespace ArtemisAway
                     if (state.packet == null)
                     {
                         // need a header
-                        if (bytesRead < 24)
+                        if (bytesRead < AwayTeamPacket.HEADER_LENGTH)
                         {
                             state.bytesRead = bytesRead;
-                            handler.BeginReceive(state.buffer, bytesRead, 24 - bytesRead, 0, new AsyncCallback(ReadCallback), state);
+                            handler.BeginReceive(state.buffer, bytesRead, AwayTeamPacket.HEADER_LENGTH - bytesRead, 0, new AsyncCallback(ReadCallback), state);
                             return; // incomplete
                         }
                         state.packet = AwayTeamPacket.ParsePacket(state.buffer);
@@ -1218,12 +1218,12 @@ namespace ArtemisAway
                             return; // incomplete
                         }
                         state.packet.ParsePayload(state.buffer);
-                        Log.Verbose(TAG, "Read " + (state.packet.GetPayloadLength() + 24) + " bytes from socket.");
+                        Log.Verbose(TAG, "Read " + (state.packet.GetPayloadLength() + AwayTeamPacket.HEADER_LENGTH) + " bytes from socket.");
                         Log.Debug(TAG, "Packet: " + state.packet);
                         ProcessIncomingPacket(state, (AwayTeamServer) GetGame());
                         state.packet = null;
                         state.bytesRead = 0;
-                        handler.BeginReceive(state.buffer, 0, 24, 0,
+                        handler.BeginReceive(state.buffer, 0, AwayTeamPacket.HEADER_LENGTH, 0,
                             new AsyncCallback(ReadCallback), state);
 
                     }
@@ -1358,7 +1358,7 @@ namespace ArtemisAway
             AwayTeamPacket packet = state.packet;
             switch (packet.GetPacketType())
             {
-                case 5000:
+                case AwayTeamPacket.SET_ROLE_PACKET:
                     // Set Role Packet
                     int index = ((SetRolePacket)packet).GetRole();
                     if (state.role != index)
@@ -1390,7 +1390,7 @@ namespace ArtemisAway
                         GameUpdated();
                     }
                     break;
-                case 5001:
+                case AwayTeamPacket.READY_PACKET:
                     // Role initialization
                     if (state.role != -1)
                     {
@@ -1410,14 +1410,14 @@ namespace ArtemisAway
                         Send(state.workSocket, new PausePacket(game.IsPaused()));
                     }
                     break;
-                case 5002:
+                case AwayTeamPacket.OBJECT_SELECTED_PACKET:
                     // Object selected
                     int selected_index = ((ObjectSelectedPacket)packet).GetObjectIndex();
                     RoleSelection.Select role = ((ObjectSelectedPacket)packet).GetRole();
                     bool selected = ((ObjectSelectedPacket)packet).IsSelected();
                     game.map[selected_index].SetSelected(selected, role);
                     break;
-                case 5003:
+                case AwayTeamPacket.BLASTER_FIRED_PACKET:
                     // Blaster fired
                     float damage = ((BlasterFiredPacket)packet).GetDamage();
                     int objIndex = ((BlasterFiredPacket)packet).GetObjectIndex();
@@ -1425,13 +1425,13 @@ namespace ArtemisAway
                     AwayTeamObject target = game.map[objIndex];
                     game.BlasterFired(damage, target, setting);
                     break;
-                case 5004:
+                case AwayTeamPacket.POWER_CELL_PACKET:
                     // sent to the server if a client orders the action.
                     int command = ((PowerCellPacket)packet).GetCommand();
                     int role2 = ((PowerCellPacket)packet).GetRole();
                     game.PowerCellCommand(command, role2);
                     break;
-                case 5005:
+                case AwayTeamPacket.GRENADE_EXPLODES_PACKET:
                     // Grenade explodes
                     int grenade = ((GrenadeExplodesPacket)packet).GetGrenadeType();
                     float targetX = ((GrenadeExplodesPacket)packet).GetTargetX();
@@ -1439,7 +1439,7 @@ namespace ArtemisAway
                     float targetDist = ((GrenadeExplodesPacket)packet).GetDist();
                     game.PlayerGrenadeExplodes(grenade, targetX, targetY, targetDist);
                     break;
-                case 5006:
+                case AwayTeamPacket.UPDATE_SCORE_PACKET:
                     // Update score
                     int category = ((UpdateScorePacket)packet).GetCategory();
                     int number = ((UpdateScorePacket)packet).GetNumber();
@@ -1456,7 +1456,7 @@ namespace ArtemisAway
                         }
                     }
                     break;
-                case 5007:
+                case AwayTeamPacket.MEDIKIT_USED_PACKET:
                     // Medikit used
                     int hypo_type = ((MedikitUsedPacket)packet).GetHypoType();
                     int role3 = ((MedikitUsedPacket)packet).GetRole();
@@ -1472,12 +1472,12 @@ namespace ArtemisAway
                     }
                     game.MedikitUsed(hypo_type, role3, ally);
                     break;
-                case 5008:
+                case AwayTeamPacket.OBJECT_SCANNED_PACKET:
                     // Object scanned
                     int obj_index2 = ((ObjectScannedPacket)packet).GetObjectIndex();
                     game.ObjectScanned(game.map[obj_index2]);
                     break;
-                case 5009:
+                case AwayTeamPacket.OBJECT_ACTIVE_PACKET:
                     // Object active
                     int obj_index3 = ((ObjectActivePacket)packet).GetObjectIndex();
                     bool active = ((ObjectActivePacket)packet).IsActive();
@@ -1496,7 +1496,7 @@ namespace ArtemisAway
                         }
                     }
                     break;
-                case 5010:
+                case AwayTeamPacket.COMMS_MESSAGE_PACKET:
                     // Comms message
                     int type = ((CommsMessagePacket)packet).GetCommsType();
                     if (type < 2)
@@ -1547,7 +1547,7 @@ namespace ArtemisAway
                         }
                     }
                     break;
-                case 5011:
+                case AwayTeamPacket.OBJECT_ANALYZED_PACKET:
                     // Object analyzed
                     int index2 = ((ObjectAnalyzedPacket)packet).GetObjectIndex();
                     float hitPoints = ((ObjectAnalyzedPacket)packet).GetHitPoints();
@@ -1557,27 +1557,27 @@ namespace ArtemisAway
                         if (game.map[index2] is IRepairable fixable)
                         {
                             fixable.AddInstruction(((ObjectAnalyzedPacket)packet).GetInstructionArray());
-                            if (game.hostRole == 4)
+                            if (game.hostRole == TECHNICIAN)
                             {
                                 ((TechnicianView)game.GetPlayerView(game.hostRole)).CheckForRepaired(fixable);
                             }
                         }
-                        if (game.hostRole != 1 && game.hostRole != 4)
+                        if (game.hostRole != SCOUT && game.hostRole != TECHNICIAN)
                         {
                             // a technician or security person is receiving this and the object has been analyzed
                             // we need to notify all of the others.
-                            if (state.role == 1)
+                            if (state.role == SCOUT)
                             {
-                                game.SendPacketToClient(4, packet);
+                                game.SendPacketToClient(TECHNICIAN, packet);
                             }
                             else
                             {
-                                game.SendPacketToClient(1, packet);
+                                game.SendPacketToClient(SCOUT, packet);
                             }
                         }
                     }
                     break;
-                case 5012:
+                case AwayTeamPacket.OBJECT_REPAIRED_PACKET:
                     // Object repaired
                     int index3 = ((ObjectRepairedPacket)packet).GetObjectIndex();
                     int currentInstruction = ((ObjectRepairedPacket)packet).GetCurrentInstruction();
@@ -1594,9 +1594,9 @@ namespace ArtemisAway
                     }
                     // this packet only comes from a technician currently.  If we have support for all roles
                     // being able to repair devices, more work will need to be done.
-                    if (game.hostRole != 1)
+                    if (game.hostRole != SCOUT)
                     {
-                        game.SendPacketToClient(1, packet);
+                        game.SendPacketToClient(SCOUT, packet);
                     }
                     break;
             }
@@ -1668,7 +1668,7 @@ namespace ArtemisAway
             }
             if (AwayTeamGame.score.GetScenarioState() > 0)
             {
-                Send(state.workSocket, new UpdateScorePacket(52, score.GetScenarioState()));
+                Send(state.workSocket, new UpdateScorePacket(AwayTeamPacket.SCORE_SCENARIO_STATE, score.GetScenarioState()));
             }
             if (AwayTeamGame.score.GetScenarioStep() > 0)
             {
@@ -1678,7 +1678,7 @@ namespace ArtemisAway
             {
                 if (AwayTeamGame.score.GetResourceCount(i) > 0)
                 {
-                    Send(state.workSocket, new UpdateScorePacket(70 + i, score.GetResourceCount(i)));
+                    Send(state.workSocket, new UpdateScorePacket(AwayTeamPacket.SCORE_BLOOD_SAMPLE + i, score.GetResourceCount(i)));
                 }
             }
             for (int i = 0; i <= 6; i++)

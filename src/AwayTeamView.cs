@@ -408,7 +408,7 @@ namespace ArtemisAway
                 case 51:
                     score.DeactivateTimer();
                     break;
-                case 52:
+                case AwayTeamPacket.SCORE_SCENARIO_STATE:
                     score.SetScenarioState(number);
                     break;
                 case 53:
@@ -417,8 +417,8 @@ namespace ArtemisAway
                 default:
                     if(category >= 100){
                         score.SetKilled(category - 100, number, false);
-                    }else if(category >= 70){
-                        score.SetResourceCount(category - 70, number);
+                    }else if(category >= AwayTeamPacket.SCORE_BLOOD_SAMPLE){
+                        score.SetResourceCount(category - AwayTeamPacket.SCORE_BLOOD_SAMPLE, number);
                     }
                     break;
             }
@@ -596,7 +596,7 @@ namespace ArtemisAway
                         if (game is AwayTeamServer)
                         {
                             // 4 is Timer Expired
-                            game.SetGameOver(4, 
+                            game.SetGameOver(AwayTeamScore.GAME_OVER_TIMEOUT, 
                                 (int)(startFrameTime - score.GetStartTime()), role);
                         }
                     }
@@ -627,7 +627,7 @@ namespace ArtemisAway
         {
             // Check to see if game is over
             bool intruders_all_down = true;
-            for(int index = 100; index < game.GetMapObjectCount(); index++){
+            for(int index = AwayTeamGame.NON_COVER_INDEX; index < game.GetMapObjectCount(); index++){
                 AwayTeamObject obj = game.GetMapObject(index);
                 if (!obj.HasBeenDestroyed())
                 {
@@ -660,14 +660,14 @@ namespace ArtemisAway
                 if (intruders_all_down)
                 {
                     // 3 is Phasers Down
-                    game.SetGameOver(3, 
+                    game.SetGameOver(AwayTeamScore.GAME_OVER_WON, 
                         (int)(startFrameTime - score.GetStartTime()), role);
                 }
             }
             else if (game.IsScenarioComplete())
             {
                     // 5 is Mission Accomplished
-                    game.SetGameOver(5, 
+                    game.SetGameOver(AwayTeamScore.GAME_OVER_COMPLETE, 
                         (int)(Environment.TickCount - score.GetStartTime()), role);
             }
 
@@ -724,7 +724,7 @@ namespace ArtemisAway
                 if (players_all_down)
                 {
                     // 2 is Creature Feature
-                    game.SetGameOver(2, 
+                    game.SetGameOver(AwayTeamScore.GAME_OVER_LOST, 
                         (int)(startFrameTime - score.GetStartTime()), role);
                 }
             }
@@ -740,7 +740,7 @@ namespace ArtemisAway
             stun_locked = false;
             // Destroy unneeded map targets
             options_bounds = null;
-            for (int index = 100; index < game.GetMapObjectCount(); index++)
+            for (int index = AwayTeamGame.NON_COVER_INDEX; index < game.GetMapObjectCount(); index++)
             {
                 AwayTeamObject obj = game.GetMapObject(index);
                 if (!obj.HasBeenDestroyed())
@@ -1771,7 +1771,7 @@ namespace ArtemisAway
                                 if (score.IsGameRunning())
                                 {
                                     // 1 is Aborted game
-                                    game.SetGameOver(1, 
+                                    game.SetGameOver(AwayTeamScore.GAME_OVER_END, 
                                         (int)(Environment.TickCount - score.GetStartTime()), role);
                                     game.SetPaused(true);
                                 }
@@ -1956,7 +1956,7 @@ namespace ArtemisAway
         {
             if (auto_fire && primary_button.Contains(x, y))
             {
-                if (blaster_mode || role == 2)
+                if (blaster_mode || role == AwayTeamGame.MARINE)
                 {
                     if (!game.IsPaused())
                     {
@@ -2056,7 +2056,7 @@ namespace ArtemisAway
                     soundPool.Play(reloadID, reloadVol, reloadVol, 0, 0, 1);
                     power_cells--;
                     shots = max_shots;
-                    game.PowerCellCommand(1, 4);
+                    game.PowerCellCommand(1, AwayTeamGame.TECHNICIAN);
                 }
                 return true;
             }
@@ -2069,7 +2069,7 @@ namespace ArtemisAway
             if (last_shot_fired != -1)
             {
                 long click_time = Environment.TickCount - last_shot_fired;
-                if (click_time < 2000)
+                if (click_time < AwayTeamGame.FIRE_RATE)
                 {
                     return;
                 }
@@ -2093,23 +2093,23 @@ namespace ArtemisAway
                 // Otherwise, choose nearest in angle target
                 lock (this)
                 {
-                    bool retarget = (objectSelected == null || objectSelected.Dist > 10 || !objectSelected.IsWithinBlasterAngle(angle));
+                    bool retarget = (objectSelected == null || objectSelected.Dist > AwayTeamGame.LONG_RANGE || !objectSelected.IsWithinBlasterAngle(angle));
                     if (retarget || !(objectSelected is EnemyObject))
                     {
                         bool found = false;
-                        float angleFound = 10.0f;
+                        float angleFound = AwayTeamGame.BLASTER_ANGLE;
 
-                        IEnumerator<AwayTeamObject> enumerator = GetMapEnumerable(retarget ? 0 : 100).GetEnumerator();
+                        IEnumerator<AwayTeamObject> enumerator = GetMapEnumerable(retarget ? 0 : AwayTeamGame.NON_COVER_INDEX).GetEnumerator();
                         while (enumerator.MoveNext())
                         {
                             AwayTeamObject obj = enumerator.Current;
                             if (obj is CoverObject || obj is EnemyObject)
                             {
-                                if ((obj.Dist < 10) && obj.IsWithinBlasterAngle(angle))
+                                if ((obj.Dist < AwayTeamGame.LONG_RANGE) && obj.IsWithinBlasterAngle(angle))
                                 {
-                                    if (((GameEnumerator)enumerator).GetIndex() == 100)
+                                    if (((GameEnumerator)enumerator).GetIndex() == AwayTeamGame.NON_COVER_INDEX)
                                     {
-                                        angleFound = 10.0f;
+                                        angleFound = AwayTeamGame.BLASTER_ANGLE;
                                     }
                                     float angleCheck = obj.Angle - angle;
                                     angleCheck += (angleCheck > 180) ? -360 : (angleCheck < -180) ? 360 : 0;
@@ -2137,7 +2137,7 @@ namespace ArtemisAway
                     {
                         if (enemy.IsBehindCover())
                         {
-                            if (enemy.Dist > 5 || AwayTeamGame.Random() > .5)
+                            if (enemy.Dist > AwayTeamGame.SHORT_RANGE || AwayTeamGame.Random() > .5)
                             {
                                 // Miss
                                 soundPool.Play(ricochetID, ricochetVol, ricochetVol, 0, 0, 1);
@@ -2145,7 +2145,7 @@ namespace ArtemisAway
                                 return;
                             }
                         }
-                        if (enemy.Dist > 5){
+                        if (enemy.Dist > AwayTeamGame.SHORT_RANGE){
                             damage = damage/2;
                         }
                     }

@@ -25,10 +25,10 @@ namespace ArtemisAway {
 
             if (hazard)
             {
-                return new BeaconObject(100, 3f, shipboard);
+                return new BeaconObject(EQUIPMENT, 3f, shipboard);
             }
 
-            return new BeaconObject(0, 3f, shipboard); 
+            return new BeaconObject(FOLIAGE, 3f, shipboard); 
         }
     }
 }

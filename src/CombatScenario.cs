@@ -34,7 +34,7 @@ namespace ArtemisAway
 
             for(var i = 0; i<num_enemies; i++)
             {
-                if(ship_race<2||ship_race>5)
+                if(ship_race<EnemyObject.KRALIEN||ship_race>EnemyObject.SKARAAN)
                 {
                     game.AddObjectToMap(new EnemyObject(25f,ship_race==-1,0));
                 }
@@ -42,7 +42,7 @@ namespace ArtemisAway
                 {
                     if(i<num_enemies/2)
                     {
-                        game.AddObjectToMap(new EnemyObject(25f,ship_race==4,ship_race));
+                        game.AddObjectToMap(new EnemyObject(25f,ship_race==EnemyObject.TORGOTH,ship_race));
                     }
                     else
                     {
@@ -50,7 +50,7 @@ namespace ArtemisAway
                     }
                 }
             }
-            if(ship_race<2||ship_race>5)
+            if(ship_race<EnemyObject.KRALIEN||ship_race>EnemyObject.SKARAAN)
             {
                 num_allies = (int)(AwayTeamGame.Random()*5)+1;
                 if(num_allies>AwayTeamGame.GetDifficulty())
@@ -61,7 +61,7 @@ namespace ArtemisAway
                 var race = ship_race;
                 if(random)
                 {
-                    race = (int)(AwayTeamGame.Random()*6);
+                    race = (int)(AwayTeamGame.Random()*EnemyObject.MAX_TYPE);
                 }
 
                 for(var i = 0; i<num_allies; i++)
@@ -71,7 +71,7 @@ namespace ArtemisAway
             }
 
             var orbit = 2f;
-            var console = new ConsoleObject(180f,orbit,0,2);
+            var console = new ConsoleObject(180f,orbit,ConsoleObject.RESUPPLY_LOCKER,AwayTeamObject.SCANNED);
             game.AddObjectToMap(console);
 
             if(AwayTeamGame.GetDifficulty()>3)
@@ -79,7 +79,7 @@ namespace ArtemisAway
                 orbit = 2.9f;
                 for(var i = 0; i<6; i++)
                 {
-                    console = new ConsoleObject((i*60)+30,orbit,1,2);
+                    console = new ConsoleObject((i*60)+30,orbit,ConsoleObject.FORCE_FIELD_GENERATOR,AwayTeamObject.SCANNED);
                     game.AddObjectToMap(console);
                 }
             }

@@ -75,7 +75,7 @@ namespace ArtemisAway
         private readonly float offset_x = float.NaN;
         private readonly float offset_y = float.NaN;
 
-        public ConsoleObject (float minDist, int subtype) : base (minDist, 35)
+        public ConsoleObject (float minDist, int subtype) : base (minDist, AwayTeamGame.MAX_DIST)
         {
             this.subtype = subtype;
 
@@ -142,12 +142,12 @@ namespace ArtemisAway
 
         public override bool IsScanComplete ()
         {
-            return this.scan_level > 1;
+            return this.scan_level > IDENTIFIED;
         }
 
         public override float GetHPDamage (int setting)
         {
-            float ret = 14;
+            float ret = AwayTeamGame.PLAYER_DAMAGE;
             if (setting == 0)
                 ret *= 0.75f;
             return ret;
@@ -323,8 +323,8 @@ namespace ArtemisAway
         {
             if (instructions.Count > repair_steps - 1)
                 return null;
-            int src_i = (int)(AwayTeamGame.Random () * 5.0);
-            int dst_i = (int)(AwayTeamGame.Random () * 5.0);
+            int src_i = (int)(AwayTeamGame.Random () * Instruction.NODE_COUNT);
+            int dst_i = (int)(AwayTeamGame.Random () * Instruction.NODE_COUNT);
             bool connect = src_i != dst_i;
             Instruction instr = new Instruction (src_i, dst_i, connect, true, this);
             instr.ToggleDuplicate (instructions);
@@ -346,14 +346,14 @@ namespace ArtemisAway
             instructions.Clear ();
             current_instruction = 0;
             destroyed = false;
-            if (subtype == POWER_CORE && score.GetScenarioState () > 4)
+            if (subtype == POWER_CORE && score.GetScenarioState () > RepairScenario.STATE_CORE_BREACH_CONSOLES)
             {
-                score.SetScenarioState (-1);
+                score.SetScenarioState (RepairScenario.STATE_CORE_BREACH_AVERTED);
                 AwayTeamGame.GetGame ().UpdateScoreCommand (AwayTeamPacket.SCORE_SCENARIO_STATE, score.GetScenarioState ());
             }
             else if (subtype >= BEAM_RELAYS && subtype < POWER_CORE)
             {
-                score.ResetScenarioState (4);
+                score.ResetScenarioState (RepairScenario.STATE_CORE_BREACH_CONSOLES);
                 AwayTeamGame.GetGame ().UpdateScoreCommand (AwayTeamPacket.SCORE_SCENARIO_STATE, score.GetScenarioState ());
             }
             for (int i = 0; i < 5; i++)
@@ -370,7 +370,7 @@ namespace ArtemisAway
         {
             if (subtype == POWER_CORE && instructions.Count == 0)
             {
-                score.RandomScenarioState (4);
+                score.RandomScenarioState (RepairScenario.STATE_CORE_BREACH_CONSOLES);
                 AwayTeamGame.GetGame ().UpdateScoreCommand (AwayTeamPacket.SCORE_SCENARIO_STATE, score.GetScenarioState ());
             }
         }
@@ -432,9 +432,9 @@ namespace ArtemisAway
             base.DrawHealthIndicator (x, y, grid, strokeWidth, test_role, canvas, paint);
 
             // Show frequency labels and resistance bars once fully scanned
-            if (scan_level == 2 && Dist <= 3.0)
+            if (scan_level == SCANNED && Dist <= 3.0)
             {
-                if (role == ENGINEERING_ROLE || role == TACTICAL_ROLE || role == 0)
+                if (role == ENGINEERING_ROLE || role == TACTICAL_ROLE || role == AwayTeamGame.LEADER)
                 {
                     paint.Color = Color.White;
                     paint.SetStyle (Paint.Style.Fill);
@@ -453,7 +453,7 @@ namespace ArtemisAway
                                 adjust = 3 * grid * 0.65f;
                         }
 
-                        if ((i != 0 && i != 4) | role != 0)
+                        if ((i != 0 && i != 4) | role != AwayTeamGame.LEADER)
                         {
                             canvas.DrawText (label [i], x + adjust, y + grid * 0.6f, paint);
                             int resistance = GetResistance (i);
@@ -502,7 +502,7 @@ namespace ArtemisAway
                         canvas.DrawText ("Blood Draw", full_point, y + grid * 1.05f, paint);
                         break;
                     case CURE_SYNTHESIZER:
-                        if (score.GetScenarioState () > 0)
+                        if (score.GetScenarioState () > ResearchScenario.STATE_ANALYZE_BLOOD)
                         {
                             canvas.DrawText ("Cure Formula:", full_point, y + grid * 0.3f, paint);
                             canvas.DrawText ("Blood 1", full_point, y + grid * 0.65f, paint);
@@ -617,7 +617,7 @@ namespace ArtemisAway
 
             if (Dist <= AwayTeamObject.SCANNER_DISTANCE)
             {
-                if (role == ENGINEERING_ROLE || role == 0)
+                if (role == ENGINEERING_ROLE || role == AwayTeamGame.LEADER)
                 {
                     if (subtype == HYDROPONICS)
                     {
@@ -664,8 +664,8 @@ namespace ArtemisAway
                 can_activate = role == SCIENCE_ROLE;
             if (subtype == HYDROPONICS)
             {
-                can_activate = role == SCIENCE_ROLE || role == ENGINEERING_ROLE || role == 0;
-                if (role == ENGINEERING_ROLE || role == 0)
+                can_activate = role == SCIENCE_ROLE || role == ENGINEERING_ROLE || role == AwayTeamGame.LEADER;
+                if (role == ENGINEERING_ROLE || role == AwayTeamGame.LEADER)
                 {
                     if (last_locked_time != -1 && last_activated_time == -1 && 
                         Environment.TickCount - last_locked_time > 3000 &&
@@ -691,7 +691,7 @@ namespace ArtemisAway
                         switch (subtype)
                         {
                             case SAMPLE_ANALYZER:
-                                score.SetScenarioState (1);
+                                score.SetScenarioState (ResearchScenario.STATE_SYNTHESIZE_CURE);
                                 AwayTeamGame.GetGame ().UpdateScoreCommand (AwayTeamPacket.SCORE_SCENARIO_STATE, score.GetScenarioState ());
                                 int res_needed = 5;
                                 int alkaloid = (int)(AwayTeamGame.Random () * 4.0);
@@ -726,11 +726,11 @@ namespace ArtemisAway
                                 AwayTeamGame.GetGame ().UpdateScoreCommand (AwayTeamPacket.SCORE_BLOOD_SAMPLE, score.GetResourceCount (AwayTeamScore.RES_BLOOD_SAMPLE));
                                 break;
                             case BOOST_SYNTHESIZER:
-                                ((DoctorView)last_activated_view).AddHypo (1);
+                                ((DoctorView)last_activated_view).AddHypo (DoctorView.BOOST_HYPO);
                                 break;
                             case CURE_SYNTHESIZER:
-                                ((DoctorView)last_activated_view).AddHypo (3);
-                                score.SetScenarioState (2);
+                                ((DoctorView)last_activated_view).AddHypo (DoctorView.CURE_HYPO);
+                                score.SetScenarioState (ResearchScenario.STATE_TEST_CURE);
                                 AwayTeamGame.GetGame ().UpdateScoreCommand (AwayTeamPacket.SCORE_SCENARIO_STATE, score.GetScenarioState ());
                                 break;
                             case HYDROPONICS:
@@ -783,7 +783,7 @@ namespace ArtemisAway
 
         protected override string GetLeftText (Context context)
         {
-            if (scan_level == 0)
+            if (scan_level == UNIDENTIFIED)
                 return "Tech Equipment";
             if (label == null)
             {
@@ -801,7 +801,7 @@ namespace ArtemisAway
 
         protected override string GetRightText (Context context)
         {
-            if (scan_level == 0)
+            if (scan_level == UNIDENTIFIED)
                 return context.Resources.GetString (ArtemisAway.Resource.String.Scan_Generic);
             if (console_descrip_array == null)
                 console_descrip_array = context.Resources.GetStringArray (ArtemisAway.Resource.Array.ConsoleDescripArray);
@@ -816,7 +816,7 @@ namespace ArtemisAway
             if (subtype >= SAMPLE_ANALYZER && subtype < HYDROPONICS)
                 can_activate = role == SCIENCE_ROLE;
             if (subtype == HYDROPONICS)
-                can_activate = role == SCIENCE_ROLE || role == ENGINEERING_ROLE || role == 0;
+                can_activate = role == SCIENCE_ROLE || role == ENGINEERING_ROLE || role == AwayTeamGame.LEADER;
             if (this.hit_points > 1 & can_activate)
             {
                 switch (subtype)
@@ -825,16 +825,16 @@ namespace ArtemisAway
                         if (active)
                         {
                             view.Resupply (true);
-                            return 0;
+                            return AwayTeamObject.NONE;
                         }
                         else
                             return AwayTeamObject.ACTIVATE_WARN;
                     case FORCE_FIELD_GENERATOR:
                         SetActive (!active);
                         if (active)
-                            return 3;
+                            return AwayTeamObject.POWER_UP;
                         else
-                            return 2;
+                            return AwayTeamObject.POWER_DOWN;
                     case SAMPLE_ANALYZER:
                         if (!active && ((DoctorView)view).TryAnalyzeSamples ())
                         {
@@ -888,7 +888,7 @@ namespace ArtemisAway
                             return AwayTeamObject.ACTIVATE_WARN;
                 }
             }
-            return 0;
+            return AwayTeamObject.NONE;
         }
 
         public string GetWarnMessage ()
@@ -907,7 +907,7 @@ namespace ArtemisAway
                     case RESUPPLY_LOCKER:
                         return "Leader must resupply";
                     case SAMPLE_ANALYZER:
-                        if (score.GetScenarioState () > 0)
+                        if (score.GetScenarioState () > ResearchScenario.STATE_ANALYZE_BLOOD)
                             return "Synthesize cure";
                         else if (score.GetResourceCount (AwayTeamScore.RES_BLOOD_SAMPLE) == 0)
                             return "Use blood in centrifuge";
@@ -924,7 +924,7 @@ namespace ArtemisAway
                     case BOOST_SYNTHESIZER:
                         return "Blood draw needed";
                     case CURE_SYNTHESIZER:
-                        if (score.GetScenarioState () == 0)
+                        if (score.GetScenarioState () == ResearchScenario.STATE_ANALYZE_BLOOD)
                             return "Cure formula needed";
                         else if (score.GetResourceCount (AwayTeamScore.RES_BLOOD_SAMPLE) < 1)
                             return "Blood sample needed";

@@ -9,7 +9,7 @@ namespace ArtemisAway
 		public const int FOLIAGE = 0;
 		public const int EQUIPMENT = 100;
 		
-		public CoverObject(int subtype, float minDist, bool shipboard) : base(minDist, 35.0f)
+		public CoverObject(int subtype, float minDist, bool shipboard) : base(minDist, AwayTeamGame.MAX_DIST)
 		{
 			this.subtype = subtype;
 		}
@@ -32,7 +32,7 @@ namespace ArtemisAway
 			if(equipment)
   				return new CoverObject(EQUIPMENT, 3.0f, shipboard);
   			else
-				return new CoverObject(0, 3.0f, shipboard);
+				return new CoverObject(FOLIAGE, 3.0f, shipboard);
 		}
 
 		public override bool IsBiological()

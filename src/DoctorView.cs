@@ -40,7 +40,7 @@ namespace ArtemisAway
         public DoctorView(Context context,
                             AwayTeamGame game,
                             int x, int y)
-            : base(context, game, x, y, 0, 3, RoleSelection.Select.DOCTOR)
+            : base(context, game, x, y, 0, AwayTeamGame.DOCTOR, RoleSelection.Select.DOCTOR)
         {
             float btntop;
             float btnleft;
@@ -180,7 +180,7 @@ namespace ArtemisAway
         //==============================================================================================================
         public bool TryAnalyzeSamples()
         {
-            if (AwayTeamView.score.GetResourceCount(0) < AwayTeamView.score.GetResourceNeeded(0))
+            if (AwayTeamView.score.GetResourceCount(AwayTeamScore.RES_BLOOD_SAMPLE) < AwayTeamView.score.GetResourceNeeded(AwayTeamScore.RES_BLOOD_SAMPLE))
                 return false; // insufficient materials
 
             for (int i = 1; i < AwayTeamView.score.GetNumResources(); i++)
@@ -189,14 +189,14 @@ namespace ArtemisAway
                     return false; // not enough resources
             }
 
-            AwayTeamView.score.AddResource(0, -AwayTeamView.score.GetResourceNeeded(0)); // remove resources
-            game.UpdateScoreCommand(70, AwayTeamView.score.GetResourceCount(0)); // update score
+            AwayTeamView.score.AddResource(AwayTeamScore.RES_BLOOD_SAMPLE, -AwayTeamView.score.GetResourceNeeded(AwayTeamScore.RES_BLOOD_SAMPLE)); // remove resources
+            game.UpdateScoreCommand(AwayTeamPacket.SCORE_BLOOD_SAMPLE, AwayTeamView.score.GetResourceCount(AwayTeamScore.RES_BLOOD_SAMPLE)); // update score
 
             for (int i = 1; i < AwayTeamView.score.GetNumResources(); i++)
             {
                 // remove resources
                 AwayTeamView.score.AddResource(i, -1);
-                game.UpdateScoreCommand(70 + i, AwayTeamView.score.GetResourceCount(i)); // update score
+                game.UpdateScoreCommand(AwayTeamPacket.SCORE_BLOOD_SAMPLE + i, AwayTeamView.score.GetResourceCount(i)); // update score
             }
             return true;
         }
@@ -206,7 +206,7 @@ namespace ArtemisAway
         //==============================================================================================================
         public bool TryCreateCure()
         {
-            if (AwayTeamView.score.GetResourceCount(0) < 1)
+            if (AwayTeamView.score.GetResourceCount(AwayTeamScore.RES_BLOOD_SAMPLE) < 1)
                 return false; // insufficient materials
 
             for (int i = 1; i < AwayTeamView.score.GetNumResources(); i++)
@@ -215,14 +215,14 @@ namespace ArtemisAway
                     return false; // not enough resources
             }
 
-            AwayTeamView.score.AddResource(0, -1); // remove resources
-            game.UpdateScoreCommand(70, AwayTeamView.score.GetResourceCount(0)); // update score
+            AwayTeamView.score.AddResource(AwayTeamScore.RES_BLOOD_SAMPLE, -1); // remove resources
+            game.UpdateScoreCommand(AwayTeamPacket.SCORE_BLOOD_SAMPLE, AwayTeamView.score.GetResourceCount(AwayTeamScore.RES_BLOOD_SAMPLE)); // update score
 
             for (int i = 1; i < AwayTeamView.score.GetNumResources(); i++)
             {
                 // remove resources
                 AwayTeamView.score.AddResource(i, -AwayTeamView.score.GetResourceNeeded(i));
-                game.UpdateScoreCommand(70 + i, AwayTeamView.score.GetResourceCount(i)); // update score
+                game.UpdateScoreCommand(AwayTeamPacket.SCORE_BLOOD_SAMPLE + i, AwayTeamView.score.GetResourceCount(i)); // update score
             }
             return true;
         }
@@ -249,7 +249,7 @@ namespace ArtemisAway
             // Standard Role information with left and right panes
             if (player_selected != 0
                 && !blaster_mode
-                && player_selected - 1 != 3
+                && player_selected - 1 != AwayTeamGame.DOCTOR
                 && !IsRoleAvailable(player_selected - 1))
             {
                 DrawTeammateIndicator(charHeight, strokeWidth);
@@ -263,7 +263,7 @@ namespace ArtemisAway
         {
             if (player_selected == 0
                 || blaster_mode
-                || player_selected - 1 == 3
+                || player_selected - 1 == AwayTeamGame.DOCTOR
                 || IsRoleAvailable(player_selected - 1))
             {
                 base.DrawRightOutputPane(charHeight, strokeWidth);
@@ -697,7 +697,7 @@ namespace ArtemisAway
                                 SetWarnMessage("Target already cured");
                                 return;
                             }
-                            if (hypo_selected == DoctorView.CURE_HYPO && AwayTeamView.score.GetScenarioState() == 2)
+                            if (hypo_selected == DoctorView.CURE_HYPO && AwayTeamView.score.GetScenarioState() == ResearchScenario.STATE_TEST_CURE)
                             {
                                 soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1);
                                 SetWarnMessage("Test cure on self");
@@ -791,7 +791,7 @@ namespace ArtemisAway
                         else
                         {
                             player_cured[player_selected - 1] = true;
-                            if (AwayTeamView.score.GetScenarioState() == 2)
+                            if (AwayTeamView.score.GetScenarioState() == ResearchScenario.STATE_TEST_CURE)
                             {
                                 double test_result = 1.0; // successful unless reduced below
                                 if (AwayTeamView.score.GetScenarioStep() < 3)
@@ -807,15 +807,15 @@ namespace ArtemisAway
                                 {
                                     AwayTeamView.score.NextScenarioStep();
                                     game.UpdateScoreCommand(53, AwayTeamView.score.GetScenarioStep()); // update new targets
-                                    AwayTeamView.score.SetScenarioState(0);
-                                    game.UpdateScoreCommand(52, AwayTeamView.score.GetScenarioState());
+                                    AwayTeamView.score.SetScenarioState(ResearchScenario.STATE_ANALYZE_BLOOD);
+                                    game.UpdateScoreCommand(AwayTeamPacket.SCORE_SCENARIO_STATE, AwayTeamView.score.GetScenarioState());
                                     DisplayBigMessage("Cure Failed");
                                     player_cured[player_selected - 1] = false;
                                     hypos[hypo_selected] = 0;
                                     return;
                                 }
-                                AwayTeamView.score.SetScenarioState(3);
-                                AwayTeamGame.GetGame().UpdateScoreCommand(52, AwayTeamView.score.GetScenarioState());
+                                AwayTeamView.score.SetScenarioState(ResearchScenario.STATE_ADMINISTER_CURE);
+                                AwayTeamGame.GetGame().UpdateScoreCommand(AwayTeamPacket.SCORE_SCENARIO_STATE, AwayTeamView.score.GetScenarioState());
                                 bool healed = true;
                                 for (int role = 0; role < 5; role++)
                                 {

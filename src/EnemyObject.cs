@@ -43,14 +43,14 @@ namespace ArtemisAway
 		private long last_shot_fired = -1;
 		private long last_grenade_thrown = -1;
 		private long last_surrender_request = -1;
-		private long fire_rate = 2000;
+		private long fire_rate = AwayTeamGame.FIRE_RATE;
 		private long taunt_time = -1;
 		private long bluff_time = -1;
 		private AwayTeamObject path_cover;
 		private EnemyObject last_target;
 
 		public EnemyObject(float minDist, bool include_torgoth, int exclude)
-			: base(minDist, 35f)
+			: base(minDist, AwayTeamGame.MAX_DIST)
 		{
 			if (exclude > 0)
 			{
@@ -64,10 +64,10 @@ namespace ArtemisAway
 			else
 			{
 				subtype = (int) (AwayTeamGame.Random() * MAX_TYPE);
-				if (subtype < 2)
-					subtype = 2;
+				if (subtype < KRALIEN)
+					subtype = KRALIEN;
 				if (subtype == TORGOTH && !include_torgoth)
-					subtype = 2;
+					subtype = KRALIEN;
 				side = ENEMY_SIDE;
 			}
 			stun_level = 100;
@@ -99,7 +99,7 @@ namespace ArtemisAway
 		}
 
 		public EnemyObject(float minDist, int subtype, bool nativ)
-			: base(minDist, 35f)
+			: base(minDist, AwayTeamGame.MAX_DIST)
 		{
 			this.subtype = subtype;
 			if (nativ)
@@ -260,7 +260,7 @@ namespace ArtemisAway
 
 		public override bool IsScanComplete()
 		{
-			return scan_level > 1;
+			return scan_level > IDENTIFIED;
 		}
 
 		public float GetStunLevel()
@@ -288,7 +288,7 @@ namespace ArtemisAway
 
 		public bool IsReadyToThrow()
 		{
-			if (last_grenade_thrown == -1 || Environment.TickCount - last_grenade_thrown > 30000)
+			if (last_grenade_thrown == -1 || Environment.TickCount - last_grenade_thrown > AwayTeamGame.THROW_RATE)
 			{
 				last_grenade_thrown = Environment.TickCount;
 				return true;
@@ -517,7 +517,7 @@ namespace ArtemisAway
 			taunt_time = Environment.TickCount;
 			path_cover = null;
 			mined_flash = -1;
-			SetCommsOrder(5);
+			SetCommsOrder(LeaderView.HAIL_ALLY_ADVANCE);
 		}
 
 		public void SetBluffed()
@@ -525,7 +525,7 @@ namespace ArtemisAway
 			bluff_time = Environment.TickCount;
 			path_cover = null;
 			mined_flash = -1;
-			SetCommsOrder(6);
+			SetCommsOrder(LeaderView.HAIL_ALLY_RETREAT);
 		}
 
 		public void SetCommsOrder(int order)
@@ -708,11 +708,11 @@ namespace ArtemisAway
 			{
 				switch (comms_order)
 				{
-				case 5:
+				case LeaderView.HAIL_ALLY_ADVANCE:
 					if (Dist > desired_dist)
 					{
 						SetLocation(Angle, Dist - moveDist);
-						if (IsHostile() && taunt_time != 0 && taunt_time != -1 && Environment.TickCount - taunt_time > 15000)
+						if (IsHostile() && taunt_time != 0 && taunt_time != -1 && Environment.TickCount - taunt_time > AwayTeamGame.TAUNT_DELAY)
 						{
 							SetCommsOrder(-1);
 							taunt_time = 0;
@@ -720,27 +720,27 @@ namespace ArtemisAway
 						return true;
 					}
 					break;
-				case 6:
+				case LeaderView.HAIL_ALLY_RETREAT:
 					SetLocation(Angle, Dist + moveDist);
 					if (Dist > 40f)
 					{
 						hit_points = 0;
 						SetCommsOrder(-1);
 					}
-					if (IsHostile() && bluff_time != 0 && bluff_time != -1 && Environment.TickCount - bluff_time > 15000)
+					if (IsHostile() && bluff_time != 0 && bluff_time != -1 && Environment.TickCount - bluff_time > AwayTeamGame.TAUNT_DELAY)
 					{
 						SetCommsOrder(-1);
 						bluff_time = 0;
 					}
 					return true;
-				case 7:
-				case 8:
-					int local_angle = comms_order == 7 ? 90 : 270;
+				case LeaderView.HAIL_ALLY_LEFT:
+				case LeaderView.HAIL_ALLY_RIGHT:
+					int local_angle = comms_order == LeaderView.HAIL_ALLY_LEFT ? 90 : 270;
 					var moveX1 = GetX() + (moveDist * (float) Math.Sin((Angle + local_angle) * Math.PI / 180));
 					var moveY1 = GetY() + (moveDist * (float) Math.Cos((Angle + local_angle) * Math.PI / 180));
 					SetCoordinates(moveX1, moveY1);
 					return true;
-				case 1:
+				case LeaderView.HAIL_ALLY_DEFEND:
 					if (path_cover is EnemyObject enemy)
 					{
 						if (path_cover.IsDestroyed() || enemy.IsSurrendered())
@@ -770,7 +770,7 @@ namespace ArtemisAway
 						}
 					}
 					return true;
-				case 2:
+				case LeaderView.HAIL_ALLY_ATTACK:
 					if (path_cover == null || path_cover.IsDestroyed() || ((EnemyObject) path_cover).IsSurrendered())
 					{
 						following_orders = false;
@@ -823,7 +823,7 @@ namespace ArtemisAway
 					}
 					return false;
 				}
-				if (MoveToObject(path_cover, moveDist, 0.5f))
+				if (MoveToObject(path_cover, moveDist, AwayTeamGame.COVER_RANGE))
 					return true;
 				if (mined_flash == -1)
 					mined_flash = Environment.TickCount;
@@ -833,7 +833,7 @@ namespace ArtemisAway
 
 		public override void Draw(float x, float y, float strokeWidth, float meterRange, float angle, Canvas canvas, Paint paint)
 		{
-			if (scan_level == 0)
+			if (scan_level == UNIDENTIFIED)
 			{
 				paint.Color = Color.Gray;
 			}
@@ -854,9 +854,9 @@ namespace ArtemisAway
 	
 		public override void DrawHealthIndicator(float x, float y, float grid, float strokeWidth, int role, Canvas canvas, Paint paint)
 		{
-			bool drawShields = scan_level == 2 && (role == 1 || role == 3);
-			bool drawSetting = scan_level == 2 && (role == 1 || role == 3 
-				|| role == 4 || role == 0);
+			bool drawShields = scan_level == SCANNED && (role == AwayTeamGame.SCOUT || role == AwayTeamGame.DOCTOR);
+			bool drawSetting = scan_level == SCANNED && (role == AwayTeamGame.SCOUT || role == AwayTeamGame.DOCTOR 
+				|| role == AwayTeamGame.TECHNICIAN || role == AwayTeamGame.LEADER);
 			float baseX = x + strokeWidth * 8;
 			float midX = x + strokeWidth * 12;
 			float endX = x + strokeWidth * 16;
@@ -921,7 +921,7 @@ namespace ArtemisAway
 				for (int j = 0; j < 5; j++)
 				{
 					float local_x = j * grid * 0.65f;
-					if (role == 3)
+					if (role == AwayTeamGame.DOCTOR)
 					{
 						if (j == 1 || j == 3)
 							continue;
@@ -930,7 +930,7 @@ namespace ArtemisAway
 						if (j == 4)
 							local_x = 3 * grid * 0.65f;
 					}
-					if (role != 4 || (j != 0 && j != 4))
+					if (role != AwayTeamGame.TECHNICIAN || (j != 0 && j != 4))
 					{
 						canvas.DrawText(label[j], x + local_x, y + (grid * 0.6f), paint);
 						var resistance = GetResistance(j);
@@ -956,7 +956,7 @@ namespace ArtemisAway
 
 		public void DrawIntelPane(float x, float y, int role, Canvas canvas, Paint paint)
 		{
-			if (role == 1 || role == 4 || role == 0)
+			if (role == AwayTeamGame.SCOUT || role == AwayTeamGame.TECHNICIAN || role == AwayTeamGame.LEADER)
 			{
 				string line1 = "";
 				if (IsSuicideBomber())
@@ -979,7 +979,7 @@ namespace ArtemisAway
 					paint.Color = AwayTeamGame.GetTextColor();
 				}
 			}
-			if (role == 3)
+			if (role == AwayTeamGame.DOCTOR)
 			{
 				string line2 = "";
 				if (IsPlagueCured())
@@ -1007,7 +1007,7 @@ namespace ArtemisAway
 
 		protected override string GetLeftText(Context context)
 		{
-			if (scan_level == 0)
+			if (scan_level == UNIDENTIFIED)
 			{
 				return "Unknown Lifeform";
 			}
@@ -1025,14 +1025,14 @@ namespace ArtemisAway
 				if (side < NATIVE_SIDE)
 					return enemy_race_array[subtype];
 				else
-					return enemy_race_array[subtype + 6];
+					return enemy_race_array[subtype + MAX_TYPE];
 			}
 		}
 
 		public override void DrawRightText(float x, float y, float width, float charHeight, Context context, Canvas canvas, Paint paint)
 		{
 			base.DrawRightText(x, y, width, charHeight, context, canvas, paint);
-			if (scan_level == 0)
+			if (scan_level == UNIDENTIFIED)
 				return;
 			if (b_portrait == null)
 			{
@@ -1185,7 +1185,7 @@ namespace ArtemisAway
 
 		protected override string GetRightText(Context context)
 		{
-			if (scan_level == 0)
+			if (scan_level == UNIDENTIFIED)
 			{
 				return context.Resources.GetString(Resource.String.no_data);
 			}
@@ -1198,7 +1198,7 @@ namespace ArtemisAway
 				if (side < NATIVE_SIDE)
 					return enemy_descrip_array[subtype];
 				else
-					return enemy_descrip_array[subtype + 6];
+					return enemy_descrip_array[subtype + MAX_TYPE];
 			}
 		}
 

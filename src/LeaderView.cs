@@ -81,7 +81,7 @@ namespace ArtemisAway
         private bool selecting_attack;
 
         public LeaderView(Android.Content.Context context, AwayTeamGame game, int x, int y)
-            : base(context, game, x, y, 0, 0, RoleSelection.Select.LEADER)
+            : base(context, game, x, y, 0, AwayTeamGame.LEADER, RoleSelection.Select.LEADER)
         {
             player_selected = 0;
 
@@ -264,7 +264,7 @@ namespace ArtemisAway
                     float hp = obj.GetHitPoints();
                     if (obj.IsReadyToSurrender())
                     {
-                        if (obj.GetSubtype() == 3)
+                        if (obj.GetSubtype() == EnemyObject.ARVONIAN)
                         {
                             if (obj.IsNativeShot())
                             {
@@ -288,8 +288,8 @@ namespace ArtemisAway
                     if (!obj.HasBeenTaunted())
                     {
                         rand = 0.2f;
-                        if (obj.GetSubtype() == 2 ||
-                            obj.GetSubtype() == 4)
+                        if (obj.GetSubtype() == EnemyObject.KRALIEN ||
+                            obj.GetSubtype() == EnemyObject.TORGOTH)
                             rand = 0;
                         if (AwayTeamGame.Random() > rand)
                         {
@@ -305,10 +305,10 @@ namespace ArtemisAway
                         if (!obj.HasBeenBluffed())
                         {
                             rand = 0.2f;
-                            if (obj.GetSubtype() == 3 ||
-                                obj.GetSubtype() == 4)
+                            if (obj.GetSubtype() == EnemyObject.ARVONIAN ||
+                                obj.GetSubtype() == EnemyObject.TORGOTH)
                                 rand = 0;
-                            else if (obj.GetSubtype() != 1)
+                            else if (obj.GetSubtype() != EnemyObject.XIMNI)
                                 rand = 0.7f;
                             if (AwayTeamGame.Random() > rand)
                             {
@@ -326,7 +326,7 @@ namespace ArtemisAway
                         bool isNative = false;
                         if (obj.IsNative())
                             isNative = true;
-                        if (isNative || obj.GetSubtype() == 5)
+                        if (isNative || obj.GetSubtype() == EnemyObject.SKARAAN)
                         {
                             if (isNative)
                                 AddMessage(COMMUNICATOR_ENEMY, "Are you truly peaceful?");
@@ -367,7 +367,7 @@ namespace ArtemisAway
                     {
                         if (AwayTeamGame.Random() > 0.5)
                         {
-                            AddMessage(2, "Select enemy to attack");
+                            AddMessage(COMMUNICATOR_NATIVE, "Select enemy to attack");
                             last_object_target = obj;
                             selecting_attack = true;
                             if (selecting_defend)
@@ -395,10 +395,10 @@ namespace ArtemisAway
                     {
                         switch (obj.GetLastOrder())
                         {
-                            case 1:
+                            case HAIL_ALLY_DEFEND:
                                 AddMessage(COMMUNICATOR_ALLY, "Defending selected target");
                                 break;
-                            case 2:
+                            case HAIL_ALLY_ATTACK:
                                 AddMessage(COMMUNICATOR_ALLY, "Attacking selected target");
                                 break;
                             default:

@@ -26,7 +26,7 @@ namespace ArtemisAway {
         private List<AwayTeamObject> objects_mined;
         private bool resupplied;
 
-        public MarineView (Context context, AwayTeamGame game, int x, int y) : base (context, game, x, y, 0, 2, RoleSelection.Select.MARINE) {
+        public MarineView (Context context, AwayTeamGame game, int x, int y) : base (context, game, x, y, 0, AwayTeamGame.MARINE, RoleSelection.Select.MARINE) {
             shots = 10;
             max_shots = 10;
             power_cells = 5;
@@ -60,10 +60,10 @@ namespace ArtemisAway {
         public override void Resupply (bool resupply) {
             if (resupply && !resupplied) {
                 soundPool.Play (reloadID, reloadVol, reloadVol, 0, 0, 1f);
-                grenades[0] = 4;
-                grenades[1] = 1;
-                grenades[2] = 2;
-                grenades[3] = 3;
+                grenades[STUN_GRENADE] = 4;
+                grenades[FRAG_GRENADE] = 1;
+                grenades[EMP_GRENADE] = 2;
+                grenades[LIMPET_MINE] = 3;
             }
             resupplied = resupply;
         }

@@ -23,8 +23,8 @@ namespace ArtemisAway
         public Message(int communicator, int choice, int id)
         {
             type = communicator;
-            if (type == 4)
-                type = 3;
+            if (type == LeaderView.COMMUNICATOR_ALLY_DIRECT)
+                type = ALLY;
 
             string text = default_text[communicator][choice];
 
@@ -47,8 +47,8 @@ namespace ArtemisAway
         public Message(int communicator, string text, int id)
         {
             type = communicator;
-            if (type == 4)
-                type = 3;
+            if (type == LeaderView.COMMUNICATOR_ALLY_DIRECT)
+                type = ALLY;
 
             if (text.Length > 14)
             {

@@ -24,7 +24,7 @@ namespace ArtemisAway
 
         public override int GetCategory()
         {
-            return 2;
+            return CATEGORY_REPAIR;
         }
 
         private void GenerateCoreBreach(int ship_race)
@@ -41,7 +41,7 @@ namespace ArtemisAway
             {
                 for (int i = 0; i < num_enemies; i++)
                 {
-                    if (ship_race < 2 || ship_race > 5)
+                    if (ship_race < EnemyObject.KRALIEN || ship_race > EnemyObject.SKARAAN)
                     {
                         game.AddObjectToMap(new EnemyObject(25f,
                                                     ship_race == -1, 0));
@@ -54,7 +54,7 @@ namespace ArtemisAway
                 }
             }
 
-            if (ship_race < 2 || ship_race > 5)
+            if (ship_race < EnemyObject.KRALIEN || ship_race > EnemyObject.SKARAAN)
             {
                 num_allies = 1 + (int)(AwayTeamGame.Random() * 4);
                 if (AwayTeamGame.GetDifficulty() < 5)
@@ -75,7 +75,7 @@ namespace ArtemisAway
                 int race = ship_race;
                 if (randomRace)
                 {
-                    race = (int)(AwayTeamGame.Random() * 6);
+                    race = (int)(AwayTeamGame.Random() * EnemyObject.MAX_TYPE);
                 }
                 for (int i = 0; i < num_allies; i++)
                 {
@@ -85,10 +85,10 @@ namespace ArtemisAway
             }
 
             float dist = 2;
-            ConsoleObject console = new ConsoleObject(180, dist, 0, 2);
+            ConsoleObject console = new ConsoleObject(180, dist, ConsoleObject.RESUPPLY_LOCKER, AwayTeamObject.SCANNED);
             game.AddObjectToMap(console);
 
-            console = new ConsoleObject(0, dist, 11, 2);
+            console = new ConsoleObject(0, dist, ConsoleObject.POWER_CORE, AwayTeamObject.SCANNED);
             game.AddObjectToMap(console);
 
             int steps = 6;
@@ -105,7 +105,7 @@ namespace ArtemisAway
             dist = 2.9f;
             for (int i = 0; i < 4; i++)
             {
-                console = new ConsoleObject(i * 90 + 45, dist, 7 + i, 2);
+                console = new ConsoleObject(i * 90 + 45, dist, ConsoleObject.BEAM_RELAYS + i, AwayTeamObject.SCANNED);
                 console.SetRepairSteps(steps);
                 game.AddObjectToMap(console);
             }
@@ -156,11 +156,11 @@ namespace ArtemisAway
                     {
                         steps = 8;
                     }
-                    foreach (AwayTeamObject obj in client.GetMapEnumerable(100))
+                    foreach (AwayTeamObject obj in client.GetMapEnumerable(AwayTeamGame.NON_COVER_INDEX))
                     {
                         ConsoleObject console = obj as ConsoleObject;
-                        if (console != null && console.GetSubtype() >= 7 &&
-                                console.GetSubtype() <= 11)
+                        if (console != null && console.GetSubtype() >= ConsoleObject.BEAM_RELAYS &&
+                                console.GetSubtype() <= ConsoleObject.POWER_CORE)
                         {
                             console.SetRepairSteps(steps);
                         }

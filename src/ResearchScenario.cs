@@ -70,7 +70,7 @@ namespace ArtemisAway
             int inf_index = 0;
             while (inf_index < num_enemies)
             {
-                EnemyObject enemy = game.GetMapObject(inf_index + 100) as EnemyObject;
+                EnemyObject enemy = game.GetMapObject(AwayTeamGame.NON_COVER_INDEX + inf_index) as EnemyObject;
                 if (enemy != null)
                 {
                     if (!enemy.IsPlagueCured() && !enemy.IsHostile())
@@ -174,7 +174,7 @@ namespace ArtemisAway
 
         public override int GetCategory()
         {
-            return 1;
+            return CATEGORY_RESEARCH;
         }
 
         private void GeneratePlague(int ship_race)
@@ -189,12 +189,12 @@ namespace ArtemisAway
             int race = ship_race;
             if (randomRace)
             {
-                race = (int)(AwayTeamGame.Random() * 6);
+                race = (int)(AwayTeamGame.Random() * EnemyObject.MAX_TYPE);
             }
 
             for (int i = 0; i < num_enemies; i++)
             {
-                if (ship_race < 2 || ship_race > 5)
+                if (ship_race < EnemyObject.KRALIEN || ship_race > EnemyObject.SKARAAN)
                 {
                     game.AddObjectToMap(new EnemyObject(25f,
                                                 race, randomRace));
@@ -209,16 +209,16 @@ namespace ArtemisAway
             }
 
             float dist = 2;
-            ConsoleObject console = new ConsoleObject(180, dist, 0, 2);
+            ConsoleObject console = new ConsoleObject(180, dist, ConsoleObject.RESUPPLY_LOCKER, AwayTeamObject.SCANNED);
             game.AddObjectToMap(console);
-            console = new ConsoleObject(0, dist, 6, 2);
+            console = new ConsoleObject(0, dist, ConsoleObject.HYDROPONICS, AwayTeamObject.SCANNED);
             game.AddObjectToMap(console);
 
             dist = 2.9f;
             for (int i = 0; i < 4; i++)
             {
                 console = new ConsoleObject(i * 90 + 45, dist,
-                                            2 + i, 2);
+                                            ConsoleObject.SAMPLE_ANALYZER + i, AwayTeamObject.SCANNED);
                 game.AddObjectToMap(console);
             }
         }

@@ -181,7 +181,7 @@ namespace ArtemisAway {
                 float topEdge;
                 float barWidth = gridx;
 
-                if (last_scan_target.GetScanLevel() == 0) {
+                if (last_scan_target.GetScanLevel() == AwayTeamObject.UNIDENTIFIED) {
                     topEdge = gridx * 8 + strokeWidth * 4;
                 } else {
                     topEdge = gridx * 8.4f + strokeWidth * 4;
@@ -191,7 +191,7 @@ namespace ArtemisAway {
                     barWidth *= 2;
                     strokeWidth *= 2;
                     offset = strokeWidth * 2;
-                    if (last_scan_target.GetScanLevel() == 0)
+                    if (last_scan_target.GetScanLevel() == AwayTeamObject.UNIDENTIFIED)
                     {
                         topEdge = leftAreaRect.Top + 20 + barWidth + strokeWidth * 2;
                     }
@@ -235,7 +235,7 @@ namespace ArtemisAway {
         public const int ANALYZE_TIME = 5000;
         public const float ANALYZE_REPAIR = 25f;
 
-        public float analyze_repair = 25;
+        public float analyze_repair = ANALYZE_REPAIR;
 
         protected RectF bounds = new RectF();
 

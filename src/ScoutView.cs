@@ -6,7 +6,7 @@ namespace ArtemisAway
 {
 	public class ScoutView : ScanRoleView 
 	{
-		public ScoutView(Context context, AwayTeamGame game, int x, int y) : base(context, game, x, y, 0, 1, RoleSelection.Select.SCOUT)
+		public ScoutView(Context context, AwayTeamGame game, int x, int y) : base(context, game, x, y, 0, AwayTeamGame.SCOUT, RoleSelection.Select.SCOUT)
 		{
 			if(tablet_mode)
 			{
@@ -53,7 +53,7 @@ namespace ArtemisAway
 			AwayTeamObject obj = GetObjectSelected();
 			bool analysis_disabled = true;
 			bool scan_disabled = true;
-			if(obj != null && obj.Dist <= 3.0f)
+			if(obj != null && obj.Dist <= AwayTeamGame.INTERACT_RANGE)
 			{
 				analysis_disabled = (!(obj is IRepairable));
 			}
@@ -195,7 +195,7 @@ namespace ArtemisAway
 						SetWarnMessage("Select equipment");
 						return;
 					}
-					else if(obj.Dist > 3.0f)
+					else if(obj.Dist > AwayTeamGame.INTERACT_RANGE)
 					{
 						soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1.0f);
 						SetWarnMessage("Out of range");

@@ -23,7 +23,7 @@ namespace ArtemisAway {
 
         private int empty_cells = 0;
 
-        public TechnicianView(Context context, AwayTeamGame game, int x, int y) : base(context, game, x, y, 0, 4, Select.TECHNICIAN) {
+        public TechnicianView(Context context, AwayTeamGame game, int x, int y) : base(context, game, x, y, 0, AwayTeamGame.TECHNICIAN, Select.TECHNICIAN) {
             int analyze_left = (int)(gridx * 7.1f);
             float row_top = controlAreaTop + gridy * 4.2f;
             float col_left = gridx * 0.6f;
@@ -143,7 +143,7 @@ namespace ArtemisAway {
                     int node_x = 0;
                     int node_y = row;
                     canvas.DrawLine(offset + gridx * 2f, gridx * (row * 0.85f + 2.8f), offset + gridx * 2.5f, gridx * (row * 0.85f + 2.8f), thicker);
-                    while (node_x < 5) { // draw lines through middle
+                    while (node_x < Instruction.NODE_COUNT) { // draw lines through middle
                         int next_x = node_x + 1;
                         int next_y = node_y;
                         switch (repairable.GetNode(node_x, node_y)) {
@@ -162,8 +162,8 @@ namespace ArtemisAway {
                                 canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 8f, offset + gridx * (node_x * 0.85f + 2.5f) - paint.StrokeWidth * 5f, gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 3f, thicker);
                                 canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 8f, offset + gridx * (node_x * 0.85f + 2.5f) + paint.StrokeWidth * 5f, gridx * (node_y * 0.85f + 2.8f) + paint.StrokeWidth * 3f, thicker);
                                 next_y++;
-                                if (next_y >= 5)
-                                    next_y = 4;
+                                if (next_y >= Instruction.NODE_COUNT)
+                                    next_y = Instruction.NODE_COUNT - 1;
                                 break;
                         }
                         canvas.DrawLine(offset + gridx * (node_x * 0.85f + 2.5f), gridx * (node_y * 0.85f + 2.8f), offset + gridx * (next_x * 0.85f + 2.5f), gridx * (next_y * 0.85f + 2.8f), thicker);
@@ -236,7 +236,7 @@ namespace ArtemisAway {
             bool repair_disabled = true;
             bool scan_disabled = true;
             bool recharge_disabled = true;
-            if (target != null && target.Dist <= 3f) {
+            if (target != null && target.Dist <= AwayTeamGame.INTERACT_RANGE) {
                 repair_disabled = !(target is IRepairable);
                 recharge_disabled = !target.IsElectronic();
             }
@@ -287,7 +287,7 @@ namespace ArtemisAway {
             }
             if (analyzeLoopID != -1 && last_analyze_time != -1) {
                 paint.Color = primaryColor;
-                bounds.Set(progress_indicator.Right - ((progress_indicator.Right - progress_indicator.Left) * (Environment.TickCount - last_analyze_time) / 5000f), progress_indicator.Top,
+                bounds.Set(progress_indicator.Right - ((progress_indicator.Right - progress_indicator.Left) * (Environment.TickCount - last_analyze_time) / ANALYZE_TIME), progress_indicator.Top,
                     progress_indicator.Right, progress_indicator.Bottom);
                 canvas.DrawRect(bounds, paint);
             }
@@ -420,7 +420,7 @@ namespace ArtemisAway {
                     soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1f);
                     SetWarnMessage("Select equipment");
                     return;
-                } else if (target.Dist > 3f) {
+                } else if (target.Dist > AwayTeamGame.INTERACT_RANGE) {
                     soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1f);
                     SetWarnMessage("Out of range");
                     return;
@@ -485,7 +485,7 @@ namespace ArtemisAway {
                     soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1f);
                     SetWarnMessage("Select equipment");
                     return;
-                } else if (target.Dist > 3f) {
+                } else if (target.Dist > AwayTeamGame.INTERACT_RANGE) {
                     soundPool.Play(errorID, errorVol, errorVol, 0, 0, 1f);
                     SetWarnMessage("Out of range");
                     return;
@@ -517,7 +517,7 @@ namespace ArtemisAway {
                 }
 
                 AwayTeamObject target = GetObjectSelected();
-                if (target != null && target.IsElectronic() && empty_cells > 0 && target.Dist <= 3f) {
+                if (target != null && target.IsElectronic() && empty_cells > 0 && target.Dist <= AwayTeamGame.INTERACT_RANGE) {
                     if (target.IsDestroyed()) {
                         soundPool.Play(misfireID, misfireVol, misfireVol, 0, 0, 1f);
                         SetWarnMessage("Not enough power");
@@ -546,7 +546,7 @@ namespace ArtemisAway {
                         SetWarnMessage("Select electronic equipment");
                     } else if (!target.IsElectronic()) {
                         SetWarnMessage("Select electronic equipment");
-                    } else if (target.Dist > 3f) {
+                    } else if (target.Dist > AwayTeamGame.INTERACT_RANGE) {
                         SetWarnMessage("Out of range");
                     }
                     return;
